@@ -1,0 +1,64 @@
+using Microsoft.Maui;
+using Podcasts.Domain;
+using Podcasts.Helpers;
+using Podcasts.Services;
+
+namespace Podcasts.Controls;
+
+public partial class ScreenshotableContent
+{
+    public ScreenshotableContent()
+    {
+        IsVisible = false;
+        InitializeComponent();
+    }
+
+    public async Task ShareAsync(string podcastTitle, string episodeTitle)
+    {
+        try
+        {
+            TranslationX = 1000;
+            IsVisible = true;
+            InvalidateMeasure();
+
+            await Task.Delay(700);
+
+            var serviceScreenShot = ServiceLocator.Resolve<IScreenshotService>();
+            var screenshot = serviceScreenShot.GetForView(ScreenshotableView);
+
+            ScreenshotableView.IsVisible = false;
+
+            var screenshotFileName = $"{Guid.NewGuid():N}.png";
+            var filesService = ServiceLocatorPodcast.FilesService;
+            using (var file = await filesService.OpenFileAsync(screenshotFileName))
+                await file.WriteAsync(screenshot, 0, screenshot.Length);
+            var screenShotfile = filesService.GetLocalPathForFileName(screenshotFileName);
+
+            var file1 = new ShareFileRequest
+            {
+                Title = podcastTitle + " - " + episodeTitle,
+                File = new ShareFile(screenShotfile)
+            };
+
+            MainThread.BeginInvokeOnMainThread(() => ShareUsingSystemAsync(file1));            
+        }
+        catch (Exception ex)
+        {
+            ErrorManagementService.RecordExceptionForAnalytic(ex, "ScreenshotableContent", "ShareAsync");
+            ErrorManagementService.DisplayErrorAsync(ex, false);
+        }
+    }
+
+    private static async Task ShareUsingSystemAsync(ShareFileRequest shareFileRequest)
+    {
+        try
+        {
+            await Share.RequestAsync(shareFileRequest);
+        }
+        catch (Exception ex)
+        {
+            ErrorManagementService.RecordExceptionForAnalytic(ex, "ScreenshotableContent", "ShareAsync");
+            ErrorManagementService.DisplayErrorAsync(ex, false);
+        }
+    }
+}

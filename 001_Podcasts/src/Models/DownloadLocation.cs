@@ -1,0 +1,8 @@
+namespace Podcasts.Models
+{
+    public enum DownloadLocation
+    {
+        AppInternalStorage,
+        AppExternalStorage
+    }
+}

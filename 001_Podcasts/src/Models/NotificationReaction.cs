@@ -1,0 +1,8 @@
+namespace Podcasts.Models
+{
+    public enum NotificationReaction
+    {
+        Pause,
+        Duck
+    }
+}

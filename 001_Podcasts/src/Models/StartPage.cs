@@ -1,0 +1,11 @@
+namespace Podcasts.Models
+{
+    public enum StartPage
+    {
+        PodcastsList,
+        EpisodeList,
+        Discover,
+        Player,
+        Stats
+    }
+}

@@ -1,0 +1,8 @@
+namespace Podcasts.Models
+{
+    public enum SwipeAction
+    {
+        AddToPlayqueue,
+        AfterCurrent,
+    }
+}

@@ -1,0 +1,5 @@
+namespace Podcasts;
+
+public class Resource : _Microsoft.Android.Resource.Designer.Resource
+{
+}

@@ -1,0 +1,8 @@
+using Microsoft.Maui.Controls;
+
+namespace Podcasts.Controls
+{
+	public class CastButton : View {
+	
+	}
+}

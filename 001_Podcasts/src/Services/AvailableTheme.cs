@@ -1,0 +1,9 @@
+namespace Podcasts.Services
+{
+    public enum AvailableTheme
+    {
+        Light,
+        Dark,
+        FollowOsTheme
+    }
+}

@@ -1,0 +1,7 @@
+namespace Podcasts.Services
+{
+    public interface IAudioFileAnalyzerService
+    {
+		double CalculateRms(string filePath);
+	}
+}

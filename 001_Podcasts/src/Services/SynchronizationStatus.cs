@@ -1,0 +1,9 @@
+namespace Podcasts.Services
+{
+    public enum SynchronizationStatus
+    {
+        None,
+        InProgress,
+        Error,
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace Podcasts.DataAccess.Infra
+{
+    public class NotFoundException : Exception
+    {
+        public NotFoundException()
+        {
+        }
+
+        public NotFoundException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Podcasts.Domain.Enums
+{
+    public enum EpisodesSortChoice
+    {
+        DateAsc,
+        DateDsc,
+        DurationAsc,
+        DurationDsc,
+        NameAsc,
+        NameDsc,
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Podcasts.Domain.Exceptions
+{
+    public class NotAuthorizedException : Exception
+    {
+        public NotAuthorizedException()
+        {
+        }
+    }
+}

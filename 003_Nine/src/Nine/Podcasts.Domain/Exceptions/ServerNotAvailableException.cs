@@ -1,0 +1,9 @@
+using System;
+
+namespace Podcasts.Domain.Exceptions
+{
+    public class ServerNotAvailableException : Exception
+    {
+        public ServerNotAvailableException() { }
+    }
+}

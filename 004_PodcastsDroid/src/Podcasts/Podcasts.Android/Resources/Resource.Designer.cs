@@ -1,0 +1,24 @@
+[assembly: global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1822:MarkMembersAsStatic", Justification="This is generated code and validating it would cause conflicts with designer generations.  It is up to the developer to manage these situations.")]
+#pragma warning disable 1591
+
+namespace Podcasts.Droid
+{
+	
+	
+	public partial class Resource
+	{
+		
+		public partial class Color
+		{
+			static Color()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Color()
+			{
+			}
+		}
+	}
+}
+#pragma warning restore 1591

@@ -1,0 +1,35 @@
+using Android.Content;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Picker = Podcasts.Controls.PickerExtended;
+
+[assembly: ExportRenderer(typeof(Picker), typeof(Podcasts.Droid.Renderers.PickerExtendedRenderer))]
+namespace Podcasts.Droid.Renderers
+{
+    public class PickerExtendedRenderer : Xamarin.Forms.Platform.Android.AppCompat.PickerRenderer
+    {
+        protected Picker PickerExtended { get; private set; }
+
+        public PickerExtendedRenderer(Context context) : base(context)
+        {
+            AutoPackage = false;
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.Picker> e)
+        {
+            base.OnElementChanged(e);
+
+            if (Control == null)
+            {
+                return;
+            }
+
+            PickerExtended = (Picker) Element;
+
+            PickerExtended.ShowPicker = () => OpenPicker();
+        }
+
+        private bool OpenPicker() =>
+            Control.PerformClick();
+    }
+}
