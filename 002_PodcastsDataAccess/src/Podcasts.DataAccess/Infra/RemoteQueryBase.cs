@@ -21,7 +21,7 @@ namespace Podcasts.DataAccess.Infra
     {
         private static int _HowMuchHttpClientCreated = 0;
 
-        internal static Func<HttpMessageHandler> QueryHandlerBuilder { get; set; }
+        internal static Func<HttpMessageHandler> QueryHandlerBuilder { get => HttpMessageHandlerProvider; set => HttpMessageHandlerProvider = value; }
         internal static Func<HttpMessageHandler> HttpMessageHandlerProvider = null;
 
         /// <summary>

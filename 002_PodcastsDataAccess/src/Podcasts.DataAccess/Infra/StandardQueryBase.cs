@@ -319,8 +319,8 @@ namespace Podcasts.DataAccess.Infra
 						version = "17";
 					}
 
-					await new Infra.GetPlayQueueQuery { DoNotEnsureInit = true }.ExecuteAsync().ConfigureAwait(false);
-					await new Infra.GetDownloadedItemsOfPodcast(null) { DoNotEnsureInit = true }.ExecuteAsync().ConfigureAwait(false);
+					await new GetPlayQueueQuery { DoNotEnsureInit = true }.ExecuteAsync().ConfigureAwait(false);
+					await new GetDownloadedItemsOfPodcast(null) { DoNotEnsureInit = true }.ExecuteAsync().ConfigureAwait(false);
 
 					perfMon.TraceSinceLast("StandardQueryBase : cache");
 				}

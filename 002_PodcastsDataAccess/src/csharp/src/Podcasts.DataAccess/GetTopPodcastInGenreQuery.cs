@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Podcasts.DataAccess.Db;
 using Podcasts.DataAccess.Infra;
 using Podcasts.DataAccess.Search;
 using Podcasts.Domain;

@@ -3,9 +3,7 @@ using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Podcasts.DataAccess.Db;
 using Podcasts.DataAccess.Infra;
-using Podcasts.DataAccess.Like;
 using Podcasts.DataAccess.Search;
 using Podcasts.Domain;
 

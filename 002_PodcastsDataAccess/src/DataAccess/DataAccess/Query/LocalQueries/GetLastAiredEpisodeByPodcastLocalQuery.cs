@@ -1,6 +1,5 @@
 using Podcasts.DataAccess.Infra;
 using Podcasts.Domain;
-using Podcasts.Log;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,48 @@
+using Podcasts.DataAccess;
+using Podcasts.DataAccess.Infra;
+using Podcasts.Domain;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Podcasts.Tests;
+
+/// <summary>
+/// One temporary app data folder for the test run: the database opens there, as the app opens it at start.
+/// </summary>
+static class TestData
+{
+    public static readonly string Folder = Directory.CreateTempSubdirectory("podcasts-tests").FullName;
+
+    static TestData()
+    {
+        Environment.SetEnvironmentVariable("PODCASTS_DATA_DIR", Folder);
+        StandardQueryBase.SetAppValues(Folder, () => new HttpClientHandler());
+    }
+
+    public static void EnsureDatabase() { }
+
+    /// <summary>
+    /// A podcast of the library with <paramref name="episodeCount"/> episodes, one a day, the newest first
+    /// </summary>
+    public static async Task<(Podcast, List<PodcastEpisode>)> AddPodcastAsync(int episodeCount)
+    {
+        EnsureDatabase();
+        var feed = $"http://127.0.0.1/feeds/{Guid.NewGuid():N}.xml";
+        var podcast = await new InsertPodcastInLibraryQuery(new Podcast { FeedUrl = feed, Title = "Podcast " + feed[^8..] }).ExecuteAsync();
+        var episodes = Enumerable.Range(0, episodeCount).Select(i => new PodcastEpisode
+        {
+            Guid = PodcastEpisode.GenerateGuid(feed, "ep" + i),
+            RealId = "ep" + i,
+            PodcastId = feed,
+            Title = "Episode " + i,
+            Date = DateTimeOffset.UtcNow.AddDays(-i),
+            DisplayableDuration = "00:30:00",
+            MediaUrl = $"http://127.0.0.1/media/{i}.mp3"
+        }).ToList();
+        await Db.InsertAllAsync(episodes);
+        return (podcast, episodes);
+    }
+
+    static SQLite.SQLiteAsyncConnection _db;
+    public static SQLite.SQLiteAsyncConnection Db => _db ??= new(Path.Combine(Folder, "LocalCache.db"));
+}
