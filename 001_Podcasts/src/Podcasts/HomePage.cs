@@ -4,7 +4,6 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.PlatformConfiguration.AndroidSpecific;
 using Microsoft.Maui.Graphics;
 using Podcasts.Controls;
-using Podcasts.Domain.Events;
 using Podcasts.Helpers;
 using Podcasts.Infra;
 using Podcasts.Models;

@@ -13,6 +13,7 @@ namespace Podcasts.Services
         Unknown = 1000,
         Canceled = 1010,
         InternalManagementIssue=1011,
-        UnauthorizedAccess = 403  // lorsqu'on n'a pas autorisé l'utilisateur à accéder à son stockage (possible sur les nouvelles versions d'Android)
+        UnauthorizedAccess = 403,  // lorsqu'on n'a pas autorisé l'utilisateur à accéder à son stockage (possible sur les nouvelles versions d'Android)
+        Forbidden = 1012, // the server answered 403
     }
 }

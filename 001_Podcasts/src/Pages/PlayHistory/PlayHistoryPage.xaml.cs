@@ -30,7 +30,7 @@ public partial class PlayHistoryPage : ContentPage
         base.OnAppearing();
         ViewModel.AnalyticService.TrackPageView("PlayHistoryPage");
         await _displayedTask;
-        ViewModel.InitAsync(completeHistoryMode: false);
+        ViewModel.InitAsync(forceRefresh: false);
     }
 
     protected override void OnDisappearing()
@@ -60,11 +60,11 @@ public partial class PlayHistoryPage : ContentPage
             if (choice == Translations.Episode_Play)
                 await episode.PlayAsync(true);
             else if (choice == Translations.Episode_AddToQueue)
-                episode.AddToQueueAsync(queueToTop: false);
+                episode.AddToQueueAsync(fromDownload: false);
             else if (choice == Translations.Episode_RemoveFromQueue)
                 episode.RemoveFromPlayQueueAsync();
             else if (choice == Translations.Episode_Download)
-                episode.DownloadAsync(fromWhere: "asked from play history page", false);
+                episode.DownloadAsync(reason: "asked from play history page", false);
             else if (choice == Translations.Episode_DeleteDownload)
                 episode.DeleteDownloadAsync();
             else if (choice == Translations.Episode_PlayAfterCurrent)

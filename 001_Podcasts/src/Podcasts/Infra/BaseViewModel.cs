@@ -25,6 +25,19 @@ namespace Podcasts.Infra
 
         public bool IsUserOnPage { get; set; }
 
+        private bool _isLoading;
+        public bool IsLoading
+        {
+            get => _isLoading;
+            set
+            {
+                if (SetProperty(ref _isLoading, value))
+                    RaisePropertyChanged(nameof(IsNotLoading));
+            }
+        }
+
+        public bool IsNotLoading => !IsLoading;
+
         public string LanguageCodeToUse
         {
             get => Microsoft.Maui.Storage.Preferences.Default.Get("LanguageCodeToUse", _languageDefaultValue.Value);

@@ -1,5 +1,4 @@
 using Podcasts.Services;
-using Podcasts.UI_Logic;
 using System;
 
 namespace Podcasts.Models

@@ -288,7 +288,7 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
             }
             if (itemI.IsEpisode)
             {
-                await itemI.Episode!.SetAsListenedAsync(ListenedOrigin.UnkownYet, isNeededToDoItBefore: true);
+                await itemI.Episode!.SetAsListenedAsync(ListenedOrigin.UnkownYet, partOfABatch: false);
             }
         }
 
@@ -313,7 +313,7 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
         var group = item.Group;
         foreach (var ep in group!)
         {
-            await ep.SetAsListenedAsync(ListenedOrigin.UnkownYet, isNeededToDoItBefore: true);
+            await ep.SetAsListenedAsync(ListenedOrigin.UnkownYet, partOfABatch: false);
         }
 
         if (HideListenedEpisodes)

@@ -2,7 +2,6 @@ using Podcasts.Controls;
 using Podcasts.Infra;
 using Podcasts.Models;
 using Podcasts.Services;
-using Podcasts.UI_Logic;
 using System.Collections.Generic;
 using System.Linq;
 using Podcasts.Helpers;

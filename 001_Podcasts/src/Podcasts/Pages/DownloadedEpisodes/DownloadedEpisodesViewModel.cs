@@ -119,15 +119,15 @@ namespace Podcasts.Pages.DownloadedEpisodes
                                 new PodcastEpisodeViewModel(
                                     podcasts.FirstOrDefault(po => po.Id == ep.PodcastId),
                                     ep,
-                                    isPlayable: true,
-                                    isSubscribed: null)
+                                    isDownloaded: true,
+                                    isListened: null)
                                 { DoNotDisplayDurationInDate = true })
                             .Union(remainingDownloaded
                                     .Select(ep =>
                                         new PodcastEpisodeViewModel(podcasts.FirstOrDefault(po => po.Id == ep.TargetEpisode.PodcastId),
                                                                     ep.TargetEpisode,
-                                                                    isPlayable: false,
-                                                                    isSubscribed: null)));
+                                                                    isDownloaded: false,
+                                                                    isListened: null)));
 
                         DownloadedEpisodes.ReplaceBy(query2.OrderByDescending(ep => ep.Data.Date).ThenBy(ep => ep.Data.Title));
                         IsEmpty = DownloadedEpisodes == null || !DownloadedEpisodes.Any();

@@ -10,7 +10,6 @@ using Podcasts.i18n;
 using Podcasts.Infra;
 using Podcasts.MVVM;
 using Podcasts.Services;
-using PodcastCache = Podcasts.DataAccess.PodcastCache;
 
 namespace Podcasts.Pages.PodcastsList;
 
@@ -336,7 +335,7 @@ public class PodcastListViewModel : BaseViewModel
         {
             AnalyticService.TrackAction("podcastAction", "SetAsFullyListened");
             var podcast = await new GetPodcastLocalQuery(((PodcastEpisode)target.Data).PodcastId).ExecuteAsync();
-            var _ = await new SetAllEpisodesOfPodcastAsListenedQuery(podcast.Id, keepInPlaylist: !SettingsService.WhenSetPodcastAsListenedDoNotIncludeTheOneInPlayqueue).ExecuteAsync();
+            var _ = await new SetAllEpisodesOfPodcastAsListenedQuery(podcast.Id, includeTheOneInThePlayQueue: !SettingsService.WhenSetPodcastAsListenedDoNotIncludeTheOneInPlayqueue).ExecuteAsync();
             var __ = await new CreateInfoOnHomeQuery().ExecuteAsync();
             Mediator.RaiseEpisodePlayed();
             InitAsync(forceRefresh: true);

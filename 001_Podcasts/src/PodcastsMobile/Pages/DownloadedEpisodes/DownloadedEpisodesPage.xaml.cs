@@ -91,7 +91,7 @@ public partial class DownloadedEpisodesPage : ContentPage, IPodcastPage
 
             if (result == Translations.Episode_Play)
             {
-                await episode.PlayAsync(skipAddingInQueue: true);
+                await episode.PlayAsync(force: true);
             }
             else if (result == Translations.Episode_AddToQueue)
             {
@@ -103,7 +103,7 @@ public partial class DownloadedEpisodesPage : ContentPage, IPodcastPage
             }
             else if (result == Translations.Episode_Download)
             {
-                episode.DownloadAsync(fromWhere: "asked from download page");
+                episode.DownloadAsync(reason: "asked from download page");
             }
             else if (result == Translations.Episode_DeleteDownload)
             {
@@ -137,7 +137,7 @@ public partial class DownloadedEpisodesPage : ContentPage, IPodcastPage
         catch (Exception ex)
         {
             ErrorManagementService.RecordExceptionForAnalytic(ex, "DownloadedEpisodesPage", "MoreActionForEpisodeAsync");
-            _ = ViewModel.InitAsync(force: true);
+            _ = ViewModel.InitAsync(forceRefresh: true);
         }
     }
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.IO.Compression;
-using tvshowtracker.Helpers;
 using Podcasts.DataAccess;
 using Podcasts.DataAccess.Infra;
 using Podcasts.Domain;

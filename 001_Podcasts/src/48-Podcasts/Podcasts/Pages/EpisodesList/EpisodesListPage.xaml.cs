@@ -10,7 +10,6 @@ using Podcasts.Models;
 using Podcasts.Pages;
 using Podcasts.Pages.EpisodesList;
 using Podcasts.Services;
-using Date = Podcasts.Domain.Date;
 
 namespace Podcasts;
 

@@ -2,7 +2,6 @@ using Microsoft.Maui.Controls;
 using Podcasts.Helpers;
 using Podcasts.Infra;
 using Podcasts.Services;
-using Podcasts.ViewModels;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;

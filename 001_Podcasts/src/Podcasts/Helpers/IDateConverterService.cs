@@ -1,0 +1,6 @@
+namespace Podcasts.Helpers.TimeZones
+{
+    public interface IDateConverterService
+    {
+    }
+}
