@@ -25,7 +25,7 @@ public class ResourcesTests
             Assert.Equal(Placeholders(english), Placeholders(text));
         }
 
-        Assert.NotEqual(Translations.ResourceManager.GetString(nameof(Translations.Settings_PageTitle), CultureInfo.InvariantCulture), translated.GetString(nameof(Translations.Settings_PageTitle)));
+        Assert.NotEqual(Translations.ResourceManager.GetString(nameof(Translations.Settings_TabTitle), CultureInfo.InvariantCulture), translated.GetString(nameof(Translations.Settings_TabTitle)));
     }
 
     static string[] Placeholders(string text) => Regex.Matches(text, @"\{\d+\}").Select(m => m.Value).Distinct().Order().ToArray();
