@@ -1,6 +1,7 @@
 using Podcasts.DataAccess;
 using Podcasts.DataAccess.Infra;
 using Podcasts.Domain;
+using Podcasts.StandIns;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -20,6 +21,26 @@ static class TestData
     }
 
     public static void EnsureDatabase() { }
+
+    static AppleServer _server;
+
+    /// <summary>
+    /// The stand-in of Apple and of the podcast hosts, on a free port, with its own copy of the catalogue
+    /// </summary>
+    public static AppleServer Server
+    {
+        get
+        {
+            if (_server is null)
+            {
+                var catalogue = Path.Combine(Folder, "catalogue.json");
+                File.Copy(AppleServer.DefaultDataFile, catalogue, true);
+                _server = AppleServer.Start(0, catalogue);
+            }
+
+            return _server;
+        }
+    }
 
     /// <summary>
     /// A podcast of the library with <paramref name="episodeCount"/> episodes, one a day, the newest first
