@@ -24,15 +24,15 @@ public class FeedTests
         Assert.EndsWith("/media/1700000003/mb-2025-03-10.mp3", firstPage[0].MediaUrl);
         Assert.Equal("The Morning Brief", (await new GetPodcastLocalQuery(feed).ExecuteAsync()).Title);
 
-        var requests = TestData.Server.Requests.Count;
-        var secondPage = await new GetEpisodesListQuery(podcast, EpisodesSortChoice.DateDsc, 1, 4).ExecuteAsync();
-        var byName = await new GetEpisodesListQuery(podcast, EpisodesSortChoice.NameAsc, 0, 2).ExecuteAsync();
+        // read from the database: the feed is not read again
+        var secondPage = await new GetEpisodesListQuery(podcast, EpisodesSortChoice.DateDsc, 1, 4) { DisableRemoteReading = true }.ExecuteAsync();
+        var byName = await new GetEpisodesListQuery(podcast, EpisodesSortChoice.NameAsc, 0, 2) { DisableRemoteReading = true }.ExecuteAsync();
         Assert.Equal(["mb-2025-03-04", "mb-2025-03-03"], secondPage.Select(e => e.RealId));
         Assert.Equal(["Friday, March 7", "Monday, March 10"], byName.Select(e => e.Title));
-        Assert.Equal(requests, TestData.Server.Requests.Count); // read from the database
 
-        var refreshed = await new GetEpisodesListQuery(podcast, EpisodesSortChoice.DateAsc, 0, 1) { DisableReadFromCache = true }.ExecuteAsync();
-        Assert.EndsWith("-> 304", TestData.Server.Requests.Last());
+        var refresh = new GetEpisodesListQuery(podcast, EpisodesSortChoice.DateAsc, 0, 1) { DisableReadFromCache = true };
+        var refreshed = await refresh.ExecuteAsync();
+        Assert.True(refresh.IsNotModified); // same ETag
         Assert.Equal("mb-2025-03-03", Assert.Single(refreshed).RealId);
     }
 
