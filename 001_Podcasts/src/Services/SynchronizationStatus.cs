@@ -5,5 +5,6 @@ namespace Podcasts.Services
         None,
         InProgress,
         Error,
+        NotSyncing = None,
     }
 }

@@ -1,3 +1,4 @@
+using Podcasts.Helpers;
 using Podcasts.Services;
 
 namespace Podcasts

@@ -4,7 +4,6 @@ using Podcasts.DataAccess;
 using Podcasts.Domain;
 using Podcasts.Domain.Enums;
 using Podcasts.Enumerables;
-using Podcasts.Extensions;
 using Podcasts.Helpers;
 using Podcasts.i18n;
 using Podcasts.Infra;
