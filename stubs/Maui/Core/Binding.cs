@@ -20,6 +20,8 @@ public abstract class BindingBase
 {
     public BindingMode Mode { get; set; }
     public string? StringFormat { get; set; }
+    // Given to the target when the source's value is null.
+    public object? TargetNullValue { get; set; }
 }
 
 public sealed class Binding : BindingBase
@@ -169,6 +171,7 @@ internal sealed class BindingExpression
             {
                 if (_binding.Converter is { } c)
                     value = c.Convert(value, _property.ReturnType, null, CultureInfo.CurrentCulture);
+                value ??= _binding.TargetNullValue;
                 if (_binding.StringFormat is { } f && value is not null)
                     value = string.Format(CultureInfo.CurrentCulture, f, value);
                 result = TypeConversion.TryConvert(value, _property.ReturnType, out var converted) ? converted : _property.DefaultValue;

@@ -133,6 +133,13 @@ public static class ThemeHelper
         Application.Current.Resources["MainColorLight"] = new Color(191, 117, 254);
         Application.Current.Resources["SecondaryColor"] = new Color(255, 167, 24);
         Application.Current.Resources["AppShellColor"] = AppShellColor;
+        Application.Current.Resources["TertiaryColor"] = Colors.Gray;
+        Application.Current.Resources["ExplicitRedColor"] = Colors.Red;
+        Application.Current.Resources["DownloadColor"] = Colors.Green;
+        Application.Current.Resources["DefaultCornerRadius"] = 8d;
+        Application.Current.Resources["DefaultEpisodeImageSmall"] = (ImageSource)"podcast_ghost_06.png";
+        Application.Current.Resources["Episode_Origin"] = (ImageSource)"outline_playlist_add_black_24.png";
+        Application.Current.Resources["Episode_History"] = (ImageSource)"outline_calendar_today_black_24.png";
         
 
         if (SelectedTheme == AvailableTheme.Dark)
@@ -146,6 +153,9 @@ public static class ThemeHelper
 
 
             Application.Current.Resources["MainColor"] = MainColor_DarkTheme;
+            Application.Current.Resources["PrimaryColor"] = MainColor_DarkTheme;
+            Application.Current.Resources["TextColor"] = ForegroundColor_DarkTheme;
+            Application.Current.Resources["BackgroundColor"] = BackgroundColor_DarkTheme;
 
 
         }
@@ -157,6 +167,9 @@ public static class ThemeHelper
             Application.Current.Resources["BackgroundDarkerGreyColor"] = BackgroundDarkerGreyColor;
 
             Application.Current.Resources["MainColor"] = MainColor;
+            Application.Current.Resources["PrimaryColor"] = MainColor;
+            Application.Current.Resources["TextColor"] = ForegroundColor_LightTheme;
+            Application.Current.Resources["BackgroundColor"] = BackgroundColor_LightTheme;
 
             Application.Current.Resources["GenreButtonBackgroundColor"] = GenreButtonBackgroundColor;
             Application.Current.Resources["MoreActionItemButtonBackgroundColor"] = MoreActionItemButtonBackgroundColor;

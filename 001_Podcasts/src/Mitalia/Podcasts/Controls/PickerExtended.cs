@@ -10,4 +10,9 @@ public class PickerExtended : Picker
     }
 
     public Func<bool> ShowPicker { get; set; } = null;
+
+    /// <summary>
+    /// Milliseconds before the picker opens
+    /// </summary>
+    public int Delay { get; set; }
 }
