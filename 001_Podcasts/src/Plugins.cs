@@ -1,5 +1,5 @@
 namespace Podcasts;
 
-public class Resource : _Microsoft.Android.Resource.Designer.Resource
+public class Resource : Droid.Resource
 {
 }

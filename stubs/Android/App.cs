@@ -86,7 +86,8 @@ namespace Android.App
     public class AlertDialog : Java.Lang.Object
     {
         internal string? Title, Message, PositiveText, NegativeText;
-        internal EventHandler<DialogClickEventArgs>? Positive, Negative;
+        internal EventHandler<DialogClickEventArgs>? Positive, Negative, ItemChosen;
+        internal string[] Items = [];
         internal bool CanceledOnTouchOutside;
 
         public void SetCanceledOnTouchOutside(bool cancel) => CanceledOnTouchOutside = cancel;
@@ -100,6 +101,7 @@ namespace Android.App
             public Builder SetMessage(string? message) { _dialog.Message = message; return this; }
             public Builder SetPositiveButton(string? text, EventHandler<DialogClickEventArgs> handler) { _dialog.PositiveText = text; _dialog.Positive = handler; return this; }
             public Builder SetNegativeButton(string? text, EventHandler<DialogClickEventArgs> handler) { _dialog.NegativeText = text; _dialog.Negative = handler; return this; }
+            public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler) { _dialog.Items = items; _dialog.ItemChosen = handler; return this; }
             public AlertDialog Create() => _dialog;
             public AlertDialog Show() { _dialog.Show(); return _dialog; }
         }

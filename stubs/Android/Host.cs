@@ -28,7 +28,7 @@ public sealed record PostedNotification(int Id, string? ChannelId, string? Title
 public sealed record ShownToast(string? Text, bool Long);
 public sealed record StartedActivity(string? Action, string? Data, string? MimeType, Type? Component, int RequestCode,
     IReadOnlyDictionary<string, object?> Extras, IReadOnlyList<string> Categories);
-public sealed record ShownDialog(string? Title, string? Message, string? PositiveButton, string? NegativeButton);
+public sealed record ShownDialog(string? Title, string? Message, string? PositiveButton, string? NegativeButton, IReadOnlyList<string> Items);
 public sealed record PermissionRequest(IReadOnlyList<string> Permissions, int RequestCode);
 public sealed record ScheduledJob(int Id, Type Service, TimeSpan Period, bool Persisted);
 public sealed record MediaSessionInfo(bool Active, string? Title, string? Album, string? Artist, long DurationMs,
@@ -197,7 +197,7 @@ public static class AndroidHost
 
     public static IReadOnlyList<ShownDialog> Dialogs
     {
-        get { lock (Lock) return DialogList.Select(d => new ShownDialog(d.Title, d.Message, d.PositiveText, d.NegativeText)).ToList(); }
+        get { lock (Lock) return DialogList.Select(d => new ShownDialog(d.Title, d.Message, d.PositiveText, d.NegativeText, d.Items)).ToList(); }
     }
 
     // Presses a button of the shown dialog at that index of Dialogs; the dialog closes.
@@ -211,6 +211,18 @@ public static class AndroidHost
         }
         var handler = positive ? dialog.Positive : dialog.Negative;
         RunOnMainThread(() => handler?.Invoke(dialog, new DialogClickEventArgs(positive ? -1 : -2)));
+    }
+
+    // A choice in the list of a dialog shown with items (a picker's list).
+    public static void AnswerDialogItem(int index, int item)
+    {
+        AlertDialog dialog;
+        lock (Lock)
+        {
+            dialog = DialogList[index];
+            DialogList.RemoveAt(index);
+        }
+        RunOnMainThread(() => dialog.ItemChosen?.Invoke(dialog, new DialogClickEventArgs(item)));
     }
 
     // ---- Broadcasts, jobs, media ----

@@ -1,6 +1,7 @@
 using Podcasts.DataAccess;
 using Podcasts.DataAccess.Infra;
 using Podcasts.Domain;
+using Podcasts.Device;
 using Podcasts.StandIns;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,9 +17,21 @@ static class TestData
 
     static TestData()
     {
-        Environment.SetEnvironmentVariable("PODCASTS_DATA_DIR", Folder);
+        Phone.UseDataFolder(Folder);
         StandardQueryBase.SetAppValues(Folder, () => new HttpClientHandler());
     }
+
+    static readonly Lazy<bool> _booted = new(() =>
+    {
+        _ = Server;
+        Phone.Boot();
+        return true;
+    });
+
+    /// <summary>
+    /// The app, started once for the test run the way Android starts it, with the stand-in server as Apple and the podcast hosts
+    /// </summary>
+    public static void BootApp() => _ = _booted.Value;
 
     public static void EnsureDatabase() { }
 
@@ -35,7 +48,7 @@ static class TestData
             {
                 var catalogue = Path.Combine(Folder, "catalogue.json");
                 File.Copy(AppleServer.DefaultDataFile, catalogue, true);
-                _server = AppleServer.Start(0, catalogue);
+                _server = Phone.StartServer(0, catalogue);
             }
 
             return _server;

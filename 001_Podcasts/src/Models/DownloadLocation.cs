@@ -3,6 +3,9 @@ namespace Podcasts.Models
     public enum DownloadLocation
     {
         AppInternalStorage,
-        AppExternalStorage
+        AppExternalStorage,
+        // the names of an older version
+        Phone = AppInternalStorage,
+        SDCard = AppExternalStorage,
     }
 }

@@ -18,6 +18,11 @@ namespace Podcasts.Services
         Stopped,
         
         Error,
+
+        // Other names of the same states, used by the Android player (not stored)
+        Loading = Buffering,
+        WaitingForPlayerLoad = Buffering,
+        Loaded = Paused,
     }
 
     public enum BufferingReasonLevel

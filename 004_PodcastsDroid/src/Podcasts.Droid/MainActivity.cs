@@ -9,6 +9,7 @@ using Android.Graphics;
 using Android.OS;
 using Android.Provider;
 using Android.Telephony;
+using Android.Runtime;
 using Android.Views;
 using AndroidX.AppCompat.Widget;
 using AndroidX.Core.Content;
@@ -36,9 +37,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Xamarin.Android.Net;
-using Xamarin.Essentials;
-using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace Podcasts.Droid
 {
@@ -156,7 +154,7 @@ namespace Podcasts.Droid
                 ".*..*..*..*..*..*..*..*..*.ptbackup"
             },
         Categories = new[] { Android.Content.Intent.CategoryDefault, Android.Content.Intent.CategoryBrowsable })]
-    public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsAppCompatActivity
+    public class MainActivity : MauiAppCompatActivity
     {
         private static MainActivity Instance { get; set; }
         private readonly TaskCompletionSource<SessionManager> _mediaSessionManageTcs = new TaskCompletionSource<SessionManager>();
@@ -179,14 +177,10 @@ namespace Podcasts.Droid
                 Platform.Init(this, savedInstanceState);
                 Setup.Init(false, false);
 
-                Forms.SetFlags("CollectionView_Experimental", "SwipeView_Experimental", "AppTheme_Experimental");
-
                 System.Threading.ThreadPool.GetMinThreads(out var _, out var maxCompletionPortThreads);
                 System.Threading.ThreadPool.GetMaxThreads(out var workerThreads, out var completionPortThreads);
                 System.Threading.ThreadPool.SetMinThreads(160, completionPortThreads);
 
-                FormsAppCompatActivity.TabLayoutResource = Resource.Layout.Tabbar;
-                FormsAppCompatActivity.ToolbarResource = Resource.Layout.Toolbar;
             }
 
             base.OnCreate(savedInstanceState);
@@ -194,9 +188,6 @@ namespace Podcasts.Droid
             using (var _ = new PerfMonitor("Android initialization"))
             {
                 _.TraceSinceLast("Crashlytics");
-
-                Forms.Init(this, savedInstanceState);
-                _.TraceSinceLast("Forms.Init");
 
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
                 TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
@@ -210,14 +201,8 @@ namespace Podcasts.Droid
 
                 ServiceLocatorPodcast.RegisterSingleton<Podcasts.Services.IThemeService>(new DroidThemeService());
 
-                var app = new App(file);
-                _.TraceSinceLast("App created");
-
                 TaskUtilities.FireAndForgetSafeAsync(RegisterMediaSessionManagerAsync());
                 Task.Yield().GetAwaiter().GetResult();
-
-                LoadApplication(app);
-                _.TraceSinceLast("LoadApplication");
 
 #pragma warning disable XA0001 // Find issues with Android API usage
 #pragma warning disable CS0618 // Type or member is obsolete
@@ -295,10 +280,9 @@ namespace Podcasts.Droid
 
             ThemeHelper.RefreshSelectedTheme();
 
-            var homePage = Xamarin.Forms.Application.Current.MainPage as HomePage;
-            var flyout = (homePage as MultiPage<Page>)?.CurrentPage as FlyoutPage;
+            var homePage = Microsoft.Maui.Controls.Application.Current.Windows[0].Page as HomePage;
             Type currentPageType = null;
-            var stack = flyout?.Detail?.Navigation?.NavigationStack;
+            var stack = homePage?.CurrentPage?.Navigation?.NavigationStack;
             if (stack != null && stack.Count > 0)
             {
                 currentPageType = stack[0]?.GetType();
@@ -307,11 +291,11 @@ namespace Podcasts.Droid
             HomePage newHomepage;
             if (currentPageType == typeof(PodcastsListPage))
             {
-                newHomepage = new HomePage(StartPage.Podcasts);
+                newHomepage = new HomePage(StartPage.PodcastsList);
             }
             else if (currentPageType == typeof(EpisodesListPage))
             {
-                newHomepage = new HomePage(StartPage.Episodes);
+                newHomepage = new HomePage(StartPage.EpisodeList);
             }
             else if (currentPageType == typeof(CurrentlyPlayingPage))
             {
@@ -323,14 +307,14 @@ namespace Podcasts.Droid
             }
             else if (currentPageType == typeof(SearchPage))
             {
-                newHomepage = new HomePage(StartPage.Search);
+                newHomepage = new HomePage(StartPage.Discover);
             }
             else
             {
                 newHomepage = new HomePage(null);
             }
 
-            Xamarin.Forms.Application.Current.MainPage = newHomepage;
+            Microsoft.Maui.Controls.Application.Current.Windows[0].Page = newHomepage;
         }
 
         protected override void OnDestroy()
@@ -539,6 +523,10 @@ namespace Podcasts.Droid
                 {
                     await App.ImportFullBackupAsync(fileUrl);
                 }
+                else
+                {
+                    Microsoft.Maui.Controls.Application.Current?.SendOnAppLinkRequestReceived(new Uri(fileUrl));
+                }
             }
             catch (Exception ex)
             {
@@ -567,7 +555,7 @@ namespace Podcasts.Droid
                         return;
                     }
 
-                    var availableLanguages = Constants.AvailableLanguages.Value;
+                    var availableLanguages = Constants.AvailableLanguages;
                     AvailableLanguage languge;
                     try
                     {
@@ -628,10 +616,10 @@ namespace Podcasts.Droid
                         var localPodcasts = await new GetAllPodcastLocalQuery().ExecuteAsync();
                         var podcastsDic = localPodcasts.ToDictionary(p => p.Id, p => p);
 
-                        var episodes = await new GetAllEpisodesListLocalQuery(onlySubscribedPodcasts: true).ExecuteAsync();
+                        var episodes = await new GetAllEpisodesListLocalQuery(hideListenedEpisodes: true).ExecuteAsync();
                         if (!episodes.Any())
                         {
-                            episodes = await new GetAllEpisodesListLocalQuery(onlySubscribedPodcasts: false).ExecuteAsync();
+                            episodes = await new GetAllEpisodesListLocalQuery(hideListenedEpisodes: false).ExecuteAsync();
                         }
 
                         if (episodes.Any())
@@ -666,7 +654,7 @@ namespace Podcasts.Droid
                     var matchingPodcast = localPodcasts.FirstOrDefault(p => p.Title.IndexOf(query, StringComparison.InvariantCultureIgnoreCase) >= 0);
                     if (matchingPodcast != null)
                     {
-                        var matchingEpisodes = await new GetLatestsEpisodesOfPodcastLocalQuery(matchingPodcast.Id, 1).ExecuteAsync();
+                        var matchingEpisodes = await new GetLatestsEpisodesOfPodcastLocalQuery(matchingPodcast.Id, 1, false).ExecuteAsync();
                         if (matchingEpisodes.Any())
                         {
                             await audioService.PlayAsync(new PlayQueueItem(matchingPodcast, matchingEpisodes.First()));
@@ -729,7 +717,7 @@ namespace Podcasts.Droid
 
                         if (podcast != null)
                         {
-                            var latestEpisodes = await new GetLatestsEpisodesOfPodcastLocalQuery(podcast.Id, 1).ExecuteAsync();
+                            var latestEpisodes = await new GetLatestsEpisodesOfPodcastLocalQuery(podcast.Id, 1, false).ExecuteAsync();
                             if (latestEpisodes.Any())
                             {
                                 await audioService.PlayAsync(new PlayQueueItem(podcast, latestEpisodes.First()));

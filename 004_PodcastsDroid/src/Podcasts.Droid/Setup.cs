@@ -8,8 +8,6 @@ using Podcasts.Helpers;
 using Podcasts.Services;
 using Podcasts.Services.Background;
 using Podcasts.Services.InAppPurchase;
-using Xamarin.Essentials;
-using Xamarin.Forms;
 
 namespace Podcasts.Droid
 {
@@ -55,6 +53,7 @@ namespace Podcasts.Droid
                 _isInitFromForeground = true;
                 ServiceLocatorPodcast.RegisterSingleton<IInAppPurchaseService>(new DroidInAppPurchaseService());
                 ServiceLocatorPodcast.RegisterSingleton<ICastService>(new DroidCastService());
+                ServiceLocatorPodcast.RegisterSingleton<IIncitationToDonateService>(new IncitationToDonateService());
             }
         }
     }

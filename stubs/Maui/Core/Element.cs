@@ -258,7 +258,10 @@ public class VisualElement : NavigableElement, IAnimatable
     internal void RaiseLoaded(bool loaded)
     {
         if (loaded)
+        {
+            Compatibility.Platform.Android.Renderers.Attach(this);
             Loaded?.Invoke(this, EventArgs.Empty);
+        }
         OnPropertyChanged(nameof(IsLoaded));
     }
 

@@ -8,6 +8,7 @@ public interface IElement { }
 public interface IElementHandler
 {
     IElement? VirtualView { get; }
+    object? PlatformView { get; }
     void DisconnectHandler();
 }
 

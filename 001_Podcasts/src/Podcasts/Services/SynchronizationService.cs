@@ -204,7 +204,7 @@ namespace Podcasts.Services
                     var infoOnHomesAtStart = await new GetInfoOnHomeLocalQuery().ExecuteAsync();
                     podcasts = podcasts.
                                         Select(podcast => new { Podcast = podcast, InfoOnHome = infoOnHomesAtStart.FirstOrDefault(ioh => ioh.PodcastId == podcast.Id) }).
-                                        OrderByDescending(ano => ano.InfoOnHome.LastSeenEpisodeTime.GetValueOrDefault(DateTime.MinValue)).
+                                        OrderByDescending(ano => ano.InfoOnHome?.LastSeenEpisodeTime.GetValueOrDefault(DateTime.MinValue)).
                                         ThenBy(ano => ano.Podcast.LastSeenTrackCount).
                                         Select(ano => ano.Podcast).
                                         ToList();

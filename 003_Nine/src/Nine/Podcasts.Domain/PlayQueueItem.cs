@@ -13,6 +13,7 @@ namespace Podcasts.Domain
             Id = episode.Guid;
             PodcastId = episode.PodcastId ?? podcast?.FeedUrl;
             PodcastTitle = podcast?.Title;
+            PodcastAuthor = podcast?.Author;
             Image600 = podcast?.Image600;
             Title = episode.Title;
             Description = episode.Description;
@@ -33,6 +34,8 @@ namespace Podcasts.Domain
         public string PodcastId { get; set; }
 
         public string PodcastTitle { get; set; }
+
+        public string PodcastAuthor { get; set; }
 
         public string Image600 { get; set; }
 

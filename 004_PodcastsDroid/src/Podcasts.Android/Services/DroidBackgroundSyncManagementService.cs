@@ -9,7 +9,6 @@ using Java.Lang;
 using Podcasts.AsyncHelpers;
 using Podcasts.Services;
 using Podcasts.Services.Background;
-using Podcasts.Services.Database;
 using com.lorvavex.podcasts.JobSchedulersServices;
 using Application = Android.App.Application;
 using ErrorManagementService = Podcasts.Services.ErrorManagementService;

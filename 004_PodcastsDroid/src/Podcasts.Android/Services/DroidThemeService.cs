@@ -1,8 +1,8 @@
 using System;
 using Java.Lang;
 using Podcasts.Services;
-using Xamarin.Forms;
 using Application = Android.App.Application;
+using OSAppTheme = Microsoft.Maui.ApplicationModel.AppTheme;
 
 namespace Podcasts.Droid.Services
 {

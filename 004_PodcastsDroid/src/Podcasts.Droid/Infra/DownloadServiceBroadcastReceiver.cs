@@ -7,13 +7,11 @@ using Plugin.Settings;
 using Podcasts.Droid.Services;
 using Podcasts.Helpers;
 using Podcasts.Services;
-using Podcasts.Services.Logging;
 
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Xamarin.Forms;
 
 namespace Podcasts.Droid.Infra
 {
@@ -32,7 +30,7 @@ namespace Podcasts.Droid.Infra
         {
             try
             {
-                if (!global::Xamarin.Forms.Forms.IsInitialized)
+                if (global::Microsoft.Maui.Controls.Application.Current is null)
                 {
                     return;
                 }

@@ -52,7 +52,7 @@ namespace Podcasts.Droid.Infra
                             await new PodcastEpisodeViewModel(podcast, episode, false, null).PlayAsync(true);
                             break;
                         case "AddToPlayqueue":
-                            await new PodcastEpisodeViewModel(podcast, episode, false, null).AddToQueueAsync(false, false);
+                            await new PodcastEpisodeViewModel(podcast, episode, false, null).AddToQueueAsync(false);
                             break;
                         case "PlayAfterCurrent":
                             await new PodcastEpisodeViewModel(podcast, episode, false, null).PlayAfterCurrentAsync();

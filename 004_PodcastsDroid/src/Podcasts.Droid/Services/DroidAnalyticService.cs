@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Android.App;
+using Application = Android.App.Application;
 using Android.Content.Res;
 using Android.Gms.Analytics;
 using Android.OS;
@@ -9,7 +10,6 @@ using Firebase.Analytics;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Podcasts.Services;
-using Xamarin.Essentials;
 using Plugin.Settings;
 
 namespace Podcasts.Droid.Services
@@ -40,6 +40,13 @@ namespace Podcasts.Droid.Services
 
 			tracker.SetViewportSize(Resources.System!.DisplayMetrics!.WidthPixels + "x" + Resources.System.DisplayMetrics.HeightPixels);
 		}
+
+		public string UserId => CrossSettings.Current.GetValueOrDefault("EasyTracker_CustomerId", string.Empty);
+
+		public void SetCurrentPodcastFeedUrl(string feedUrl) => _properties["CurrentPodcastFeedUrl"] = feedUrl ?? string.Empty;
+
+		public void SendException(Exception e, IDictionary<string, string> extraInfo)
+			=> SendException(string.Join(", ", extraInfo.Select(info => info.Key + "=" + info.Value)), e);
 
 		public void SendException(string description, Exception e)
 		{

@@ -4,10 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
+using Application = Android.App.Application;
 using Android.Content;
 using Android.Net;
 using Android.OS;
-using Podcasts.Extensions;
 using Podcasts.Helpers;
 using Podcasts.Models;
 using Podcasts.Services;
@@ -46,6 +46,25 @@ namespace Podcasts.Droid.Services
 		#region Interface implementation
 
 		public bool CanUseExternalStorage => Android.OS.Environment.MediaMounted.Equals(Android.OS.Environment.ExternalStorageState);
+
+		public bool EnsureDownloadLocationReachable(DownloadLocation value)
+		{
+			if (value == DownloadLocation.SDCard && !CanUseExternalStorage)
+			{
+				return false;
+			}
+
+			try
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(GetPotentialLocalPathForFileName("probe", value)));
+				return true;
+			}
+			catch (Exception ex)
+			{
+				ex.WriteLineIfDebuggerAttached();
+				return false;
+			}
+		}
 
 		public void DeleteExcept(IEnumerable<string> enumerable)
 		{
@@ -206,7 +225,7 @@ namespace Podcasts.Droid.Services
 			{
 				var uri = Android.Net.Uri.Parse(fileName);
 				var ms = new MemoryStream();
-				using (Stream streamContentResolver = Xamarin.Essentials.Platform.CurrentActivity.ContentResolver.OpenInputStream(uri))
+				using (Stream streamContentResolver = Platform.CurrentActivity.ContentResolver.OpenInputStream(uri))
 				{
 					await streamContentResolver.CopyToAsync(ms).ConfigureAwait(false);
 					await streamContentResolver.FlushAsync();

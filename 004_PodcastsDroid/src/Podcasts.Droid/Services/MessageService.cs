@@ -1,7 +1,6 @@
 using Plugin.InAppBilling;
 using Podcasts.AsyncHelpers;
 using Podcasts.Helpers;
-using Podcasts.Helpers.Extensions;
 using Podcasts.Services;
 using Plugin.Settings;
 using System;
@@ -9,8 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Xamarin.Essentials;
-using Xamarin.Forms;
 using Podcasts.Models;
 using Android.App;
 using Android.Content;
@@ -18,7 +15,6 @@ using AndroidX.Core.Content;
 using Android.Widget;
 using AndroidX.Core.App;
 using AndroidX.Core.Graphics.Drawable;
-using Podcasts.Extensions;
 
 namespace Podcasts.Droid.Services
 {
@@ -66,7 +62,7 @@ namespace Podcasts.Droid.Services
 				return;
 			if (AskedForNotificationPermissionOnce && !force)
 				return;
-            AndroidX.Core.App.ActivityCompat.RequestPermissions(Xamarin.Essentials.Platform.CurrentActivity, new string[] { Android.Manifest.Permission.PostNotifications }, REQUEST_POST_NOTIFICATIONS);
+            AndroidX.Core.App.ActivityCompat.RequestPermissions(Platform.CurrentActivity, new string[] { Android.Manifest.Permission.PostNotifications }, REQUEST_POST_NOTIFICATIONS);
             AskedForNotificationPermissionOnce = true;
 		}
 
@@ -91,7 +87,7 @@ namespace Podcasts.Droid.Services
 			else
 			{
 				//We suppose that we are not in a thread created via Device.BeginInvokeOnMainThread !
-				Device.BeginInvokeOnMainThread(() =>
+				MainThread.BeginInvokeOnMainThread(() =>
 				{
 					DisplayToastInternal(content, title, longDisplay, center, cancellationToken);
 				});

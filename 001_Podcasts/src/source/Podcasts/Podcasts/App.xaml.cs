@@ -139,7 +139,7 @@ public class App : Application
 
         for (int i = 0; i <= 10; i++)
         {
-            nav = (HomePage.Instance?.CurrentPage as FlyoutPage)?.Detail?.Navigation;
+            nav = HomePage.Instance?.CurrentPage?.Navigation;
             if (nav is not null)
                 break;
 
@@ -157,7 +157,7 @@ public class App : Application
 
         for (int i = 0; i <= 10; i++)
         {
-            nav = (HomePage.Instance?.CurrentPage as FlyoutPage)?.Detail?.Navigation;
+            nav = HomePage.Instance?.CurrentPage?.Navigation;
             if (nav is not null)
                 break;
 

@@ -28,11 +28,10 @@ using Podcasts.Droid.Services.Audio;
 using Podcasts.Services;
 using Podcasts.i18n;
 using Square.Picasso;
-using Xamarin.Essentials;
 using Podcasts.Pages;
-using Podcasts.ShowNotesParser;
 using Object = Java.Lang.Object;
 using MediaMetadata = Android.Media.MediaMetadata;
+using Stream = Android.Media.Stream;
 
 namespace Podcasts.Droid.Services
 {
@@ -405,7 +404,6 @@ namespace Podcasts.Droid.Services
                         catch (Exception ex)
                         {
                             ex.WriteLineIfDebuggerAttached();
-                            ex.BreakIfDebuggerAttached();
                         }
                         break;
                 }
@@ -573,7 +571,7 @@ namespace Podcasts.Droid.Services
                     return;
                 }
 
-                Android.App.Activity context = Xamarin.Essentials.Platform.CurrentActivity;
+                Android.App.Activity context = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity;
 
                 Android.App.AlertDialog.Builder alert = new AlertDialog.Builder(context);
 
@@ -1483,7 +1481,7 @@ namespace Podcasts.Droid.Services
             {
                 try
                 {
-                    Setup.Init();
+                    Setup.Init(true, true);
 
                     ServiceLocatorPodcast.MessageService.DisplayToastAsync("Starting play from search for : " + query).FireAndForgetSafeAsync();
 
@@ -1571,7 +1569,7 @@ namespace Podcasts.Droid.Services
                     return true;
                 }
 
-                var availableLanguages = Constants.AvailableLanguages.Value;
+                var availableLanguages = Constants.AvailableLanguages;
 
                 AvailableLanguage language;
 
@@ -1683,7 +1681,7 @@ namespace Podcasts.Droid.Services
                 try
                 {
                     System.Diagnostics.Debug.WriteLine($"OnPlayFromMediaId from Android");
-                    Setup.Init();
+                    Setup.Init(true, true);
 
                     var episode = await new GetPodcastEpisodeLocalQuery(mediaId).ExecuteAsync();
                     if (episode == null)
@@ -1703,9 +1701,9 @@ namespace Podcasts.Droid.Services
                     }
 
                     var viewModel = new PodcastEpisodeViewModel(
-                        podcast: podcast,
+                        parent: podcast,
                         episode: episode,
-                        showDownloadAtStartIfRelevant: false);
+                        isDownloaded: false);
 
                     await viewModel.PlayAsync(true);
                 }

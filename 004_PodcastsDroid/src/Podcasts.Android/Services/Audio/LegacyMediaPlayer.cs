@@ -84,7 +84,7 @@ namespace Podcasts.Droid.Services.Audio
 
         public Task SetWakeModeAsync()
         {
-            _mediaPlayer?.SetWakeMode(Application.Context, WakeLockFlags.Partial);
+            _mediaPlayer?.SetWakeMode(Android.App.Application.Context, WakeLockFlags.Partial);
             return Task.CompletedTask;
         }
 

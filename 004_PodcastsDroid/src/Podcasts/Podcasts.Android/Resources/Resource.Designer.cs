@@ -10,6 +10,15 @@ namespace Podcasts.Droid
 		
 		public partial class Color
 		{
+			// aapt resource value: 0x7f060000
+			public const int colorSecondary = 2131099648;
+			
+			// aapt resource value: 0x7f060001
+			public const int defaultStatusBarColor = 2131099649;
+			
+			// aapt resource value: 0x7f060002
+			public const int primaryColor = 2131099650;
+			
 			static Color()
 			{
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();

@@ -1,12 +1,12 @@
 using Android.Content;
-using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
+using Microsoft.Maui.Controls.Compatibility;
+using Microsoft.Maui.Controls.Compatibility.Platform.Android;
 using Picker = Podcasts.Controls.PickerExtended;
 
 [assembly: ExportRenderer(typeof(Picker), typeof(Podcasts.Droid.Renderers.PickerExtendedRenderer))]
 namespace Podcasts.Droid.Renderers
 {
-    public class PickerExtendedRenderer : Xamarin.Forms.Platform.Android.AppCompat.PickerRenderer
+    public class PickerExtendedRenderer : Microsoft.Maui.Controls.Compatibility.Platform.Android.AppCompat.PickerRenderer
     {
         protected Picker PickerExtended { get; private set; }
 
@@ -15,7 +15,7 @@ namespace Podcasts.Droid.Renderers
             AutoPackage = false;
         }
 
-        protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.Picker> e)
+        protected override void OnElementChanged(ElementChangedEventArgs<Microsoft.Maui.Controls.Picker> e)
         {
             base.OnElementChanged(e);
 

@@ -6,12 +6,12 @@ using Podcasts.Droid.Renderers;
 using Podcasts.Helpers;
 using Podcasts.Services.InAppPurchase;
 using System;
-using Xamarin.Forms.Platform.Android;
+using Microsoft.Maui.Controls.Compatibility.Platform.Android;
 
-[assembly: Xamarin.Forms.ExportRenderer(typeof(AdControl), typeof(PodcastAdDroidRenderer))]
+[assembly: Microsoft.Maui.Controls.Compatibility.ExportRenderer(typeof(AdControl), typeof(PodcastAdDroidRenderer))]
 namespace Podcasts.Droid.Renderers
 {
-    public class PodcastAdDroidRenderer : Xamarin.Forms.Platform.Android.AppCompat.ViewRenderer<AdControl, LinearLayout>
+    public class PodcastAdDroidRenderer : Microsoft.Maui.Controls.Compatibility.Platform.Android.ViewRenderer<AdControl, LinearLayout>
     {
         private MiroviaAdListener _adListener;
         private AdView _adView;

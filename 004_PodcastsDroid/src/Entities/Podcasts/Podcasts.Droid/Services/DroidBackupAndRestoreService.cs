@@ -1,6 +1,5 @@
 using Android.Content;
 using Uri = Android.Net.Uri;
-using Xamarin.Essentials;
 using Podcasts.Services;
 using Podcasts.Droid.Infra;
 using Podcasts.i18n;

@@ -14,7 +14,6 @@ using Podcasts.Droid.Infra;
 using Podcasts.Helpers;
 using Podcasts.i18n;
 using Podcasts.Services;
-using Xamarin.Essentials;
 
 namespace Podcasts.Droid.Services
 {
@@ -164,7 +163,7 @@ namespace Podcasts.Droid.Services
             }
         }
 
-        public async Task DownloadAsync(Download unused, string downloadIdentifier, string from, string to, string title)
+        public async Task DownloadAsync(Download unused, string downloadIdentifier, string from, string to, string title, bool evenMobile)
         {
             try
             {
@@ -221,7 +220,7 @@ namespace Podcasts.Droid.Services
                     }
                 }
 
-                var allowedNetworkTypes = SettingsService.IsDownloadAllowedOverMobile
+                var allowedNetworkTypes = SettingsService.IsDownloadAllowedOverMobile || evenMobile
                     ? DownloadNetwork.Mobile | DownloadNetwork.Wifi
                     : DownloadNetwork.Wifi;
 
@@ -242,7 +241,7 @@ namespace Podcasts.Droid.Services
 
                 try
                 {
-                    if (!SettingsService.IsDownloadAllowedOverMobile)
+                    if (!SettingsService.IsDownloadAllowedOverMobile && !evenMobile)
                     {
                         IEnumerable<ConnectionProfile> profiles = Connectivity.ConnectionProfiles;
 

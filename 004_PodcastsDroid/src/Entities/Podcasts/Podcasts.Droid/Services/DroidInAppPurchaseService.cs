@@ -18,7 +18,7 @@ namespace Podcasts.Droid.Services
 
         protected override async Task InitAsync()
         {
-            using (await _serviceConnectionAsyncLock.LockAsync())
+            using (await ServiceConnectionAsyncLock.LockAsync())
             {
                 try
                 {
@@ -96,7 +96,7 @@ namespace Podcasts.Droid.Services
         public override async Task BuyRemoveAdsSubscriptionAsync()
         {
             ServiceLocatorPodcast.AnalyticsService.TrackAction("IInAppPurchaseService", "BuyRemoveAdsAsync");
-            using (await _serviceConnectionAsyncLock.LockAsync())
+            using (await ServiceConnectionAsyncLock.LockAsync())
             {
                 if (IsRemoveAdsSubscriptionBuyed)
                 {
@@ -151,7 +151,7 @@ namespace Podcasts.Droid.Services
         public override async Task BuyRemoveAdsForeverAsync()
         {
             ServiceLocatorPodcast.AnalyticsService.TrackAction("IInAppPurchaseService", "BuyRemoveAdsForeverAsync");
-            using (await _serviceConnectionAsyncLock.LockAsync())
+            using (await ServiceConnectionAsyncLock.LockAsync())
             {
                 if (IsRemoveAdsForeverBuyed)
                 {

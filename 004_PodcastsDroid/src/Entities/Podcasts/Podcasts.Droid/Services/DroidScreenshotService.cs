@@ -1,6 +1,4 @@
-using Xamarin.Forms;
 using System.IO;
-using Xamarin.Forms.Platform.Android;
 using Android.Graphics;
 using Podcasts.Services;
 
@@ -10,8 +8,7 @@ namespace Podcasts.Droid.Services
     {
         public byte[] GetForView(View view)
         {
-            IVisualElementRenderer renderer = Platform.GetRenderer(view);
-            global::Android.Views.View realView = renderer.View;
+            global::Android.Views.View realView = (global::Android.Views.View)view.Handler.PlatformView;
             using (var bitmap = Bitmap.CreateBitmap(realView.Width, realView.Height, Bitmap.Config.Argb8888))
             {
                 using (var canvas = new Canvas(bitmap))

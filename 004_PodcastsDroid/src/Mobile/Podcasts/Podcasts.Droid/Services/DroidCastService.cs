@@ -12,7 +12,6 @@ using Android.Widget;
 using Java.Util.Concurrent;
 using Podcasts.AsyncHelpers;
 using Podcasts.Droid.Services;
-using Podcasts.Droid.Utils.Extensions;
 using Podcasts.Helpers;
 using Podcasts.i18n;
 using Podcasts.MVVM;
@@ -21,7 +20,6 @@ using System;
 using System.Threading.Tasks;
 using BroadcastReceiver = Android.Content.BroadcastReceiver;
 
-[assembly: Xamarin.Forms.Dependency(typeof(DroidCastService))]
 
 namespace Podcasts.Droid.Services
 {
@@ -342,7 +340,7 @@ namespace Podcasts.Droid.Services
                         {
                             string message = string.Format(Translations.Cast_VolumeSetToPercentFormat, (int)(session.Volume * 100));
                             TaskUtilities.FireAndForgetSafeAsync(
-                                messageService.DisplayToastAsync(message, token: _volumeCancellationTokenSource.Token));
+                                messageService.DisplayToastAsync(message, cancellationToken: _volumeCancellationTokenSource.Token));
                         }
 
                         return true;

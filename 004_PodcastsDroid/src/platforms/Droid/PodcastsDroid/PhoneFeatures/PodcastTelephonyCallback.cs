@@ -4,7 +4,6 @@ using AndroidX.Core.Content;
 using Java.Interop;
 using Podcasts.Helpers;
 using Podcasts.Services;
-using Xamarin.Forms;
 
 namespace Podcasts.Droid
 {

@@ -1,0 +1,110 @@
+// The console example (the host's part, not the app): it boots the app as Android does, prints the screen as text and
+// reads commands from standard input.
+//   dotnet run --project stubs/Device -- [--server PORT] [--data FOLDER]
+using Android.Content;
+using Android.StandIn;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.StandIn;
+using Podcasts.Device;
+
+var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PodcastsTracker");
+int? serverPort = null;
+for (var i = 0; i < args.Length - 1; i++)
+{
+    if (args[i] == "--data") data = args[++i];
+    else if (args[i] == "--server") serverPort = int.Parse(args[++i]);
+}
+
+Phone.UseDataFolder(data);
+if (serverPort is int port)
+{
+    var server = Phone.StartServer(port);
+    Console.WriteLine($"stand-in server: {server.BaseUrl} (catalogue {server.DataFile})");
+}
+
+Phone.Boot();
+Console.WriteLine(Phone.Screen());
+Console.WriteLine(Help);
+
+while (Console.ReadLine() is { } line)
+{
+    var words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0)
+    {
+        Console.WriteLine(Phone.Screen());
+        continue;
+    }
+
+    var rest = words.Length > 1 ? words[1] : "";
+    try
+    {
+        switch (words[0])
+        {
+            case "quit": return;
+            case "tap": Done(StandInHost.Tap(Element(rest))); break;
+            case "row": StandInHost.TapItem(StandInHost.Find<ItemsView>()!, int.Parse(rest)); break;
+            case "type":
+                var parts = rest.Split(' ', 2);
+                StandInHost.EnterText((InputView)Element(parts[0]), parts.Length > 1 ? parts[1] : "");
+                break;
+            case "submit": StandInHost.Submit((InputView)Element(rest)); break;
+            case "pick":
+                var pick = rest.Split(' ', 2);
+                StandInHost.SelectPickerItem((Picker)Element(pick[0]), int.Parse(pick[1]));
+                break;
+            case "swipe":
+                var swipe = rest.Split(' ', 2);
+                Done(StandInHost.Swipe(Element(swipe[1]), swipe[0] == "left" ? SwipeDirection.Left : SwipeDirection.Right));
+                break;
+            case "pull": Done(StandInHost.PullToRefresh(StandInHost.Find<ItemsView>()!)); break;
+            case "tab": StandInHost.SelectTab(int.Parse(rest)); break;
+            case "back": Done(StandInHost.Back()); break;
+            case "answer": StandInHost.PendingDialogs.First().Answer(rest.Length == 0 ? null : rest); break;
+            case "open": AndroidHost.NewIntent(new Intent(Intent.ActionView).SetData(Android.Net.Uri.Parse(rest))); break;
+            case "notifications":
+                foreach (var n in AndroidHost.Notifications)
+                    Console.WriteLine($"#{n.Id} {n.Title} - {n.Text} [{string.Join(" | ", n.Actions)}]");
+                break;
+            case "action":
+                var action = rest.Split(' ');
+                AndroidHost.PressNotificationAction(int.Parse(action[0]), int.Parse(action[1]));
+                break;
+            case "sent":
+                foreach (var sent in StandInHost.Outbox) Console.WriteLine($"{sent.Kind}: {sent.Uri ?? sent.Text ?? sent.File}");
+                foreach (var toast in AndroidHost.Toasts) Console.WriteLine($"toast: {toast.Text}");
+                break;
+            case "jobs":
+                foreach (var job in AndroidHost.ScheduledJobs) Console.WriteLine($"job {job.Id}: {job.Service.Name} every {job.Period}");
+                break;
+            case "job": AndroidHost.RunJobAsync(int.Parse(rest)).Wait(TimeSpan.FromMinutes(2)); break;
+            case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture))); break;
+            default: Console.WriteLine(Help); break;
+        }
+    }
+    catch (Exception e)
+    {
+        Console.WriteLine($"! {e.GetBaseException().Message}");
+    }
+
+    StandInHost.WaitIdle(TimeSpan.FromSeconds(10));
+    Console.WriteLine(Phone.Screen());
+}
+
+// An element of the screen by its x:Name, else by its text
+static Element Element(string nameOrText) =>
+    StandInHost.FindByName(nameOrText) ?? StandInHost.FindByText(nameOrText) ?? throw new ArgumentException($"nothing named or reading '{nameOrText}'");
+
+static void Done(bool taken)
+{
+    if (!taken) Console.WriteLine("! nothing took it");
+}
+
+partial class Program
+{
+    const string Help = """
+        commands: tap NAME|TEXT · row N · type NAME TEXT · submit NAME · pick NAME INDEX · swipe left|right NAME|TEXT
+                  pull · tab N · back · answer CHOICE · open URL|FILE · notifications · action ID INDEX · sent
+                  jobs · job ID · wait SECONDS · (empty line: screen) · quit
+        """;
+}
