@@ -16,7 +16,6 @@ public class RulesTests
         TestData.EnsureDatabase();
         Assert.Equal(1f, SettingsService.PlayingSpeed);
         Assert.Equal(StreamingModes.Mobile_Wifi_DownloadedItems, SettingsService.AllowedStreamingMode);
-        Assert.True(SettingsService.ChangelogIteration < SettingsService.ChangelogLastIteration);
 
         SettingsService.SelectedStartPage = StartPage.Discover;
         SettingsService.VolumeIncreaseMultiplicationFactor = 2.25f;

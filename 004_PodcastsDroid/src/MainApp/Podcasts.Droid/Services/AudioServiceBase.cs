@@ -394,6 +394,12 @@ namespace Podcasts.Droid.Services
             }
 
             ServiceLocatorPodcast.AnalyticsService?.TrackAction("audioService", "play");
+            if (toPlay == CurrentlyPlaying && _loadedItem == toPlay.Data)
+            {
+                await ResumeAsync(); // already in the player
+                return;
+            }
+
             await StartPlayingAsync(toPlay);
         }
 
