@@ -1,6 +1,8 @@
 using Podcasts.DataAccess;
 using Podcasts.DataAccess.Infra;
 using Podcasts.Domain;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.StandIn;
 using Podcasts.Device;
 using Podcasts.StandIns;
 
@@ -32,6 +34,50 @@ static class TestData
     /// The app, started once for the test run the way Android starts it, with the stand-in server as Apple and the podcast hosts
     /// </summary>
     public static void BootApp() => _ = _booted.Value;
+
+    /// <summary>
+    /// The booted app back on its home page: dialogs cancelled, modal pages closed, every tab at its root, the given tab shown
+    /// </summary>
+    public static HomePage Home(int tab)
+    {
+        BootApp();
+        foreach (var dialog in StandInHost.PendingDialogs)
+        {
+            dialog.Answer(null);
+        }
+
+        var home = (HomePage)StandInHost.Window!.Page!;
+        StandInHost.Run(() =>
+        {
+            while (home.Navigation.ModalStack.Count > 0)
+            {
+                home.Navigation.PopModalAsync();
+            }
+
+            foreach (var navigation in home.Children.OfType<NavigationPage>())
+            {
+                while (navigation.Navigation.NavigationStack.Count > 1)
+                {
+                    navigation.Navigation.PopAsync();
+                }
+            }
+        });
+        StandInHost.SelectTab(tab);
+        StandInHost.WaitIdle(TimeSpan.FromSeconds(10));
+        return home;
+    }
+
+    /// <summary>
+    /// Waits for what the app does in the background (queries, network) to show
+    /// </summary>
+    public static void Until(Func<bool> condition, int seconds = 10)
+        => Assert.True(StandInHost.WaitUntil(condition, TimeSpan.FromSeconds(seconds)), "the app did not get there in time");
+
+    /// <summary>
+    /// The shown element reading this text, else the one of this x:Name
+    /// </summary>
+    public static Element Shown(string textOrName)
+        => StandInHost.FindByText(textOrName) ?? StandInHost.FindByName(textOrName) ?? throw new Xunit.Sdk.XunitException($"nothing shows '{textOrName}':\n{Phone.Screen()}");
 
     public static void EnsureDatabase() { }
 
