@@ -121,6 +121,7 @@ namespace Android.App
             var ct = row.Cancel.Token;
             try
             {
+                await Task.Delay(100, ct); // the system's download service takes the request up after Enqueue returned its id
                 while (!NetworkAllows(row.AllowedNetworks))
                 {
                     Set(row, DownloadStatus.Paused, AndroidHost.Network == NetworkKind.None ? PausedWaitingForNetwork : PausedQueuedForWifi);

@@ -18,6 +18,7 @@ public static class Phone
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("PODCASTS_DATA_DIR", folder);
         Environment.SetEnvironmentVariable("HOME", folder);
+        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", folder); // .NET's MyDocuments on Linux, else HOME/Documents or "" when missing
     }
 
     /// <summary>

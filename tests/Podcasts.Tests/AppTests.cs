@@ -1,6 +1,7 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.StandIn;
 using Podcasts.i18n;
+using Podcasts.i18n.Changelog;
 using Podcasts.Services;
 
 namespace Podcasts.Tests;
@@ -17,9 +18,7 @@ public class AppTests
         Assert.Equal([Translations.CurrentlyPlaying_TabTitle, "Podcasts", Translations.EpisodesList_TabTitle, Translations.Discover_TabTitle], titles.Take(4));
 
         // the what's new popup, once per changelog iteration
-        var whatsNew = StandInHost.WaitForDialog(TimeSpan.FromSeconds(10));
-        Assert.NotNull(whatsNew);
-        whatsNew.Answer(whatsNew.Cancel ?? whatsNew.Accept);
+        Assert.Equal(Changelog.Version0011_8, TestData.WhatsNew?.Message);
         Assert.Equal(SettingsService.ChangelogLastIteration, SettingsService.ChangelogIteration);
     }
 }

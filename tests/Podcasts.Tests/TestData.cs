@@ -27,8 +27,16 @@ static class TestData
     {
         _ = Server;
         Phone.Boot();
+        // a fresh install shows what's new a few seconds after the start
+        WhatsNew = StandInHost.WaitForDialog(TimeSpan.FromSeconds(10));
+        WhatsNew?.Answer(WhatsNew.Cancel ?? WhatsNew.Accept);
         return true;
     });
+
+    /// <summary>
+    /// The popup the first start showed
+    /// </summary>
+    public static DialogRequest WhatsNew { get; private set; }
 
     /// <summary>
     /// The app, started once for the test run the way Android starts it, with the stand-in server as Apple and the podcast hosts

@@ -252,7 +252,7 @@ public class HomePage : TabbedPage
 
         NavigationPage.SetTitleView(innerPage, titleView);
 
-        Children.Insert(position, navigationPage);
+        Children.Insert(Math.Min(position, Children.Count), navigationPage);
 
         return navigationPage;
     }

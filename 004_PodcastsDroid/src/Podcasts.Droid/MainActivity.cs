@@ -257,6 +257,7 @@ namespace Podcasts.Droid
                 AppCenter.Start("YOUR_APPCENTER_APP_SECRET", typeof(Analytics), typeof(Crashes));
 
                 AskForNotificationPermissionOnceAsync();
+                TaskUtilities.FireAndForgetSafeAsync(ServiceLocatorPodcast.IncitationToDonateService.ManageIncitationToDonateAsync());
             }
 
             TaskUtilities.FireAndForgetSafeAsync(ManageNewIntentAsync(Intent));

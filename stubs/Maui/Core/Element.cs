@@ -269,6 +269,8 @@ public class VisualElement : NavigableElement, IAnimatable
     {
         if (!IsEnabled || !IsVisible)
             return false;
+        if (IsFocused)
+            return true;
         IsFocused = true;
         Focused?.Invoke(this, new FocusEventArgs(this, true));
         return true;

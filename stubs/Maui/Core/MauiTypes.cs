@@ -72,6 +72,7 @@ public class Keyboard
     internal string Name { get; }
     public static Keyboard Default { get; } = new(nameof(Default));
     public static Keyboard Numeric { get; } = new(nameof(Numeric));
+    public static Keyboard Url { get; } = new(nameof(Url));
     public override string ToString() => Name;
 }
 

@@ -311,7 +311,7 @@ internal sealed class XamlLoader
         var clr = BindingExpression.PropertyOf(type, name);
         switch (value)
         {
-            case BindingBase binding when clr is not null && clr.PropertyType.IsInstanceOfType(binding):
+            case BindingBase binding when clr is not null && typeof(BindingBase).IsAssignableFrom(clr.PropertyType):
                 clr.SetValue(target, binding);
                 return;
             case BindingBase binding when bindable is not null:

@@ -55,6 +55,8 @@ namespace Podcasts.Services
             try
             {
                 await ServiceLocatorPodcast.DownloadService.DownloadAsync(download, episode.Guid, episode.MediaUrl, GetFileName(episode), episode.Title, evenMobile);
+                if (!evenMobile && !SettingsService.IsDownloadAllowedOverMobile && !Connectivity.ConnectionProfiles.Contains(ConnectionProfile.WiFi))
+                    download.SetAsPaused(); // the platform waits for Wi-Fi: the user may force it on mobile data
             }
             catch (Exception e)
             {

@@ -79,7 +79,7 @@ namespace Podcasts.Services
         public static string SelectedLanguage
         {
             get => Get(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName is "fr" or "ar" ? CultureInfo.CurrentUICulture.TwoLetterISOLanguageName : "en");
-            set => Set(value);
+            set { Set(value); App.SetupLanguage(); } // the pages made from now on read in it (the settings page rebuilds HomePage)
         }
 
         private static T Get<T>(T defaultValue, [CallerMemberName] string key = null) => Preferences.Default.Get(key!, defaultValue);

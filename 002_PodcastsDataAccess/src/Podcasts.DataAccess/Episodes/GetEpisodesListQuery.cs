@@ -45,11 +45,13 @@ public class GetEpisodesListQuery : StandardQueryBase<List<PodcastEpisode>>
         var request = new HttpRequestMessage(HttpMethod.Get, feedUri.Uri.GetComponents(UriComponents.AbsoluteUri & ~UriComponents.UserInfo, UriFormat.UriEscaped));
         if (!string.IsNullOrEmpty(feedUri.UserName))
         {
-            var credentials = Uri.UnescapeDataString(feedUri.UserName) + ":" + Uri.UnescapeDataString(feedUri.Password);
+            // the user info as a whole: AskRssUrlPage escapes it at once (user%3Apassword), the credentials prompt part by part
+            var credentials = Uri.UnescapeDataString(feedUri.Uri.UserInfo);
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)));
         }
 
-        await SetEtagToHttpRequestAsync(cacheKeyForUrl, request).ConfigureAwait(false);
+        if (!string.IsNullOrEmpty(_podcast.Title)) // a podcast known by its url only takes its fields from the whole feed
+            await SetEtagToHttpRequestAsync(cacheKeyForUrl, request).ConfigureAwait(false);
         _logger?.Invoke($"GetEpisodesListQuery: fetching {request.RequestUri}");
         var httpClient = await GetHttpClientAsync().ConfigureAwait(false);
         using var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
@@ -81,11 +83,11 @@ public class GetEpisodesListQuery : StandardQueryBase<List<PodcastEpisode>>
     }
 
     /// <summary>
-    /// null when no episode of the podcast is stored: then the feed is read
+    /// null when no episode of the podcast is stored, or its own fields are not known: then the feed is read
     /// </summary>
     protected override async Task<List<PodcastEpisode>> ExecuteLocalAsync()
     {
-        if (await DbConnectionAsync.Table<PodcastEpisode>().CountAsync(ep => ep.PodcastId == _podcast.Id).ConfigureAwait(false) == 0)
+        if (string.IsNullOrEmpty(_podcast.Title) || await DbConnectionAsync.Table<PodcastEpisode>().CountAsync(ep => ep.PodcastId == _podcast.Id).ConfigureAwait(false) == 0)
         {
             return null;
         }

@@ -155,6 +155,7 @@ public class GenreViewModel : BaseViewModel
 			ErrorManagementService.RecordExceptionForAnalytic(ex, nameof(GenreViewModel), nameof(LoadMoreAsync));
 		}
 
+		IsLoadingMore = false;
 		CanLoadMore = false;
 	}
 }

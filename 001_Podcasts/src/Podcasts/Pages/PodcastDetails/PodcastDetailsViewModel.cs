@@ -110,9 +110,10 @@ public class PodcastDetailsViewModel : BaseViewModel, ISelectedEpisodeHolder
         {
             IsLoading = true;
             var id = ExtractItunesId(itunesId);
-            var feeds = await new GetPodcastFeedUrlFromIdQuery(id).ExecuteAsync();
-            podcast.FeedUrl = feeds.FirstOrDefault()?.FeedUrl;
-            podcast.ItunesId = id;
+            // no iTunes id: the value is the feed url itself (a search result, a plain RSS link)
+            var feeds = id is null ? null : await new GetPodcastFeedUrlFromIdQuery(id).ExecuteAsync();
+            podcast.FeedUrl = id is null ? itunesId : feeds.FirstOrDefault()?.FeedUrl;
+            podcast.ItunesId = id ?? podcast.ItunesId;
             await InitAsync(podcast, false, false);
         }
         catch (Exception ex)
@@ -144,7 +145,8 @@ public class PodcastDetailsViewModel : BaseViewModel, ISelectedEpisodeHolder
 
                 Podcast = inLibrary ?? podcast;
                 IsInLibrary = inLibrary != null;
-                PodcastSettings = await new GetOrCreatePodcastSettingsLocalQuery(Podcast.Id).ExecuteAsync();
+                // the same podcast keeps its settings: a sort chosen outside the library is not stored
+                PodcastSettings = PodcastSettings?.Id == Podcast.Id ? PodcastSettings : await new GetOrCreatePodcastSettingsLocalQuery(Podcast.Id).ExecuteAsync();
                 _pageNumber = 0;
 
                 var episodes = await LoadPageAsync(forceRefresh);
