@@ -34,6 +34,7 @@ public class FeedTests
         var refreshed = await refresh.ExecuteAsync();
         Assert.True(refresh.IsNotModified); // same ETag
         Assert.Equal("mb-2025-03-03", Assert.Single(refreshed).RealId);
+        await new RemovePodcastFromLibraryQuery(feed).ExecuteAsync(); // out of the other tests' way
     }
 
     [Fact]

@@ -20,7 +20,7 @@ static class TestData
     static TestData()
     {
         Phone.UseDataFolder(Folder);
-        StandardQueryBase.SetAppValues(Folder, () => new HttpClientHandler());
+        StandardQueryBase.SetAppValues(Folder, () => new Xamarin.Android.Net.AndroidClientHandler()); // as the app sets it
     }
 
     static readonly Lazy<bool> _booted = new(() =>

@@ -50,7 +50,7 @@ public class GetEpisodesListQuery : StandardQueryBase<List<PodcastEpisode>>
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)));
         }
 
-        if (!string.IsNullOrEmpty(_podcast.Title)) // a podcast known by its url only takes its fields from the whole feed
+        if (await IsKnownAsync()) // a podcast known by its url, or by a store's title only, takes its fields from the whole feed
             await SetEtagToHttpRequestAsync(cacheKeyForUrl, request).ConfigureAwait(false);
         _logger?.Invoke($"GetEpisodesListQuery: fetching {request.RequestUri}");
         var httpClient = await GetHttpClientAsync().ConfigureAwait(false);
@@ -83,11 +83,17 @@ public class GetEpisodesListQuery : StandardQueryBase<List<PodcastEpisode>>
     }
 
     /// <summary>
+    /// Its own fields are known once the feed gave them to the library
+    /// </summary>
+    private async Task<bool> IsKnownAsync()
+        => !string.IsNullOrEmpty(_podcast.Title) && await DbConnectionAsync.FindAsync<Podcast>(_podcast.Id).ConfigureAwait(false) != null;
+
+    /// <summary>
     /// null when no episode of the podcast is stored, or its own fields are not known: then the feed is read
     /// </summary>
     protected override async Task<List<PodcastEpisode>> ExecuteLocalAsync()
     {
-        if (string.IsNullOrEmpty(_podcast.Title) || await DbConnectionAsync.Table<PodcastEpisode>().CountAsync(ep => ep.PodcastId == _podcast.Id).ConfigureAwait(false) == 0)
+        if (!await IsKnownAsync() || await DbConnectionAsync.Table<PodcastEpisode>().CountAsync(ep => ep.PodcastId == _podcast.Id).ConfigureAwait(false) == 0)
         {
             return null;
         }

@@ -121,7 +121,8 @@ namespace Podcasts.DataAccess.Infra
         {
             var connection = _SqLiteAsyncConnection;
             _SqLiteAsyncConnection = null;
-            await connection!.CloseAsync();
+            if (connection != null)
+                await connection.CloseAsync();
         }
 
         public static void ClearMemoryCacheForQueryType<T>()

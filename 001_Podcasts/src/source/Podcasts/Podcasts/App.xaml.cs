@@ -308,6 +308,7 @@ public class App : Application
                     }
                 }
 
+                await StandardQueryBase.CloseConnectionAsync(); // a query run meanwhile may have opened the old file again
                 StandardQueryBase.ReInit();
 
                 await new DeleteAllDownloadsQuery().ExecuteAsync();
