@@ -190,7 +190,7 @@ internal sealed class Answers(string baseUrl)
                 new XElement(Itunes + "duration", TimeSpan.FromSeconds(e.Duration).ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture)),
                 new XElement("enclosure", new XAttribute("url", MediaUrl(p.Id, e.Guid)),
                     new XAttribute("length", e.Size), new XAttribute("type", "audio/mpeg")),
-                new XElement("link", $"{p.Link.TrimEnd('/')}/episodes/{Uri.EscapeDataString(e.Guid)}"),
+                p.Link.Length == 0 ? null : new XElement("link", $"{p.Link.TrimEnd('/')}/episodes/{Uri.EscapeDataString(e.Guid)}"), // none without the site's
                 new XElement(Itunes + "explicit", Yes(e.Explicit ?? p.Explicit)),
                 new XElement(Itunes + "image", new XAttribute("href", artwork)))));
         var rss = new XElement("rss", new XAttribute("version", "2.0"),

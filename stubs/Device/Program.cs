@@ -57,6 +57,10 @@ while (Console.ReadLine() is { } line)
                 var swipe = rest.Split(' ', 2);
                 Done(StandInHost.Swipe(Element(swipe[1]), swipe[0] == "left" ? SwipeDirection.Left : SwipeDirection.Right));
                 break;
+            case "slide":
+                var slide = rest.Split(' ', 2);
+                StandInHost.SetSliderValue((Slider)Element(slide[0]), double.Parse(slide[1], System.Globalization.CultureInfo.InvariantCulture));
+                break;
             case "pull": Done(StandInHost.PullToRefresh(StandInHost.Find<ItemsView>()!)); break;
             case "tab": StandInHost.SelectTab(int.Parse(rest)); break;
             case "back": Done(StandInHost.Back()); break;
@@ -103,7 +107,7 @@ static void Done(bool taken)
 partial class Program
 {
     const string Help = """
-        commands: tap NAME|TEXT · row N · type NAME TEXT · submit NAME · pick NAME INDEX · swipe left|right NAME|TEXT
+        commands: tap NAME|TEXT · row N · type NAME TEXT · submit NAME · pick NAME INDEX · swipe left|right NAME|TEXT · slide NAME VALUE
                   pull · tab N · back · answer CHOICE · open URL|FILE · notifications · action ID INDEX · sent
                   jobs · job ID · wait SECONDS · (empty line: screen) · quit
         """;

@@ -303,6 +303,63 @@ public class DiscoverTests
     }
 
     [Fact]
+    public void ArtworkFullScreenHidesTheTabsAndATapOnTheShownTabGoesBackToItsRoot()
+    {
+        var details = OpenFromTop("The Morning Brief");
+        var tabs = ((Google.Android.Material.Navigation.NavigationBarView)StandInHost.Window!.Page!.Handler!.PlatformView!).Menu;
+        bool TabsShown() => Enumerable.Range(0, tabs.Size()).All(i => tabs.GetItem(i).IsVisible);
+
+        StandInHost.Tap(StandInHost.Find<Image>(i => i != TestData.Shown("FullScreenImage") && i.GestureRecognizers.Count > 0, details)!);
+        TestData.Until(() => !TabsShown() && StandInHost.FindByText("Close") is not null);
+        StandInHost.Tap(TestData.Shown("Close"));
+        TestData.Until(() => TabsShown() && StandInHost.FindByText("Close") is null);
+
+        StandInHost.SelectTab(3); // the tab shown
+        TestData.Until(() => StandInHost.VisiblePage is SearchPage);
+    }
+
+    [Fact]
+    public void AnEpisodeWithoutLinkIsSharedAsAPicture()
+    {
+        SetInCatalogue("1799000003", "Picture Show", 1);
+        try
+        {
+            AddFromRss(TestData.Server.FeedUrl("1799000003")); // no iTunes id to look its page up with
+            var details = Details("Picture Show");
+            var sent = StandInHost.Outbox.Count;
+            StandInHost.Tap(StandInHost.Find<Button>(null, StandInHost.Find<SwipeWrapper>(null, details))!);
+            Dialog("Picture Show 00").Answer(Translations.PodcastEpisode_Menu_Share);
+
+            TestData.Until(() => StandInHost.Outbox.Count > sent);
+            var share = StandInHost.Outbox[^1];
+            Assert.Equal(("ShareFile", "Picture Show - Picture Show 00"), (share.Kind, share.Title));
+            Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(share.File!)[..4]);
+        }
+        finally
+        {
+            SetInCatalogue("1799000003");
+        }
+    }
+
+    [Fact]
+    public void FullDescriptionShowsTheHtmlWithoutScriptsAndOpensItsLinksOutside()
+    {
+        var details = OpenFromTop("Tech Talk Daily");
+        StandInHost.Tap(StandInHost.Find<Button>(null, StandInHost.Find<SwipeWrapper>(w => StandInHost.FindByText("Keyboards, Clicky or Quiet", w) is not null, details))!);
+        Dialog("Keyboards, Clicky or Quiet").Answer(Translations.Episode_Menu_SeeFullDescription);
+        TestData.Until(() => StandInHost.VisiblePage is EpisodeDescriptionpage);
+
+        var web = StandInHost.Find<WebView>()!;
+        Assert.Contains("<b>mechanical</b>", ((HtmlWebViewSource)web.Source).Html);
+        Assert.False(((Android.Webkit.WebView)web.Handler!.PlatformView!).Settings.JavaScriptEnabled);
+        var sent = StandInHost.Outbox.Count;
+        Assert.True(StandInHost.FollowLink(web, "https://techtalk.example.org/keys"));
+        TestData.Until(() => StandInHost.Outbox.Skip(sent).Any(r => r.Uri == "https://techtalk.example.org/keys"));
+        StandInHost.Back();
+        TestData.Until(() => StandInHost.VisiblePage == details);
+    }
+
+    [Fact]
     public void ShareSendsThePodcastText()
     {
         var details = OpenFromTop("The Morning Brief");

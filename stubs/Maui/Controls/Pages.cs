@@ -1,7 +1,8 @@
 // Stand-in for Microsoft.Maui.Controls.Page / ContentPage / NavigationPage / TabbedPage / FlyoutPage and INavigation
 // (no rendering): navigation and modal stacks, Appearing/Disappearing (OnAppearing/OnDisappearing) when a page is shown
 // or hidden by navigation or tab selection, the back button, toolbar items, the NavigationPage attached properties,
-// and DisplayAlert/DisplayActionSheet/DisplayPromptAsync, which wait for the host's answer.
+// and DisplayAlert/DisplayActionSheet/DisplayPromptAsync, which wait for the host's answer. A TabbedPage loaded in a window
+// gets a handler holding its Android bottom navigation view (an item per tab), where MAUI's handler keeps it.
 using Microsoft.Maui.StandIn;
 
 namespace Microsoft.Maui.Controls;
@@ -223,6 +224,46 @@ public class TabbedPage : Page
     internal override bool SendBackButtonPressed() => CurrentPage?.SendBackButtonPressed() == true || OnBackButtonPressed();
 
     internal override IEnumerable<Element> LogicalChildren => base.LogicalChildren.Concat(_children);
+
+    // The field MAUI's Android handler sets, which apps read by reflection
+    TabbedPageManager? _tabbedPageManager;
+
+    internal void AttachBottomNavigation() => Handler = _tabbedPageManager = new TabbedPageManager(this);
+
+    // A tap on a tab of the bottom bar: a click listener the app set on the item replaces the selection
+    internal void TapTab(int index)
+    {
+        if (_tabbedPageManager?.Item(index)?.PerformClick() != true)
+            CurrentPage = Children[index];
+    }
+
+    sealed class TabbedPageManager : IElementHandler
+    {
+        readonly TabbedPage _page;
+        readonly global::Google.Android.Material.Navigation.NavigationBarMenuView _items;
+
+        internal TabbedPageManager(TabbedPage page)
+        {
+            _page = page;
+            var context = global::Android.App.Application.Context;
+            BottomNavigationView = new global::Google.Android.Material.BottomNavigation.BottomNavigationView(context);
+            _items = new global::Google.Android.Material.Navigation.NavigationBarMenuView(context);
+            BottomNavigationView.AddView(_items);
+            foreach (var child in page.Children)
+            {
+                BottomNavigationView.Menu.Add(child.Title ?? "");
+                _items.AddView(new global::Google.Android.Material.BottomNavigation.BottomNavigationItemView(context));
+            }
+        }
+
+        global::Google.Android.Material.Navigation.NavigationBarView BottomNavigationView { get; }
+
+        internal global::Android.Views.View? Item(int index) => _items.GetChildAt(index);
+
+        public IElement? VirtualView => _page;
+        public object? PlatformView => BottomNavigationView;
+        public void DisconnectHandler() { }
+    }
 }
 
 public class FlyoutPage : Page

@@ -218,7 +218,7 @@ public class Slider : View
     internal void SendDrag(double value)
     {
         DragStarted?.Invoke(this, EventArgs.Empty);
-        Value = value;
+        SetValueCore(ValueProperty, value, fromBinding: false, fromPlatform: true);
         DragCompleted?.Invoke(this, EventArgs.Empty);
     }
 }

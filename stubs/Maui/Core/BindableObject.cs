@@ -106,7 +106,8 @@ public class BindableObject : INotifyPropertyChanged
             return _slots.TryGetValue(p, out var s) && s.IsSetLocally;
     }
 
-    internal void SetValueCore(BindableProperty property, object? value, bool fromBinding, bool inherited = false)
+    // fromPlatform: what the user did on the platform view (a drag) keeps a one-way binding, as handlers set it
+    internal void SetValueCore(BindableProperty property, object? value, bool fromBinding, bool inherited = false, bool fromPlatform = false)
     {
         value = TypeConversion.ToPropertyType(value, property);
         Slot slot;
@@ -119,8 +120,11 @@ public class BindableObject : INotifyPropertyChanged
             {
                 if (b.Mode is BindingMode.OneWay or BindingMode.OneTime)
                 {
-                    b.Detach();
-                    slot.Binding = null;
+                    if (!fromPlatform)
+                    {
+                        b.Detach();
+                        slot.Binding = null;
+                    }
                 }
                 else
                 {

@@ -28,8 +28,11 @@ public abstract class Element : BindableObject, IElement
         {
             _handler = value;
             OnHandlerChanged();
+            HandlerChanged?.Invoke(this, EventArgs.Empty);
         }
     }
+
+    public event EventHandler? HandlerChanged;
 
     protected virtual void OnHandlerChanged() { }
 

@@ -383,7 +383,7 @@ public static class StandInHost
     public static void SelectTab(int index) => UiThread.Invoke(() =>
     {
         var tabs = VisiblePages.OfType<TabbedPage>().FirstOrDefault() ?? throw new InvalidOperationException("No tabbed page is shown.");
-        tabs.CurrentPage = tabs.Children[index];
+        tabs.TapTab(index);
     });
 
     // Raises an event of an element by name (e.g. an app control's own event); args default to EventArgs.Empty.

@@ -2,7 +2,7 @@
 // ConfigureMauiHandlers/AddCompatibilityRenderer, Platform.Android ViewRenderer<TView, TNativeView>,
 // AppCompat.PickerRenderer, ElementChangedEventArgs; no rendering), on top of the Android stand-in: when an element whose
 // type has a registered renderer is loaded in an open window, the renderer is created with the application context,
-// becomes the element's handler (PlatformView: the renderer) and gets OnElementChanged. A PickerRenderer's control
+// becomes the element's handler (PlatformView: the renderer) and gets OnElementChanged; another view gets a plain handler. A PickerRenderer's control
 // opens an Android dialog listing the picker's items (answered by the host: AndroidHost.AnswerDialogItem).
 using System.ComponentModel;
 using Microsoft.Maui.Controls.Compatibility.Platform.Android;
@@ -59,10 +59,26 @@ namespace Microsoft.Maui.Controls.Compatibility.Platform.Android
                 for (var type = element.GetType(); type is not null && renderer is null; type = type.BaseType)
                     Registry._byElement.TryGetValue(type, out renderer);
             if (renderer is null)
+            {
+                if (element is TabbedPage tabs)
+                    tabs.AttachBottomNavigation();
+                else if (element is View)
+                    element.Handler = new PlatformViewHandler(element);
                 return;
+            }
             var instance = (IRenderer)Activator.CreateInstance(renderer, global::Android.App.Application.Context)!;
             instance.SetElement(element);
         }
+    }
+
+    // The handler of a view no renderer draws: a blank Android view (a WebView for a web view) as its platform view
+    internal sealed class PlatformViewHandler(VisualElement element) : IElementHandler
+    {
+        public IElement? VirtualView => element;
+        public object? PlatformView { get; } = element is WebView
+            ? new global::Android.Webkit.WebView(global::Android.App.Application.Context)
+            : new global::Android.Views.ViewGroup(global::Android.App.Application.Context);
+        public void DisconnectHandler() { }
     }
 
     internal interface IRenderer : IElementHandler
