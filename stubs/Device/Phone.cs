@@ -56,6 +56,11 @@ public static class Phone
             text += $"\n[{dialog.Kind}] {dialog.Title} - {dialog.Message} : {string.Join(" | ", new[] { dialog.Accept, dialog.Destruction }.Concat(dialog.Buttons).Append(dialog.Cancel).Where(b => b != null))}";
         }
 
+        foreach (var dialog in AndroidHost.Dialogs)
+        {
+            text += $"\n[Android dialog] {dialog.Title} - {dialog.Message} : {string.Join(" | ", dialog.Items.Select((item, i) => $"{i}. {item}").Concat(new[] { dialog.PositiveButton, dialog.NegativeButton }.Where(b => b != null)))}";
+        }
+
         return text;
     }
 }

@@ -61,11 +61,23 @@ while (Console.ReadLine() is { } line)
                 var slide = rest.Split(' ', 2);
                 StandInHost.SetSliderValue((Slider)Element(slide[0]), double.Parse(slide[1], System.Globalization.CultureInfo.InvariantCulture));
                 break;
+            case "more": // the button or switch of the row showing this text (an episode's ⋮, a setting's switch)
+                Element? row = Element(rest), control = null;
+                while (row is not null && (control = StandInHost.Find<View>(v => v is Button or Switch, row)) is null) row = row.Parent;
+                Done(control is not null && StandInHost.Tap(control));
+                break;
             case "pull": Done(StandInHost.PullToRefresh(StandInHost.Find<ItemsView>()!)); break;
             case "tab": StandInHost.SelectTab(int.Parse(rest)); break;
             case "back": Done(StandInHost.Back()); break;
             case "answer": StandInHost.PendingDialogs.First().Answer(rest.Length == 0 ? null : rest); break;
-            case "open": AndroidHost.NewIntent(new Intent(Intent.ActionView).SetData(Android.Net.Uri.Parse(rest))); break;
+            case "choose": // a line of the last Android dialog, or its ok / cancel button
+                var last = AndroidHost.Dialogs.Count - 1;
+                if (rest is "ok" or "cancel") AndroidHost.AnswerDialog(last, rest == "ok");
+                else AndroidHost.AnswerDialogItem(last, int.Parse(rest));
+                break;
+            case "open": // a file as a file manager opens it: a content uri
+                AndroidHost.NewIntent(new Intent(Intent.ActionView).SetData(File.Exists(rest) ? AndroidHost.AddContent(rest) : Android.Net.Uri.Parse(rest)));
+                break;
             case "notifications":
                 foreach (var n in AndroidHost.Notifications)
                     Console.WriteLine($"#{n.Id} {n.Title} - {n.Text} [{string.Join(" | ", n.Actions)}]");
@@ -107,8 +119,8 @@ static void Done(bool taken)
 partial class Program
 {
     const string Help = """
-        commands: tap NAME|TEXT · row N · type NAME TEXT · submit NAME · pick NAME INDEX · swipe left|right NAME|TEXT · slide NAME VALUE
-                  pull · tab N · back · answer CHOICE · open URL|FILE · notifications · action ID INDEX · sent
+        commands: tap NAME|TEXT · row N · type NAME TEXT · submit NAME · pick NAME INDEX · swipe left|right NAME|TEXT · slide NAME VALUE · more TEXT
+                  pull · tab N · back · answer CHOICE · choose N|ok|cancel · open URL|FILE · notifications · action ID INDEX · sent
                   jobs · job ID · wait SECONDS · (empty line: screen) · quit
         """;
 }

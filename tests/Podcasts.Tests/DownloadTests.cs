@@ -86,9 +86,11 @@ public class DownloadTests : UserTest
         Until(() => Shows("150 KB") && Shows("130 KB") && Shows(Total()));
         var list = Find<CollectionView>()!;
         int Row(string title) => ItemViews(list).Where(r => r.Item != null).ToList().FindIndex(r => ((PodcastEpisodeViewModel)r.Item!).Data.Title == title);
+        Assert.False(Shows(T.ResourceManager.GetString("Episode_IsInPlayqueue")!));
         TapItem(list, Row(Films));
         Answer(T.Episode_Play);
         Playing(Films);
+        Until(() => Shows(T.ResourceManager.GetString("Episode_IsInPlayqueue")!));
         TapItem(list, Row(Knitting));
         Answer(T.Episode_DeleteDownload);
         Until(() => Row(Knitting) < 0 && !File.Exists(knitting) && Shows(Total()));

@@ -68,7 +68,8 @@ public static class Preferences
                     IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
                     _ => value.ToString()
                 };
-                File.WriteAllText(FilePath, JsonSerializer.Serialize(_values));
+                File.WriteAllText(FilePath + ".new", JsonSerializer.Serialize(_values)); // replaced at once, as Android commits
+                File.Move(FilePath + ".new", FilePath, true);
             }
         }
     }
