@@ -91,6 +91,11 @@ namespace AndroidX.Core.SplashScreen
 
 namespace AndroidX.Core.Graphics.Drawable
 {
-    // Only imported by the app; nothing of it is called.
-    static class NamespaceAnchor { }
+    // Nothing is drawn: a tint changes nothing
+    public static class DrawableCompat
+    {
+        public static Android.Graphics.Drawables.Drawable Wrap(Android.Graphics.Drawables.Drawable drawable) => drawable;
+        public static void SetTintMode(Android.Graphics.Drawables.Drawable drawable, Android.Graphics.PorterDuff.Mode mode) { }
+        public static void SetTint(Android.Graphics.Drawables.Drawable drawable, int tint) { }
+    }
 }

@@ -1,7 +1,8 @@
 // Stand-in for Google Cast (Android.Gms.Cast, .Framework, .Framework.Media, Android.Gms.Common.Images): the cast
 // context reads the app's IOptionsProvider; no device exists until the host adds one (AndroidHost.AddCastDevice)
 // and starts a session on it (AndroidHost.StartCastSession). A RemoteMediaClient keeps the loaded media's state and
-// a moving position and reports them to its listeners on background threads.
+// a moving position and reports them to its listeners on background threads. Play services are there; a cast
+// button set up by CastButtonFactory opens, when clicked, the chooser of the host's devices (none: it says so).
 using Android.Content;
 using Android.StandIn;
 using Java.Util.Concurrent;
@@ -335,5 +336,50 @@ namespace Android.Gms.Cast.Framework.Media
                 _listeners.Clear();
             }
         }
+    }
+}
+
+namespace Android.Gms.Common
+{
+    public enum ConnectionResult { Success = 0 }
+
+    public sealed class GoogleApiAvailability : Java.Lang.Object
+    {
+        public static GoogleApiAvailability Instance { get; } = new();
+        public ConnectionResult IsGooglePlayServicesAvailable(Context context) => ConnectionResult.Success;
+    }
+}
+
+namespace Android.Gms.Cast.Framework
+{
+    public static class CastButtonFactory
+    {
+        public static void SetUpMediaRouteButton(Context context, AndroidX.MediaRouter.App.MediaRouteButton button) => button.SetUp();
+    }
+}
+
+namespace AndroidX.MediaRouter.App
+{
+    public class MediaRouteButton : Android.Views.View
+    {
+        public MediaRouteButton(Context? context) : base(context) { }
+
+        public Android.Graphics.Drawables.Drawable? RemoteIndicator { get; private set; }
+
+        public void SetRemoteIndicatorDrawable(Android.Graphics.Drawables.Drawable? drawable) => RemoteIndicator = drawable;
+
+        // The route chooser: a device chosen starts a cast session on it
+        internal void SetUp() => Click += (_, _) =>
+        {
+            List<Android.Gms.Cast.CastDevice> devices;
+            lock (AndroidHost.CastDevicesInternal)
+                devices = AndroidHost.CastDevicesInternal.ToList();
+            var chooser = new Android.App.AlertDialog.Builder(Context!).SetTitle("Cast to");
+            if (devices.Count == 0)
+                chooser.SetMessage("No devices found");
+            else
+                chooser.SetItems(devices.Select(d => d.FriendlyName).ToArray(), (_, e) => AndroidHost.StartCastSession(devices[e.Which]));
+            chooser.Show();
+        };
     }
 }

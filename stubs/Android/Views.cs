@@ -336,9 +336,44 @@ namespace Android.Graphics
     }
 }
 
+namespace Android.Graphics
+{
+    public static class PorterDuff
+    {
+        public sealed class Mode : Java.Lang.Object
+        {
+            Mode() { }
+            public static Mode SrcAtop { get; } = new();
+        }
+    }
+}
+
+namespace Android.Content.Res
+{
+    // No theme is compiled here: every styled attribute reads as a blank drawable
+    public sealed class TypedArray : Java.Lang.Object
+    {
+        public Android.Graphics.Drawables.Drawable GetDrawable(int index) => new();
+        public void Recycle() { }
+    }
+}
+
+namespace Android.Views
+{
+    public class ContextThemeWrapper : Context
+    {
+        public ContextThemeWrapper(Context? @base, int themeResId) { }
+
+        public Android.Content.Res.TypedArray ObtainStyledAttributes(Android.Util.IAttributeSet? set, int[] attrs, int defStyleAttr, int defStyleRes) => new();
+    }
+}
+
 namespace Android.Graphics.Drawables
 {
-    public class Drawable : Java.Lang.Object { }
+    public class Drawable : Java.Lang.Object
+    {
+        public Drawable Mutate() => this;
+    }
 
     public class ColorDrawable : Drawable
     {

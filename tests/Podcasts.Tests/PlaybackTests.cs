@@ -380,8 +380,14 @@ public class PlaybackTests : UserTest
     public void CastingPlaysOnTheDeviceItsProgressComesBack()
     {
         Player(K);
-        Assert.False(A.IsCasting); // no device: the phone plays
-        StartCastSession(AddCastDevice("Living room"));
+        Assert.True(Tap(Find<Podcasts.Controls.CastButton>()!)); // no device: the chooser says so, the phone plays
+        Until(() => Dialogs.Any(d => d.Message == "No devices found"));
+        AnswerDialog(Dialogs.Count - 1, false);
+        Assert.False(A.IsCasting);
+        AddCastDevice("Living room");
+        Assert.True(Tap(Find<Podcasts.Controls.CastButton>()!));
+        Until(() => Dialogs.Any(d => d.Items.SequenceEqual(["Living room"])));
+        AnswerDialogItem(Dialogs.Count - 1, 0);
         Until(() => A.IsCasting && A.CastingPlayingStatus == PlayingState.Playing && Toasts.Any(t => t.Text == "Session started"));
         Seek(500);
         Until(() => A.CurrentlyPlayingPosition > 500);

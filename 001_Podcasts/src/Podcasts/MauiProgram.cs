@@ -40,7 +40,8 @@ public static class MauiProgram
 			.UseSharedMauiApp()
 			.ConfigureMauiHandlers(handlers => handlers
 				.AddCompatibilityRenderer(typeof(Controls.PickerExtended), typeof(Droid.Renderers.PickerExtendedRenderer))
-				.AddCompatibilityRenderer(typeof(Controls.AdControl), typeof(Droid.Renderers.PodcastAdDroidRenderer)))
+				.AddCompatibilityRenderer(typeof(Controls.AdControl), typeof(Droid.Renderers.PodcastAdDroidRenderer))
+				.AddCompatibilityRenderer(typeof(Controls.CastButton), typeof(Droid.Renderers.CastButtonDroidRenderer)))
 			.Build();
 	}
 }

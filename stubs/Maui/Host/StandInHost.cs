@@ -277,6 +277,8 @@ public static class StandInHost
                 return true;
             case InputView input:
                 return input.Focus();
+            case { Handler: Microsoft.Maui.Controls.Compatibility.Platform.Android.IRenderer { NativeControl: { } control } } when control.PerformClick():
+                return true; // a native control drawn by a renderer
         }
         for (var e = element; e is not null and not Page; e = e.Parent)
         {

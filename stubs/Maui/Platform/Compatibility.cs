@@ -84,6 +84,7 @@ namespace Microsoft.Maui.Controls.Compatibility.Platform.Android
     internal interface IRenderer : IElementHandler
     {
         void SetElement(VisualElement element);
+        global::Android.Views.View? NativeControl { get; }
     }
 
     public class ElementChangedEventArgs<TElement>(TElement? oldElement, TElement? newElement) : EventArgs where TElement : Element
@@ -103,6 +104,7 @@ namespace Microsoft.Maui.Controls.Compatibility.Platform.Android
 
         IElement? IElementHandler.VirtualView => Element;
         object? IElementHandler.PlatformView => this;
+        global::Android.Views.View? IRenderer.NativeControl => Control;
 
         void IRenderer.SetElement(VisualElement element)
         {

@@ -5,6 +5,12 @@ namespace Podcasts.Droid {
 		
 		public partial class Styleable {
 			
+			public static int[] MediaRouteButton = new int[] {
+					2130968576};
+			
+			// aapt resource value: 0
+			public const int MediaRouteButton_externalRouteEnabledDrawable = 0;
+			
 			private Styleable() {
 			}
 		}

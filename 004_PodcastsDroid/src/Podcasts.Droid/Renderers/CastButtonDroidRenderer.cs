@@ -2,19 +2,16 @@ using AndroidX.Core.Content;
 using AndroidX.Core.Graphics.Drawable;
 using AndroidX.MediaRouter.App;
 using Android.Gms.Cast.Framework;
-using Xamarin.Forms;
-using Point = Xamarin.Forms.Point;
-using Xamarin.Forms.Platform.Android;
-using Xamarin.Forms.Platform.Android.AppCompat;
+using Microsoft.Maui.Controls.Compatibility.Platform.Android;
 using Podcasts.Controls;
 using Podcasts.Droid.Renderers;
 using Resource = Podcasts.Droid.Resource;
 
-[assembly: ExportRenderer(typeof(CastButton), typeof(CastButtonDroidRenderer))]
+[assembly: Microsoft.Maui.Controls.Compatibility.ExportRenderer(typeof(CastButton), typeof(CastButtonDroidRenderer))]
 
 namespace Podcasts.Droid.Renderers
 {
-public class CastButtonDroidRenderer : Xamarin.Forms.Platform.Android.AppCompat.ViewRenderer<CastButton, MediaRouteButton>
+public class CastButtonDroidRenderer : Microsoft.Maui.Controls.Compatibility.Platform.Android.ViewRenderer<CastButton, MediaRouteButton>
 {
 	public CastButtonDroidRenderer(Android.Content.Context c) : base(c)
 	{
@@ -53,7 +50,7 @@ public class CastButtonDroidRenderer : Xamarin.Forms.Platform.Android.AppCompat.
 		}
     catch (System.Exception)
     {
-	    Helpers.ServiceLocator.Resolve<Services.ICastService>().NotSupported();
+	    Helpers.ServiceLocator.Resolve<Podcasts.Services.ICastService>().NotSupported();
     }
   }
 }

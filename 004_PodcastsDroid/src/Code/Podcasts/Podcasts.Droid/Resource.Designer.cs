@@ -6,6 +6,13 @@ namespace Podcasts.Droid {
     public partial class Resource {
         
         public partial class Attribute {
+            
+            // aapt resource value: 0x7f040000
+            public const int externalRouteEnabledDrawable = 2130968576;
+            
+            // aapt resource value: 0x7f040001
+            public const int mediaRouteButtonStyle = 2130968577;
+            
             static Attribute() {
                 global::Android.Runtime.ResourceIdManager.UpdateIdValues();
             }
