@@ -391,6 +391,9 @@ public class PlaybackTests : UserTest
         Until(() => A.IsCasting && A.CastingPlayingStatus == PlayingState.Playing && Toasts.Any(t => t.Text == "Session started"));
         Seek(500);
         Until(() => A.CurrentlyPlayingPosition > 500);
+        var volume = Toasts.Count;
+        Assert.True(PressKey(Android.Views.Keycode.VolumeDown)); // the device's volume, not the phone's
+        Until(() => Toasts.Skip(volume).Any(t => t.Text == string.Format(T.Cast_VolumeSetToPercentFormat, 40)));
         Touch("PlayPauseButton");
         Until(() => A.CastingPlayingStatus == PlayingState.Paused);
         EndCastSession();
