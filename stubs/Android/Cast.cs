@@ -371,9 +371,7 @@ namespace AndroidX.MediaRouter.App
         // The route chooser: a device chosen starts a cast session on it
         internal void SetUp() => Click += (_, _) =>
         {
-            List<Android.Gms.Cast.CastDevice> devices;
-            lock (AndroidHost.CastDevicesInternal)
-                devices = AndroidHost.CastDevicesInternal.ToList();
+            var devices = AndroidHost.CastDevices;
             var chooser = new Android.App.AlertDialog.Builder(Context!).SetTitle("Cast to");
             if (devices.Count == 0)
                 chooser.SetMessage("No devices found");

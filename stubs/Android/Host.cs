@@ -192,6 +192,7 @@ public static class AndroidHost
         (Posted(id).Actions[actionIndex].Intent ?? throw new InvalidOperationException("The action has no intent.")).Send();
 
     public static IReadOnlyList<ShownToast> Toasts { get { lock (Lock) return ToastList.ToList(); } }
+    internal static IReadOnlyList<CastDevice> CastDevices { get { lock (Lock) return CastDevicesInternal.ToList(); } }
     public static IReadOnlyList<StartedActivity> StartedActivities { get { lock (Lock) return StartedList.ToList(); } }
     public static IReadOnlyList<PermissionRequest> PermissionRequests { get { lock (Lock) return PermissionList.ToList(); } }
 

@@ -240,6 +240,15 @@ namespace Android.Widget
 
 namespace Android.Graphics
 {
+    public static class PorterDuff
+    {
+        public sealed class Mode : Java.Lang.Object
+        {
+            Mode() { }
+            public static Mode SrcAtop { get; } = new();
+        }
+    }
+
     public readonly struct Color
     {
         internal readonly int Argb32;
@@ -332,18 +341,6 @@ namespace Android.Graphics
                     crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
             }
             return ~crc;
-        }
-    }
-}
-
-namespace Android.Graphics
-{
-    public static class PorterDuff
-    {
-        public sealed class Mode : Java.Lang.Object
-        {
-            Mode() { }
-            public static Mode SrcAtop { get; } = new();
         }
     }
 }

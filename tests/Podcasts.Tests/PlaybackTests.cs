@@ -43,8 +43,7 @@ public abstract class UserTest : IDisposable
             Ui(() => EpisodeDownloadService.Instance.TryDeleteDownloadAsync(d.Guid)).Wait();
         foreach (var p in Db.Table<Podcast>().ToListAsync().Result.Where(p => !_library.Contains(p.FeedUrl)))
             new RemovePodcastFromLibraryQuery(p.FeedUrl).ExecuteAsync().Wait(); // unsubscribed again
-        Db.DeleteAllAsync<SeenEpisode>().Wait();
-        Db.InsertAllAsync(_seen, "OR REPLACE", runInTransaction: false).Wait();
+        PutBackListenedAsync(_seen).Wait();
         SettingsService.HowMuchPodcast = new CreateInfoOnHomeQuery().ExecuteAsync().Result.Count;
         Run(Podcasts.Infra.Mediator.RaisePodcastRemoved);
         Until(() => A.IsEmpty && A.PlayingStatus == PlayingState.Stopped);

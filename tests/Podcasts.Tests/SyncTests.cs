@@ -51,8 +51,7 @@ public sealed class SyncLibrary : IAsyncLifetime
     {
         foreach (var id in _added) await new RemovePodcastFromLibraryQuery(Feed(id)).ExecuteAsync();
         foreach (var s in _paused) await Pause(s, false);
-        await Db.DeleteAllAsync<SeenEpisode>();
-        await Db.InsertAllAsync(_seen, "OR REPLACE", runInTransaction: false);
+        await PutBackListenedAsync(_seen);
         HowMuchPodcast = (await new CreateInfoOnHomeQuery().ExecuteAsync()).Count;
         Mediator.RaisePodcastRemoved();
     }
@@ -84,8 +83,7 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
     public async Task DisposeAsync()
     {
         foreach (var undo in Enumerable.Reverse(_undo)) await undo();
-        await Db.DeleteAllAsync<SeenEpisode>();
-        await Db.InsertAllAsync(_seen, "OR REPLACE", runInTransaction: false);
+        await PutBackListenedAsync(_seen);
         foreach (var item in Audio.PlayQueueReadOnly.Where(i => !_queue.Contains(i.Data.Id))) await Audio.RemoveAsync(item.Data);
         await new CreateInfoOnHomeQuery().ExecuteAsync();
         Reloaded(Mediator.RaiseRefreshNeeded);

@@ -131,6 +131,15 @@ static class TestData
         return (podcast, episodes);
     }
 
+    /// <summary>
+    /// The listened episodes as they were (one insert at a time: a transaction here clashes with the app's writes)
+    /// </summary>
+    public static async Task PutBackListenedAsync(List<SeenEpisode> seen)
+    {
+        await Db.DeleteAllAsync<SeenEpisode>();
+        await Db.InsertAllAsync(seen, "OR REPLACE", runInTransaction: false);
+    }
+
     static SQLite.SQLiteAsyncConnection _db;
     public static SQLite.SQLiteAsyncConnection Db => _db ??= new(Path.Combine(Folder, "LocalCache.db"));
 }
