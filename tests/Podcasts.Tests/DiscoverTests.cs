@@ -407,6 +407,14 @@ public class DiscoverTests
 
             var saved = await TestData.Db.FindAsync<PodcastSettings>(TestData.Server.FeedUrl("1700000007"));
             Assert.Equal((true, "Rainy", 15), (saved.IsSynchronizationPaused, saved.AutoSetAsListenedIfTitleContains, saved.AutoSkipSecondsAtStart));
+
+            // reopened, paused: switched off at the first toggle
+            MoreActions(details, Translations.Podcast_Menu_OpenPodcastSettings);
+            TestData.Until(() => StandInHost.VisiblePage is PodcastSettingsPage);
+            StandInHost.Tap(StandInHost.Find<Switch>()!);
+            StandInHost.Tap(TestData.Shown("✕"));
+            TestData.Until(() => StandInHost.VisiblePage is PodcastDetailsPage);
+            Assert.False((await TestData.Db.FindAsync<PodcastSettings>(TestData.Server.FeedUrl("1700000007"))).IsSynchronizationPaused);
         }
         finally
         {

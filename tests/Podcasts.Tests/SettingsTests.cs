@@ -178,6 +178,7 @@ public class SettingsTests
         {
             Toggle("Background synchronization");
             Assert.Null(StandInHost.FindByText("Time between background synchronizations"));
+            TestData.Until(() => Job() is null); // the first toggle too (the binding's own write-back is the one skipped)
             Toggle("Background synchronization");
             Dialog(Settings_BackgroundSync_BatteryOptimizationWarningTitle).Answer(Global_Ok);
             Pick("Time between background synchronizations", "30m");

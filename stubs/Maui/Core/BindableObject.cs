@@ -57,6 +57,7 @@ public class BindableObject : INotifyPropertyChanged
     }
 
     readonly Dictionary<BindableProperty, Slot> _slots = new();
+    bool _applying;
 
     // Number of bindings/dynamic resources whose value depends on the position in the tree (RelativeSource, DynamicResource).
     internal static int TreeSensitiveCount;
@@ -112,24 +113,15 @@ public class BindableObject : INotifyPropertyChanged
         value = TypeConversion.ToPropertyType(value, property);
         Slot slot;
         object? old;
-        BindingExpression? twoWay = null;
+        BindingExpression? binding;
+        var currentlyApplying = _applying;
         lock (_slots)
         {
             slot = GetSlot(property);
-            if (!fromBinding && !inherited && slot.Binding is { } b)
+            if (!fromBinding && !inherited && !fromPlatform && slot.Binding is { Mode: BindingMode.OneWay or BindingMode.OneTime } b)
             {
-                if (b.Mode is BindingMode.OneWay or BindingMode.OneTime)
-                {
-                    if (!fromPlatform)
-                    {
-                        b.Detach();
-                        slot.Binding = null;
-                    }
-                }
-                else
-                {
-                    twoWay = b;
-                }
+                b.Detach();
+                slot.Binding = null;
             }
             if (!inherited && !fromBinding && slot.DynamicKey is not null)
             {
@@ -141,13 +133,20 @@ public class BindableObject : INotifyPropertyChanged
             slot.HasValue = true;
             if (!inherited)
                 slot.IsSetLocally = true;
+            binding = inherited ? null : slot.Binding;
         }
         if (!Equals(old, value))
         {
+            // as MAUI: a change, the binding's own included, goes back to a two-way source unless this object is applying one
+            if (binding is not null && !currentlyApplying)
+            {
+                _applying = true;
+                binding.UpdateSource();
+                _applying = false;
+            }
             OnPropertyChanged(property.PropertyName);
             property.Changed?.Invoke(this, old!, value!);
         }
-        twoWay?.UpdateSource();
     }
 
     internal void SetInheritedBindingContext(object? context)
