@@ -44,9 +44,10 @@ while (Console.ReadLine() is { } line)
             case "quit": return;
             case "tap": Done(StandInHost.Tap(Element(rest))); break;
             case "row": StandInHost.TapItem(StandInHost.Find<ItemsView>()!, int.Parse(rest)); break;
-            case "type":
-                var parts = rest.Split(' ', 2);
-                StandInHost.EnterText((InputView)Element(parts[0]), parts.Length > 1 ? parts[1] : "");
+            case "type": // NAME may be words (a placeholder): the most leading words that find an element
+                var parts = rest.Split(' ');
+                var nameWords = Enumerable.Range(1, parts.Length).Last(n => n == 1 || Find(string.Join(' ', parts[..n])) is not null);
+                StandInHost.EnterText((InputView)Element(string.Join(' ', parts[..nameWords])), string.Join(' ', parts[nameWords..]));
                 break;
             case "submit": StandInHost.Submit((InputView)Element(rest)); break;
             case "pick":
@@ -89,7 +90,30 @@ while (Console.ReadLine() is { } line)
             case "sent":
                 foreach (var sent in StandInHost.Outbox) Console.WriteLine($"{sent.Kind}: {sent.Uri ?? sent.Text ?? sent.File}");
                 foreach (var toast in AndroidHost.Toasts) Console.WriteLine($"toast: {toast.Text}");
+                foreach (var started in AndroidHost.StartedActivities) // a chooser: the intent it offers
+                {
+                    var inner = started.Extras.GetValueOrDefault(Intent.ExtraIntent) as Intent;
+                    Console.WriteLine($"activity: {started.Action} {inner?.Action} {started.Data ?? inner?.Data?.ToString() ?? inner?.GetParcelableExtra(Intent.ExtraStream)?.ToString()}");
+                }
                 break;
+            case "file": // the file picked in the chooser the app opened for a result
+                AndroidHost.AnswerActivityResult(AndroidHost.StartedActivities.Last(a => a.RequestCode >= 0).RequestCode, Android.App.Result.Ok, new Intent().SetData(AndroidHost.AddContent(rest)));
+                break;
+            case "network": AndroidHost.Network = Enum.Parse<NetworkKind>(rest, true); break;
+            case "background": AndroidHost.PauseActivity(); break;
+            case "foreground": AndroidHost.ResumeActivity(); break;
+            case "unplug": AndroidHost.SendBecomingNoisy(); break;
+            case "call": AndroidHost.SimulateCall(Enum.Parse<Android.Telephony.CallState>(rest, true)); break;
+            case "focus": AndroidHost.SimulateAudioFocusChange(Enum.Parse<Android.Media.AudioFocus>(rest, true)); break;
+            case "recording": AndroidHost.SimulateRecording(rest == "on"); break;
+            case "castdevice": AndroidHost.AddCastDevice(rest); break;
+            case "voice": AndroidHost.NewIntent(new Intent("android.media.action.MEDIA_PLAY_FROM_SEARCH").PutExtra("query", rest)); break;
+            case "auto": // Android Auto browses the root or a media id
+                foreach (var item in AndroidHost.BrowseAsync(rest.Length == 0 ? null : rest).Result)
+                    Console.WriteLine($"{item.MediaId} : {item.Title} - {item.Subtitle}{(item.Browsable ? " [browse]" : "")}{(item.Playable ? " [play]" : "")}");
+                break;
+            case "autoplay": StandInHost.Run(() => AndroidHost.MediaSessionCallback!.OnPlayFromMediaId(rest, null)); break;
+            case "link": Done(StandInHost.FollowLink(StandInHost.Find<WebView>()!, rest)); break;
             case "jobs":
                 foreach (var job in AndroidHost.ScheduledJobs) Console.WriteLine($"job {job.Id}: {job.Service.Name} every {job.Period}");
                 break;
@@ -107,9 +131,12 @@ while (Console.ReadLine() is { } line)
     Console.WriteLine(Phone.Screen());
 }
 
-// An element of the screen by its x:Name, else by its text
-static Element Element(string nameOrText) =>
-    StandInHost.FindByName(nameOrText) ?? StandInHost.FindByText(nameOrText) ?? throw new ArgumentException($"nothing named or reading '{nameOrText}'");
+// An element of the screen by its x:Name, else by its text, its placeholder or its type name
+static Element? Find(string nameOrText) =>
+    StandInHost.FindByName(nameOrText) ?? StandInHost.FindByText(nameOrText) ?? StandInHost.Find<InputView>(i => i.Placeholder == nameOrText)
+    ?? StandInHost.Find<Element>(e => e.GetType().Name == nameOrText);
+
+static Element Element(string nameOrText) => Find(nameOrText) ?? throw new ArgumentException($"nothing named or reading '{nameOrText}'");
 
 static void Done(bool taken)
 {
@@ -121,6 +148,8 @@ partial class Program
     const string Help = """
         commands: tap NAME|TEXT · row N · type NAME TEXT · submit NAME · pick NAME INDEX · swipe left|right NAME|TEXT · slide NAME VALUE · more TEXT
                   pull · tab N · back · answer CHOICE · choose N|ok|cancel · open URL|FILE · notifications · action ID INDEX · sent
-                  jobs · job ID · wait SECONDS · (empty line: screen) · quit
+                  jobs · job ID · file PATH · network wifi|mobile|none · background · foreground · unplug · call ringing|offhook|idle
+                  focus loss|losstransient|gain · recording on|off · castdevice NAME · voice QUERY · auto [MEDIAID] · autoplay MEDIAID
+                  link URL · wait SECONDS · (empty line: screen) · quit
         """;
 }
