@@ -240,6 +240,21 @@ public class PlaybackTests : UserTest
     }
 
     [Fact]
+    public void MoreOrFewerSpeedChoicesKeepTheSpeed()
+    {
+        Player(L);
+        Pick("SpeedPicker", "1.5x");
+        foreach (var (choice, selected) in new[] { (T.Global_MoreChoice, "1.50x"), (T.Global_LessChoice, "1.5x") })
+        {
+            var at = A.CurrentlyPlayingPosition;
+            Pick("SpeedPicker", choice);
+            Until(() => ((AvailableValue<float>)((Picker)FindByName("SpeedPicker")!).SelectedItem!).Label == selected);
+            Assert.Equal((1.5f, choice == T.Global_MoreChoice), (SettingsService.PlayingSpeed, SettingsService.MoreChoicesForPlayingSpeed));
+            Until(() => A.CurrentlyPlayingPosition > at);
+        }
+    }
+
+    [Fact]
     public void VolumeBoostPickedIsKeptAndShownAsCurrent()
     {
         Player(L);

@@ -36,7 +36,14 @@ namespace Podcasts.Pages.CurrentlyPlaying
             get => _selectedPlayingSpeed;
             set
             {
-                if (SetProperty(ref _selectedPlayingSpeed, value))
+                if (value?.Value == float.MaxValue)
+                {
+                    SettingsService.MoreChoicesForPlayingSpeed = !SettingsService.MoreChoicesForPlayingSpeed;
+                    BuildPlayingSpeedsChoices();
+                    RaisePropertyChanged(nameof(PlayingSpeeds));
+                    RaisePropertyChanged();
+                }
+                else if (SetProperty(ref _selectedPlayingSpeed, value))
                 {
                     if (value != null)
                     {
