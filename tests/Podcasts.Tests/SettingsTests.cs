@@ -117,7 +117,7 @@ public class SettingsTests
     {
         var saved = (SettingsService.FastForwardStepInSeconds, SettingsService.FastBackwardStepInSeconds);
         var seconds = " " + Global_Seconds;
-        Open<SettingsPage>("Settings");
+        Open<SettingsPage>("Settings", 0); // from the Player tab
         try
         {
             Pick("Fast forward step", "10" + seconds);
@@ -126,8 +126,8 @@ public class SettingsTests
             Assert.Equal((10, 5), (SettingsService.FastForwardStepInSeconds, SettingsService.FastBackwardStepInSeconds));
             Close();
 
-            // the step buttons of the player (shown once something plays)
-            var player = ((NavigationPage)TestData.Home(0).Children[0]).RootPage;
+            // the step buttons of the player, shown again (once something plays)
+            var player = ((NavigationPage)HomePage.Instance.Children[0]).RootPage;
             TestData.Until(() => StandInHost.Walk(player, visibleOnly: false).Select(e => e.Element).OfType<Button>().Select(b => b.Text)
                 .Intersect(["10″", "5″"]).Count() == 2);
         }
@@ -399,11 +399,11 @@ public class SettingsTests
 
     // ---- the user's ways ----
 
-    // The main menu (a tap on the title of the Podcasts tab) with this entry
-    internal static void OpenMenu(string entry)
+    // The main menu (a tap on the title of the Podcasts tab, or of the Player tab) with this entry
+    internal static void OpenMenu(string entry, int tab = 1)
     {
-        TestData.Home(1);
-        var title = TestData.Shown("PODCASTS");
+        TestData.Home(tab);
+        var title = TestData.Shown(tab == 0 ? "PLAYER" : "PODCASTS");
         TestData.Until(() =>
         {
             if (StandInHost.VisiblePage is MainMenuPage)
@@ -416,9 +416,9 @@ public class SettingsTests
         });
     }
 
-    internal static T Open<T>(string menuEntry) where T : Page
+    internal static T Open<T>(string menuEntry, int tab = 1) where T : Page
     {
-        OpenMenu(menuEntry);
+        OpenMenu(menuEntry, tab);
         Assert.True(StandInHost.Tap(TestData.Shown(menuEntry)));
         TestData.Until(() => StandInHost.VisiblePage is T);
         return (T)StandInHost.VisiblePage!;

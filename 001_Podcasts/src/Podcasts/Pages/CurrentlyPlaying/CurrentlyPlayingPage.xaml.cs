@@ -30,6 +30,12 @@ public partial class CurrentlyPlayingPage : ContentPage, IPodcastPage
         AudioService.EnsureInitializedAsync().FireAndForgetSafeAsync();
     }
 
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        ViewModel.Refresh();
+    }
+
     public void OpeningAppMenu()
     {
     }
