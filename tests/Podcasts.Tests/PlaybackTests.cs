@@ -265,13 +265,17 @@ public class PlaybackTests : UserTest
     }
 
     [Fact]
-    public void SleepTimerCountsMinutesOrWaitsForTheEpisodeEnd()
+    public void SleepTimerCountsMinutesOrWaitsForTheEpisodeEndThenIsPickedAgain()
     {
-        Player(K);
+        Player(K, L);
         Pick("AutomaticStopPicker", T.Global_AutomaticStop_5minutes);
         Until(() => Shows(Stop("05:00")) || Shows(Stop("04:59")));
         Until(() => Shows(Stop("04:58")) || Shows(Stop("04:57")), 4);
-        Pick("AutomaticStopPicker", T.Global_AutomaticStop_AfterThisEpisode); // when it ends: EndsOfEpisodesWithTheSleepTimer
+        Pick("AutomaticStopPicker", T.Global_AutomaticStop_AfterThisEpisode);
+        Until(() => Shows(Stop(T.Global_AutomaticStop_AfterThisEpisode)));
+        Seek(1322); // it has run: the next one waits; the same choice again
+        Until(() => A.CurrentlyPlaying?.Data.Title == L && !Shows(Stop(T.Global_AutomaticStop_AfterThisEpisode)));
+        Pick("AutomaticStopPicker", T.Global_AutomaticStop_AfterThisEpisode);
         Until(() => Shows(Stop(T.Global_AutomaticStop_AfterThisEpisode)));
     }
 

@@ -70,6 +70,7 @@ public partial class CurrentlyPlayingPage : ContentPage, IPodcastPage
         if (((Picker)sender).SelectedItem is AvailableValue<AutomaticShutdown> selected)
         {
             AudioService.SelectAutoShutdown(selected.Value);
+            ((Picker)sender).SelectedIndex = -1;
         }
     }
 
