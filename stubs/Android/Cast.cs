@@ -1,8 +1,9 @@
 // Stand-in for Google Cast (Android.Gms.Cast, .Framework, .Framework.Media, Android.Gms.Common.Images): the cast
 // context reads the app's IOptionsProvider; no device exists until the host adds one (AndroidHost.AddCastDevice)
 // and starts a session on it (AndroidHost.StartCastSession). A RemoteMediaClient keeps the loaded media's state and
-// a moving position and reports them to its listeners on background threads. Play services are there; a cast
-// button set up by CastButtonFactory opens, when clicked, the chooser of the host's devices (none: it says so).
+// a moving position until a stop ends the receiver's media session (then it has no item), and reports them to its
+// listeners on background threads. Play services are there; a cast button set up by CastButtonFactory opens, when
+// clicked, the chooser of the host's devices (none: it says so).
 using Android.Content;
 using Android.StandIn;
 using Java.Util.Concurrent;
@@ -286,7 +287,14 @@ namespace Android.Gms.Cast.Framework.Media
 
         public Task<Java.Lang.Object?> PlayAsync() => Change(MediaStatus.PlayerStatePlaying, MediaStatus.IdleReasonNone);
         public Task<Java.Lang.Object?> PauseAsync() => Change(MediaStatus.PlayerStatePaused, MediaStatus.IdleReasonNone);
-        public Task<Java.Lang.Object?> StopAsync() => Change(MediaStatus.PlayerStateIdle, MediaStatus.IdleReasonCanceled);
+
+        public Task<Java.Lang.Object?> StopAsync()
+        {
+            var stopped = Change(MediaStatus.PlayerStateIdle, MediaStatus.IdleReasonCanceled);
+            lock (_lock)
+                CurrentItem = null;
+            return stopped;
+        }
 
         public Task<Java.Lang.Object?> SeekAsync(long position)
         {

@@ -395,9 +395,9 @@ public class PlaybackTests : UserTest
     }
 
     [Fact]
-    public void CastingPlaysOnTheDeviceItsProgressComesBack()
+    public void CastingPlaysOnTheDeviceItsProgressComesBackNextAndTheEndGoOnThere()
     {
-        Player(K);
+        Player(W, K, B);
         Assert.True(Tap(Find<Podcasts.Controls.CastButton>()!)); // no device: the chooser says so, the phone plays
         Until(() => Dialogs.Any(d => d.Message == "No devices found"));
         AnswerDialog(Dialogs.Count - 1, false);
@@ -412,6 +412,12 @@ public class PlaybackTests : UserTest
         var volume = Toasts.Count;
         Assert.True(PressKey(Android.Views.Keycode.VolumeDown)); // the device's volume, not the phone's
         Until(() => Toasts.Skip(volume).Any(t => t.Text == string.Format(T.Cast_VolumeSetToPercentFormat, 40)));
+        Touch("NextButton"); // the device plays the next one from its start
+        Until(() => A.CurrentlyPlaying?.Data.Title == K && A.CastingPlayingStatus == PlayingState.Playing && A.CurrentlyPlayingPosition is >= 1 and < 100);
+        Seek(1320); // it ends on the device: the next one plays there
+        Until(() => A.CurrentlyPlaying?.Data.Title == B && A.CastingPlayingStatus == PlayingState.Playing && A.CurrentlyPlayingPosition is >= 1 and < 100);
+        Assert.Equal([B], Queue());
+        Assert.Equal((ListenedOrigin.Skip, ListenedOrigin.Player), (Seen(W), Seen(K)));
         Touch("PlayPauseButton");
         Until(() => A.CastingPlayingStatus == PlayingState.Paused);
         EndCastSession();

@@ -92,7 +92,7 @@ namespace Podcasts.Droid
                     !_mediaFinishedSent)
             {
                 _mediaFinishedSent = true;
-                _ = audioService.FinishedPlayingAsync(false);
+                _ = audioService.FinishedPlayingAsync(true);
             }
             if (_mediaClient?.MediaStatus?.PlayerState != MediaStatus.PlayerStateIdle)
             {
