@@ -44,6 +44,14 @@ namespace Android.Content
             return new Java.IO.File(path);
         }
 
+        // Runs what it is given on the main thread (API 28).
+        public virtual Java.Util.Concurrent.IExecutor MainExecutor => new MainThreadExecutor();
+
+        sealed class MainThreadExecutor : Java.Lang.Object, Java.Util.Concurrent.IExecutor
+        {
+            public void Execute(Action action) => AndroidHost.RunOnMainThread(action);
+        }
+
         public virtual void SetTheme(int resid) => ThemeId = resid;
         internal int ThemeId { get; private set; }
 

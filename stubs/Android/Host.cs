@@ -279,6 +279,16 @@ public static class AndroidHost
     public static void SimulateCall(CallState state, string phoneNumber = "")
     {
         var telephony = (TelephonyManager)GetSystemService(Context.TelephonyService)!;
+        if (SdkInt >= BuildVersionCodes.S)
+        {
+            (Java.Util.Concurrent.IExecutor Executor, TelephonyCallback Callback)[] callbacks;
+            lock (telephony.Callbacks)
+                callbacks = telephony.Callbacks.ToArray();
+            foreach (var (executor, callback) in callbacks)
+                if (callback is TelephonyCallback.ICallStateListener listener)
+                    executor.Execute(() => listener.OnCallStateChanged((int)state));
+            return;
+        }
         PhoneStateListener[] listeners;
         lock (telephony.Listeners)
             listeners = telephony.Listeners.ToArray();

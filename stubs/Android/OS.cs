@@ -194,16 +194,25 @@ namespace Android.Telephony
         public virtual void OnCallStateChanged([Android.Runtime.GeneratedEnum] CallState state, string? phoneNumber) { }
     }
 
-    // API 31+ call callback; the app declares one but registers none (so only PhoneStateListener hears calls).
+    // API 31+ call callback, registered with TelephonyManager.RegisterTelephonyCallback.
     public abstract class TelephonyCallback : Java.Lang.Object
     {
         public interface ICallStateListener { void OnCallStateChanged(int state); }
     }
 
-    // Listeners hear the calls the host simulates (AndroidHost.SimulateCall).
+    // The calls the host simulates (AndroidHost.SimulateCall) reach, below API 31, the listeners and, from API 31, the
+    // callbacks through their executor: the API of each level (a real device still serves the old listeners from 31;
+    // here they stay out, so that a host moving the level hears what the app registered for the new one).
     public sealed class TelephonyManager : Java.Lang.Object
     {
         internal readonly List<PhoneStateListener> Listeners = new();
+        internal readonly List<(Java.Util.Concurrent.IExecutor Executor, TelephonyCallback Callback)> Callbacks = new();
+
+        public void RegisterTelephonyCallback(Java.Util.Concurrent.IExecutor executor, TelephonyCallback callback)
+        {
+            lock (Callbacks)
+                Callbacks.Add((executor, callback));
+        }
 
         public void Listen(PhoneStateListener? listener, PhoneStateListenerFlags events)
         {

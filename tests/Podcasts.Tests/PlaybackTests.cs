@@ -369,7 +369,7 @@ public class PlaybackTests : UserTest
     }
 
     [Fact]
-    public void BecomingNoisyAndAnIncomingCallPause()
+    public void BecomingNoisyAndAnIncomingCallPauseAlsoOnAndroid12()
     {
         Player(B);
         SendBecomingNoisy();
@@ -379,6 +379,21 @@ public class PlaybackTests : UserTest
         SimulateCall(CallState.Ringing, "0123");
         Paused();
         SimulateCall(CallState.Idle);
+        SdkInt = Android.OS.BuildVersionCodes.S; // the app started again on Android 12
+        try
+        {
+            DestroyActivity();
+            LaunchMainActivity();
+            Touch("PlayPauseButton");
+            Playing(B);
+            SimulateCall(CallState.Ringing, "0123");
+            Paused();
+            SimulateCall(CallState.Idle);
+        }
+        finally
+        {
+            SdkInt = Android.OS.BuildVersionCodes.R;
+        }
     }
 
     [Fact]

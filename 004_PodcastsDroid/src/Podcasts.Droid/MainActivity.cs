@@ -211,6 +211,10 @@ namespace Podcasts.Droid
                 {
                     telephonyManager.Listen(new PodcastPhoneStateListener(), PhoneStateListenerFlags.CallState);
                 }
+                else if (telephonyManager != null)
+                {
+                    telephonyManager.RegisterTelephonyCallback(MainExecutor, new PodcastTelephonyCallback());
+                }
                 _.TraceSinceLast("TelephonyService");
 #pragma warning restore CS0618 // Type or member is obsolete
 #pragma warning restore XA0001 // Find issues with Android API usage
