@@ -206,6 +206,9 @@ public static class StandInHost
             case Image { Source: { } source }:
                 sb.Append(" source=").Append(source);
                 break;
+            case Label { MaxLines: > 0 } l:
+                sb.Append($" ({l.MaxLines} lines at most)");
+                break;
             case ActivityIndicator a:
                 sb.Append(a.IsRunning ? " [running]" : " [stopped]");
                 break;
