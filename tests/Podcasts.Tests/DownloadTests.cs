@@ -131,6 +131,9 @@ public class DownloadTests : UserTest
         Until(() => Queue().Length == 3);
         Listened("Moving Day", false);
         Listened("The Worst Holiday Ever", true);
+        var seen = Db.FindAsync<SeenEpisode>(Episode("The Worst Holiday Ever").Data.Guid).Result!;
+        seen.When = DateTime.UtcNow.AddHours(-13); // a listened download goes 12 hours after
+        Db.UpdateAsync(seen).Wait();
         File.Delete(Downloaded("Cooking for Ten")!.LocalPath);
         var notQueued = Downloaded("Fan Mail Special")!.LocalPath;
 

@@ -311,7 +311,7 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
 
         //Set ep as listened
         var group = item.Group;
-        foreach (var ep in group!)
+        foreach (var ep in group!.ToList())
         {
             await ep.SetAsListenedAsync(ListenedOrigin.UnkownYet, partOfABatch: false);
         }

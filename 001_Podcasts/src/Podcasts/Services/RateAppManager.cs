@@ -9,11 +9,16 @@ namespace Podcasts.Services
     {
         private const int MaxDisplay = 3;
 
-        public static DateTime NextAskForRateDisplay
+        /// <summary>
+        /// Set at the first launch and kept as it is: the incitation to donate counts from it too
+        /// </summary>
+        public static DateTime FirstLaunchDate
         {
-            get => Preferences.Default.Get("RateMe_NextAskForRateDisplay", DateTime.MinValue);
-            set => Preferences.Default.Set("RateMe_NextAskForRateDisplay", value);
+            get => Preferences.Default.Get("RateMe_FirstLaunchDate", DateTime.MinValue);
+            set => Preferences.Default.Set("RateMe_FirstLaunchDate", value);
         }
+
+        public static DateTime NextAskForRateDisplay => FirstLaunchDate.AddDays(10 + 30 * HowMuchDisplay);
 
         public static int HowMuchDisplay
         {
@@ -23,9 +28,9 @@ namespace Podcasts.Services
 
         public static bool ShouldDisplayRateApp()
         {
-            if (NextAskForRateDisplay == DateTime.MinValue)
+            if (FirstLaunchDate == DateTime.MinValue)
             {
-                NextAskForRateDisplay = DateTime.UtcNow.AddDays(10);
+                FirstLaunchDate = DateTime.UtcNow;
                 return false;
             }
 
@@ -35,7 +40,6 @@ namespace Podcasts.Services
             }
 
             HowMuchDisplay++;
-            NextAskForRateDisplay = DateTime.UtcNow.AddDays(30);
             return true;
         }
     }

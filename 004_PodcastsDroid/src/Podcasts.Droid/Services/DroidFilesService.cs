@@ -238,7 +238,7 @@ namespace Podcasts.Droid.Services
 			EnsureExternalDirectoryExists();
 
 			var openPath = GetPotentialLocalPathForFileName(fileName);
-			var fileStream = File.Open(openPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+			var fileStream = File.Open(openPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
 			return fileStream;
 		}
 

@@ -166,7 +166,7 @@ public partial class PodcastDetailsPage : ContentPage
 
 		ServiceLocatorPodcast.AnalyticsService.TrackAction(nameof(PodcastDetailsPage), "pull to refresh");
 
-		var refreshUsingAppleItunes = this._askedRefreshCount >= 1;
+		var refreshUsingAppleItunes = this._askedRefreshCount++ >= 1;
 		this.ViewModel.RefreshAsync(true, refreshUsingAppleItunes);
 
 		if (refreshUsingAppleItunes)

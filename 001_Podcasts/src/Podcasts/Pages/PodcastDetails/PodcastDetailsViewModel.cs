@@ -156,7 +156,7 @@ public class PodcastDetailsViewModel : BaseViewModel, ISelectedEpisodeHolder
             }
             catch (NotAuthorizedException)
             {
-                await AskCredentialsAsync(podcast);
+                await AskCredentialsAsync(Podcast);
             }
             catch (Exception ex)
             {
@@ -209,7 +209,7 @@ public class PodcastDetailsViewModel : BaseViewModel, ISelectedEpisodeHolder
             return;
         }
 
-        podcast.FeedUrl = new UriBuilder(podcast.FeedUrl) { UserName = Uri.EscapeDataString(userName), Password = Uri.EscapeDataString(password) }.Uri.AbsoluteUri;
+        await ChangeFeedUrlAsync(podcast, new UriBuilder(podcast.FeedUrl) { UserName = Uri.EscapeDataString(userName), Password = Uri.EscapeDataString(password) }.Uri.AbsoluteUri);
         InitAsync(podcast, true, false).FireAndForgetSafeAsync();
     }
 
@@ -372,19 +372,26 @@ public class PodcastDetailsViewModel : BaseViewModel, ISelectedEpisodeHolder
     private async Task ChangePodcastPasswordAsync(string newPassword)
     {
         var podcast = Podcast;
+        await ChangeFeedUrlAsync(podcast, new UriBuilder(podcast.FeedUrl) { Password = Uri.EscapeDataString(newPassword) }.Uri.AbsoluteUri);
+        await InitAsync(podcast, true, false);
+    }
+
+    /// <summary>
+    /// The feed url identifies the podcast: one of the library is stored again under its new url
+    /// </summary>
+    private async Task ChangeFeedUrlAsync(Podcast podcast, string feedUrl)
+    {
         var wasInLibrary = IsInLibrary;
         if (wasInLibrary)
         {
             await new RemovePodcastFromLibraryQuery(podcast.FeedUrl).ExecuteAsync();
         }
 
-        podcast.FeedUrl = new UriBuilder(podcast.FeedUrl) { Password = Uri.EscapeDataString(newPassword) }.Uri.AbsoluteUri;
+        podcast.FeedUrl = feedUrl;
         if (wasInLibrary)
         {
             await new InsertPodcastInLibraryQuery(podcast).ExecuteAsync();
         }
-
-        await InitAsync(podcast, true, false);
     }
 
     public Task PlayAsync(PodcastEpisodeViewModel episode) => episode.PlayAsync();

@@ -56,7 +56,7 @@ public partial class SearchPage : ContentPage, IPodcastPage
                 return;
             }
 
-            if (details.IsInLibrary)
+            if (item.IsInLibrary)
             {
                 await details.RemoveFromLibraryAsync();
             }

@@ -12,7 +12,7 @@ public class GetSeenAndDownloadedItemsQuery : LocalQuery<List<DownloadedItem>>
         const string q = "select di.LocalPath,di.Guid from PodcastEpisode pe " +
                          " inner join SeenEpisode se on se.Guid = pe.Guid " +
                          " inner join DownloadedItem di on di.Guid = pe.Guid " +
-                         " where se.[When] < date('now','-12 hour')";
-        return DbConnectionAsync.QueryAsync<DownloadedItem>(q);
+                         " where se.[When] < ?";
+        return DbConnectionAsync.QueryAsync<DownloadedItem>(q, DateTime.UtcNow.AddHours(-12).Ticks);
     }
 }

@@ -53,7 +53,7 @@ public class GetStatsLocalQuery : LocalQuery<StatsDto>
         topPicked = topPicked.OrderByDescending(g => g.Count());
         var listTopPicked = topPicked.ToList();
 
-        var query = "select count(*) from PodcastEpisode ep inner join Podcast p on p.FeedUrl = ep.PodcastId";
+        var query = "select count(*) from PodcastEpisode ep inner join Podcast p on p.FeedUrl = ep.PodcastId left join SeenEpisode se on se.Guid = ep.Guid where se.Guid is null";
         var episodeToListenCount = await DbConnectionAsync.ExecuteScalarAsync<int>(query);
 
         return new StatsDto
