@@ -158,7 +158,7 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
     {
         Home(1);
         Assert.Null(FindByText(Tr.RateMe_Title_Text)); // not due at the first start
-        Set(() => RateAppManager.FirstLaunchDate, DateTime.UtcNow.AddDays(-11));
+        Set(() => RateAppManager.NextAskForRateDisplay, DateTime.UtcNow.AddDays(-11)); // the first launch
         Set(() => RateAppManager.HowMuchDisplay, 0);
         var home = (HomePage)StandInHost.Window!.Page!;
         _undo.Add(() => Task.Run(() => Run(() => (StandInHost.Window.Page, HomePage.Instance) = (home, home))));

@@ -22,7 +22,7 @@ namespace Podcasts.Services
 
         public DateTime? GeFirstLaunchDate()
         {
-            var dateFromStorage = RateAppManager.FirstLaunchDate;
+            var dateFromStorage = RateAppManager.NextAskForRateDisplay;
             if (dateFromStorage == DateTime.MinValue)
             {
                 var context = Platform.CurrentActivity ?? Android.App.Application.Context;

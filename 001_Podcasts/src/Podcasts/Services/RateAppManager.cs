@@ -10,15 +10,13 @@ namespace Podcasts.Services
         private const int MaxDisplay = 3;
 
         /// <summary>
-        /// Set at the first launch and kept as it is: the incitation to donate counts from it too
+        /// Set at the first launch and kept: the banner's displays count from it (10 days, then 30 more each), the incitation to donate too
         /// </summary>
-        public static DateTime FirstLaunchDate
+        public static DateTime NextAskForRateDisplay
         {
-            get => Preferences.Default.Get("RateMe_FirstLaunchDate", DateTime.MinValue);
-            set => Preferences.Default.Set("RateMe_FirstLaunchDate", value);
+            get => Preferences.Default.Get("RateMe_NextAskForRateDisplay", DateTime.MinValue);
+            set => Preferences.Default.Set("RateMe_NextAskForRateDisplay", value);
         }
-
-        public static DateTime NextAskForRateDisplay => FirstLaunchDate.AddDays(10 + 30 * HowMuchDisplay);
 
         public static int HowMuchDisplay
         {
@@ -28,13 +26,13 @@ namespace Podcasts.Services
 
         public static bool ShouldDisplayRateApp()
         {
-            if (FirstLaunchDate == DateTime.MinValue)
+            if (NextAskForRateDisplay == DateTime.MinValue)
             {
-                FirstLaunchDate = DateTime.UtcNow;
+                NextAskForRateDisplay = DateTime.UtcNow;
                 return false;
             }
 
-            if (HowMuchDisplay >= MaxDisplay || DateTime.UtcNow < NextAskForRateDisplay)
+            if (HowMuchDisplay >= MaxDisplay || DateTime.UtcNow < NextAskForRateDisplay.AddDays(10 + 30 * HowMuchDisplay))
             {
                 return false;
             }
