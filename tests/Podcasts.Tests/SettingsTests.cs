@@ -260,11 +260,15 @@ public class SettingsTests
     [Fact]
     public async Task OpmlAndBackupFilesOpenedFromOtherAppsGoToTheirImport()
     {
-        // an OPML of another app (a bare '&'), whose content uri names no type: its display name does
+        // an OPML of another app (a bare '&'), opened through a file link (read, not emptied), then a content uri naming no type: its display name does
         var feed = TestData.Server.FeedUrl("1700000007") + "?intent=" + Guid.NewGuid().ToString("N")[..6];
-        var opml = Path.Combine(TestData.Folder, "subscriptions.xml");
+        var opml = Path.Combine(TestData.Folder, "subscriptions.opml");
         File.WriteAllText(opml, $"<opml version=\"1.0\"><body><outline text=\"Kitchen & Table\" type=\"rss\" xmlUrl=\"{feed}\"/></body></opml>");
         TestData.Home(1);
+        AndroidHost.NewIntent(new Intent(Intent.ActionView).SetData(Android.Net.Uri.Parse("file://" + opml)));
+        var fromFile = Dialog(Import_OpmlConfirmTitle);
+        Assert.Equal(string.Format(Import_OpmlConfirmMessageFormat, 1, ""), fromFile.Message);
+        fromFile.Answer(fromFile.Cancel);
         AndroidHost.NewIntent(new Intent(Intent.ActionView).SetData(AndroidHost.AddContent(opml, "subscriptions.opml")));
         var confirm = Dialog(Import_OpmlConfirmTitle);
         Assert.Equal(string.Format(Import_OpmlConfirmMessageFormat, 1, ""), confirm.Message);
@@ -289,6 +293,17 @@ public class SettingsTests
         Dialog(Import_FullConfirmAgainTitle).Answer(Global_Cancel);
         StandInHost.WaitIdle();
         Assert.False(await InLibraryAsync(feed)); // nothing replaced
+
+        // the backup through a file link: restored, not emptied
+        AndroidHost.NewIntent(new Intent(Intent.ActionView).SetData(Android.Net.Uri.Parse("file://" + backup)));
+        Dialog(Import_FullConfirmTitle).Answer(Global_Ok);
+        Dialog(Import_FullConfirmAgainTitle).Answer(Global_Ok);
+        for (var i = 0; !await InLibraryAsync(feed); i++, await Task.Delay(50))
+        {
+            Assert.True(i < 200, "the backup was not restored");
+        }
+
+        await new RemovePodcastFromLibraryQuery(feed).ExecuteAsync();
     }
 
     [Fact]
@@ -303,10 +318,12 @@ public class SettingsTests
         await new CreateInfoOnHomeQuery().ExecuteAsync();
         var listened = await TestData.Db.ExecuteScalarAsync<int>("select count(*) from SeenEpisode");
         var podcastCount = await TestData.Db.ExecuteScalarAsync<int>("select count(*) from InfoOnHome");
+        var left = await TestData.Db.ExecuteScalarAsync<int>("select sum(EpisodeLeft) from InfoOnHome"); // as the Podcasts tab counts them
 
         Open<StatsPage>("Stats");
         TestData.Until(() => StandInHost.FindByText(string.Format(Stats_Item_EpisodeListenedCount, listened, "s")) is not null
                              && StandInHost.FindByText(string.Format(Stats_Item_PodcastCount, podcastCount, "s")) is not null
+                             && StandInHost.FindByText(string.Format(Stats_Item_EpisodeToListenCount, left, left > 1 ? "s" : "")) is not null
                              && StandInHost.FindByText(podcast.Title) is not null);
         var top = StandInHost.Children(TestData.Shown(podcast.Title).Parent!).OfType<Label>().Select(l => l.Text);
         Assert.Contains(string.Format(Stats_TopPodcastEpisodeListenedFormatPlural, 2, "s"), top);
