@@ -129,7 +129,7 @@ public class DownloadTests : UserTest
         Until(() => page.ViewModel.Episodes.All(e => e.IsDownloaded));
         foreach (var title in new[] { "The Worst Holiday Ever", "Cooking for Ten", "Moving Day" }) More(title, T.Episode_AddToQueue);
         Until(() => Queue().Length == 3);
-        Listened("Moving Day", false);
+        Listened("Moving Day", true); // listened now: kept 12 hours
         Listened("The Worst Holiday Ever", true);
         var seen = Db.FindAsync<SeenEpisode>(Episode("The Worst Holiday Ever").Data.Guid).Result!;
         seen.When = DateTime.UtcNow.AddHours(-13); // a listened download goes 12 hours after
