@@ -158,7 +158,7 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
     {
         Home(1);
         Assert.Null(FindByText(Tr.RateMe_Title_Text)); // not due at the first start
-        Set(() => RateAppManager.NextAskForRateDisplay, DateTime.UtcNow.AddDays(-11)); // the first launch
+        Set(() => RateAppManager.NextAskForRateDisplay, DateTime.UtcNow.AddDays(-101)); // the first launch
         Set(() => RateAppManager.HowMuchDisplay, 0);
         var home = (HomePage)StandInHost.Window!.Page!;
         _undo.Add(() => Task.Run(() => Run(() => (StandInHost.Window.Page, HomePage.Instance) = (home, home))));
@@ -167,6 +167,8 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
         Until(() => FindByText(Tr.RateMe_Title_Text) is null);
         Assert.Contains(Outbox, s => s.Uri == "https://play.google.com/store/apps/details?id=com.lorvavex.Podcasts");
         Assert.Equal(1, RateAppManager.HowMuchDisplay);
+        _undo.Add(() => Task.Run(() => Preferences.Default.Set<string?>("IncitationToDonateService_IncitationModeStartDate", null)));
+        Assert.True(new IncitationToDonateService().IsInIncitationMode); // 100 days after the first launch, the banner shown or not
     }
 
     [Fact]
@@ -184,11 +186,12 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
     {
         Home(2);
         var episodes = Server.Catalogue.Podcasts.Where(p => p.Id is T or C or L or W or F)
-            .SelectMany(p => p.Episodes.Select(e => (Key: G(p.Id, e.Guid), e.Date))).OrderByDescending(e => e.Date).ToList();
+            .SelectMany(p => p.Episodes.Select(e => (Key: G(p.Id, e.Guid), e.Date, Explicit: e.Explicit ?? p.Explicit))).OrderByDescending(e => e.Date).ToList();
         Until(() => Row(episodes[^1].Key) > 0);
         Assert.Equal(episodes.Select(e => e.Key), Rows().Select(r => r.Key).Intersect(episodes.Select(e => e.Key)));
         foreach (var e in episodes) Assert.StartsWith($"{e.Date.ToString("M").ToUpperInvariant()}, {e.Date.Year} - ", Heading(e.Key));
         Assert.True(Row(G(O, "soq-e1")) < 0); // listened
+        Assert.Equal(episodes.Where(e => e.Explicit).Select(e => e.Key), Rows().Where(r => Texts(r.View).Contains("E")).Select(r => r.Key).Intersect(episodes.Select(e => e.Key))); // the E badge
         Assert.Contains(Rows(), r => r.Text == Tr.AdDisplayControl_Placeholder);
     }
 
@@ -208,11 +211,13 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
     [Fact]
     public async Task DayActionsMarkTheDayOrItAndAllOlderListened()
     {
+        var third = Publish(T, "Third of the day", new DateTime(2025, 3, 3, 12, 0, 0)); // with ttd-001 and cc-ep-04
+        Assert.True(await Sync());
         Home(2);
-        GroupAction(G(T, "ttd-005"), Tr.EpisodesList_GroupActions_MarkAsListenedFormat);
-        await UntilAsync(() => Listened(T, "ttd-005"));
-        Until(() => Row(G(T, "ttd-005")) < 0);
-        Assert.False(await Listened(T, "ttd-004"));
+        GroupAction(G(T, "ttd-001"), Tr.EpisodesList_GroupActions_MarkAsListenedFormat); // each one leaves the day while listened ones are hidden
+        await UntilAsync(async () => await Listened(T, "ttd-001") && await Listened(C, "cc-ep-04") && await Db.FindAsync<SeenEpisode>(third) is not null);
+        Until(() => Row(G(T, "ttd-001")) < 0);
+        Assert.False(await Listened(T, "ttd-002"));
         GroupAction(G(F, "fns-02"), Tr.EpisodesList_GroupActions_MarkAllBeforeAsListenedFormat);
         await UntilAsync(() => Listened(F, "fns-02")); // the day itself comes last
         Assert.True(await Listened(F, "fns-01") && !await Listened(F, "fns-03"));
@@ -235,6 +240,21 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
         SwipeRow(G(T, "ttd-002"), SwipeDirection.Left);
         await UntilAsync(() => Listened(T, "ttd-002"));
         Until(() => Row(G(T, "ttd-002")) < 0);
+    }
+
+    [Fact]
+    public void EpisodesTabShowsTheDownloadProgress()
+    {
+        Home(2);
+        var guid = G(T, "ttd-004");
+        Until(() => Row(guid) > 0);
+        Network = NetworkKind.Mobile; // the download waits for Wi-Fi
+        _undo.Add(() => Task.Run(() => { Run(() => EpisodeDownloadService.Instance.CancelDownload(guid, noMessage: true)); Network = NetworkKind.Wifi; }));
+        Choose(Find<Button>(root: View(guid))!, Tr.Episode_Download);
+        var episode = ((EpisodeListFlattenedItem)View(guid).BindingContext).Episode!;
+        Until(() => episode.IsDownloading);
+        episode.CurrentDownload!.Progress = 29; // as the platform reports it
+        Until(() => Find<ProgressBar>(root: View(guid))?.Progress == 0.29);
     }
 
     [Fact]
