@@ -168,6 +168,18 @@ public class DiscoverTests
         StandInHost.Tap(SwipeItem());
         TestData.Until(() => SwipeItem().Text == Translations.SearchResult_Podcast_Subscribe);
         Assert.Null(await InLibraryAsync("1700000006"));
+
+        // subscribed from its page, the row still reads Subscribe: a swipe does so, and the row reads Unsubscribe
+        TapRow("Field Notes on Science");
+        StandInHost.Tap(TestData.Shown(Translations.Podcast_Subscribe));
+        TestData.Until(() => StandInHost.FindByText(Translations.Podcast_Unsubscribe) is not null);
+        StandInHost.Back();
+        TestData.Until(() => StandInHost.VisiblePage is SearchPage && SwipeItem().Text == Translations.SearchResult_Podcast_Subscribe);
+        StandInHost.Tap(SwipeItem());
+        TestData.Until(() => SwipeItem().Text == Translations.SearchResult_Podcast_Unsubscribe);
+        Assert.NotNull(await InLibraryAsync("1700000006"));
+        StandInHost.Tap(SwipeItem());
+        TestData.Until(() => SwipeItem().Text == Translations.SearchResult_Podcast_Subscribe);
     }
 
     [Fact]
@@ -232,6 +244,11 @@ public class DiscoverTests
             Assert.True(StandInHost.PullToRefresh(TestData.Shown("RefreshView")));
             TestData.Until(() => details.ViewModel.Episodes.Count == 2);
             Assert.Equal(["Refresh Lab 01", "Refresh Lab 00"], Rows(details));
+
+            int Lookups() => TestData.Server.Requests.Count(r => r.StartsWith("GET /lookup?entity=podcast&id=1799000001 "));
+            var lookups = Lookups();
+            Assert.True(StandInHost.PullToRefresh(TestData.Shown("RefreshView"))); // the second pull goes through Apple
+            TestData.Until(() => Lookups() > lookups && !details.ViewModel.IsLoading);
         }
         finally
         {
@@ -433,6 +450,48 @@ public class DiscoverTests
         var details = Details("Members Lounge");
         Assert.Equal(3, Rows(details).Count);
         Assert.True(details.ViewModel.Podcast.HasCredential);
+    }
+
+    [Fact]
+    public async Task NewCredentialsOfAPrivateFeedInTheLibraryKeepItThere()
+    {
+        bool Members(Podcast p) => p.FeedUrl.EndsWith("/feeds/1700000008.xml");
+        var old = TestData.Server.FeedUrl("1700000008").Replace("http://", "http://listener:old-password@");
+        await new InsertPodcastInLibraryQuery(new Podcast { FeedUrl = old, Title = "Members Lounge" }).ExecuteAsync();
+        try
+        {
+            TestData.Home(1);
+            Open(old); // its password has changed
+            Dialog(Translations.Podcast_UnauthorizedIssue_AskUserName).Answer("listener");
+            Dialog(Translations.Podcast_UnauthorizedIssue_AskPassword).Answer("open-sesame");
+            Details("Members Lounge");
+            TestData.Until(() => StandInHost.FindByText(Translations.Podcast_Unsubscribe) is not null);
+            Assert.Contains(":open-sesame@", Assert.Single((await new GetAllPodcastLocalQuery().ExecuteAsync()).Where(Members)).FeedUrl);
+        }
+        finally
+        {
+            foreach (var podcast in (await new GetAllPodcastLocalQuery().ExecuteAsync()).Where(Members))
+            {
+                await new RemovePodcastFromLibraryQuery(podcast.FeedUrl).ExecuteAsync();
+            }
+        }
+    }
+
+    [Fact]
+    public void EpisodeRowsShowTheirDescriptionOnTheLinesSet()
+    {
+        TestData.BootApp(); // the setting is one of the app's preferences
+        var lines = SettingsService.MaxLineForPodcastEpisodeDescriptions;
+        SettingsService.MaxLineForPodcastEpisodeDescriptions = 5;
+        try
+        {
+            OpenFromTop("Tech Talk Daily");
+            Assert.Equal(5, ((Label)TestData.Shown("A friendly debate about keyboards")).MaxLines); // its subtitle, else its description without HTML
+        }
+        finally
+        {
+            SettingsService.MaxLineForPodcastEpisodeDescriptions = lines;
+        }
     }
 
     [Fact]
