@@ -295,14 +295,13 @@ public class SettingsTests
         Assert.False(await InLibraryAsync(feed)); // nothing replaced
 
         // the backup through a file link: restored, not emptied
+        var toasts = AndroidHost.Toasts.Count;
         AndroidHost.NewIntent(new Intent(Intent.ActionView).SetData(Android.Net.Uri.Parse("file://" + backup)));
         Dialog(Import_FullConfirmTitle).Answer(Global_Ok);
         Dialog(Import_FullConfirmAgainTitle).Answer(Global_Ok);
-        for (var i = 0; !await InLibraryAsync(feed); i++, await Task.Delay(50))
-        {
-            Assert.True(i < 200, "the backup was not restored");
-        }
-
+        TestData.Until(() => AndroidHost.Toasts.Skip(toasts).Any(t => t.Text == Import_Full_Success));
+        StandInHost.WaitIdle();
+        Assert.True(await InLibraryAsync(feed));
         await new RemovePodcastFromLibraryQuery(feed).ExecuteAsync();
     }
 
