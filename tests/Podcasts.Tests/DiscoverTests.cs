@@ -466,7 +466,7 @@ public class DiscoverTests
             Dialog(Translations.Podcast_UnauthorizedIssue_AskPassword).Answer("open-sesame");
             Details("Members Lounge");
             TestData.Until(() => StandInHost.FindByText(Translations.Podcast_Unsubscribe) is not null);
-            Assert.Contains(":open-sesame@", Assert.Single((await new GetAllPodcastLocalQuery().ExecuteAsync()).Where(Members)).FeedUrl);
+            Assert.Contains(":open-sesame@", Assert.Single(await new GetAllPodcastLocalQuery().ExecuteAsync(), Members).FeedUrl);
         }
         finally
         {

@@ -190,7 +190,7 @@ public class ProgressBar : View
     public static readonly BindableProperty ProgressProperty = BindableProperty.Create(nameof(Progress), typeof(double), typeof(ProgressBar));
     public static readonly BindableProperty ProgressColorProperty = BindableProperty.Create(nameof(ProgressColor), typeof(Color), typeof(ProgressBar));
 
-    public double Progress { get => (double)GetValue(ProgressProperty)!; set => SetValue(ProgressProperty, value); }
+    public double Progress { get => Math.Clamp((double)GetValue(ProgressProperty)!, 0, 1); set => SetValue(ProgressProperty, value); } // coerced to 0-1, as MAUI
     public Color? ProgressColor { get => (Color?)GetValue(ProgressColorProperty); set => SetValue(ProgressColorProperty, value); }
 }
 
