@@ -148,6 +148,7 @@ public class DiscoverTests
         StandInHost.Submit(searchBar);
         TestData.Until(() => page.ViewModel.SearchResults.Count > 0 && !page.ViewModel.IsLoading);
         Assert.Equal(["Tech Talk Daily"], Rows(page));
+        Assert.NotNull(StandInHost.FindByText("Technology, Podcasts - Orbit Studio"));
 
         StandInHost.EnterText(searchBar, "");
         TestData.Until(() => page.ViewModel.IsDiscoverDisplayed);

@@ -23,7 +23,7 @@ internal class SearchResponseItemDTO
 
     public int trackCount { get; set; }
 
-    private string[] genres { get; set; }
+    public string[] genres { get; set; }
 
     public string GenresAsString => genres != null ? string.Join(", ", genres) : "";
 
