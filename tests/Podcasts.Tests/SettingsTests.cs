@@ -314,6 +314,12 @@ public class SettingsTests
             await new SetEpisodeAsListenedQuery(new SeenEpisode(episode.Guid, podcast.FeedUrl, ListenedOrigin.User)).ExecuteAsync();
         }
 
+        // another podcast's episode listened in the afternoon of last month's last day counts in last month
+        var (other, otherEpisodes) = await TestData.AddPodcastAsync(1);
+        var thisMonth = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+        await TestData.Db.InsertAsync(new SeenEpisode(otherEpisodes[0].Guid, other.FeedUrl, ListenedOrigin.User) { When = thisMonth.AddHours(-10) });
+        var lastMonth = await TestData.Db.ExecuteScalarAsync<int>("select count(*) from SeenEpisode where [When] >= ? and [When] < ?", thisMonth.AddMonths(-1).Ticks, thisMonth.Ticks);
+
         await new CreateInfoOnHomeQuery().ExecuteAsync();
         var listened = await TestData.Db.ExecuteScalarAsync<int>("select count(*) from SeenEpisode");
         var podcastCount = await TestData.Db.ExecuteScalarAsync<int>("select count(*) from InfoOnHome");
@@ -323,6 +329,7 @@ public class SettingsTests
         TestData.Until(() => StandInHost.FindByText(string.Format(Stats_Item_EpisodeListenedCount, listened, "s")) is not null
                              && StandInHost.FindByText(string.Format(Stats_Item_PodcastCount, podcastCount, "s")) is not null
                              && StandInHost.FindByText(string.Format(Stats_Item_EpisodeToListenCount, left, left > 1 ? "s" : "")) is not null
+                             && StandInHost.FindByText(string.Format(Stats_Item_EpisodeListenedLastMonthCount, lastMonth, lastMonth > 1 ? "s" : "")) is not null
                              && StandInHost.FindByText(podcast.Title) is not null);
         var top = StandInHost.Children(TestData.Shown(podcast.Title).Parent!).OfType<Label>().Select(l => l.Text);
         Assert.Contains(string.Format(Stats_TopPodcastEpisodeListenedFormatPlural, 2, "s"), top);

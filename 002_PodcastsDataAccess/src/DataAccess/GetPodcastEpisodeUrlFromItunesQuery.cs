@@ -32,7 +32,7 @@ public class GetPodcastEpisodeUrlFromItunesQuery : RemoteQueryBase
 		request.DefaultRequestHeaders.UserAgent.Clear();
 		request.DefaultRequestHeaders.UserAgent.ParseAdd("iTunes/12.8.0");
 
-		var response = await request.GetAsync(new Uri(url), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+		using var response = await request.GetAsync(new Uri(url), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
 
 		if (response.StatusCode != HttpStatusCode.Redirect)
 			response.EnsureSuccessStatusCode();
@@ -46,7 +46,7 @@ public class GetPodcastEpisodeUrlFromItunesQuery : RemoteQueryBase
 		
 		if (DumpAnswer)
 		{
-			var isSuccess = response.IsSuccessStatusCode;
+			System.Diagnostics.Debug.WriteLine(answer);
 		}
 
 		var episodeMarker = "\\\"guid\\\":\\\"" + _episodeGuid + "\\\"";
@@ -59,10 +59,14 @@ public class GetPodcastEpisodeUrlFromItunesQuery : RemoteQueryBase
 
 		answer = answer.Substring(0, guidIndex);
 		var urlSectionIndex = answer.LastIndexOf(urlMarker, StringComparison.InvariantCultureIgnoreCase);
+		if (urlSectionIndex < 0)
+			throw new NotFoundException("episode not found in XML");
 		answer = answer.Substring(urlSectionIndex, answer.Length - urlSectionIndex);
 		answer = answer.Substring(urlMarker.Length + 3, answer.Length - (urlMarker.Length + 3));
 		var startIndex = 0;
 		var endIndex = answer.IndexOf(@"\" + "\"", StringComparison.InvariantCultureIgnoreCase);
+		if (endIndex < 0)
+			throw new NotFoundException("episode not found in XML");
 		
 		var url2 = answer.Substring(startIndex, endIndex - startIndex);
 		if (!Uri.IsWellFormedUriString(url2, UriKind.RelativeOrAbsolute))

@@ -20,6 +20,8 @@ public class SetEpisodeAsNotListenedQuery : LocalQuery<OperationResult>
         await DbConnectionAsync.RunInTransactionAsync(connection =>
             connection.Delete<SeenEpisode>(_episodeId)).ConfigureAwait(false);
 
+        ClearMemoryCacheForQueryType<GetListenedEpisodesOfPodcastQuery>();
+
         return OperationResult.True;
     }
 }

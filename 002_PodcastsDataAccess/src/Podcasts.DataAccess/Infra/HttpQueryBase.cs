@@ -60,12 +60,14 @@ namespace Podcasts.DataAccess.Infra
         /// <summary>
         /// Remove all elements from the cache
         /// </summary>
-        protected internal static Task ClearAsync()
+        protected internal static async Task ClearAsync()
         {
-            return _EtagSqLiteAsyncConnection.RunInTransactionAsync(c =>
+            await EnsureEtagDbInitAsync().ConfigureAwait( false );
+
+            await _EtagSqLiteAsyncConnection.RunInTransactionAsync(c =>
             {
                c.DeleteAll<EtagValue>();
-            });
+            }).ConfigureAwait( false );
         }
         
         /// <summary>
@@ -156,13 +158,13 @@ namespace Podcasts.DataAccess.Infra
         /// </summary>
         public static async Task ClearEtagsForQueryAsync<T>()
         {
-            var typeName = typeof(T).Name;
+            var typeName = typeof(T).Name + "_";
             
             await EnsureEtagDbInitAsync().ConfigureAwait( false );
             
             await _EtagSqLiteAsyncConnection.RunInTransactionAsync(c =>
             {
-                var values = c.Table<EtagValue>().Where( e=>e.Id.StartsWith( typeName, StringComparison.InvariantCultureIgnoreCase ) ).ToList();
+                var values = c.Table<EtagValue>().Where( e=>e.Id.StartsWith( typeName, StringComparison.Ordinal ) ).ToList();
 
                 foreach (var value in values)
                 {

@@ -73,14 +73,17 @@ namespace Podcasts.DataAccess.Infra
 
         internal static Task<HttpClient> CreateHttpClientAsync( )
         {
-            if (_httpClient == null)
+            lock (_Locker)
             {
-                _httpClient = QueryHandlerBuilder != null ? new HttpClient(QueryHandlerBuilder()) : new HttpClient();
-                // a bit lower than 30 seconds because iOS will send a crash app is in background and request takes longer
-                _httpClient.Timeout = TimeSpan.FromSeconds(24); 
-            }
+                if (_httpClient == null)
+                {
+                    _httpClient = QueryHandlerBuilder != null ? new HttpClient(QueryHandlerBuilder()) : new HttpClient();
+                    // a bit lower than 30 seconds because iOS will send a crash app is in background and request takes longer
+                    _httpClient.Timeout = TimeSpan.FromSeconds(24); 
+                }
 
-            return Task.FromResult(_httpClient);
+                return Task.FromResult(_httpClient);
+            }
         }
         
         internal static HttpClient CreateHttpClientForXml()
@@ -199,7 +202,7 @@ namespace Podcasts.DataAccess.Infra
                     cancelToken.ThrowIfCancellationRequested();
                 }
 
-                var response = await ( await GetHttpClientAsync().ConfigureAwait( false ) ).SendAsync( messageToSend, HttpCompletionOption.ResponseHeadersRead, cancelToken ).ConfigureAwait( false );
+                using var response = await ( await GetHttpClientAsync().ConfigureAwait( false ) ).SendAsync( messageToSend, HttpCompletionOption.ResponseHeadersRead, cancelToken ).ConfigureAwait( false );
                 
                 _FirstRequestHttpClientAsyncLock.TrySetResult( true );
 
@@ -218,7 +221,7 @@ namespace Podcasts.DataAccess.Infra
 
                 if (DumpAnswer)
                 {
-                    await response.Content.ReadAsStringAsync().ConfigureAwait( false );
+                    Debug.WriteLine(await response.Content.ReadAsStringAsync().ConfigureAwait( false ));
                 }
 
                 cancelToken.ThrowIfCancellationRequested();

@@ -28,6 +28,8 @@ namespace Podcasts.DataAccess.Infra
 
 		static SQLiteAsyncConnection? _SqLiteAsyncConnection;
 
+		static readonly object _DbConnectionLock = new object();
+
 		protected static readonly AsyncLock _DbQueryAsyncLock = new AsyncLock();
 
 		protected static readonly TaskCompletionSource<string> _dbpathSetTask = new TaskCompletionSource<string>();
@@ -56,12 +58,9 @@ namespace Podcasts.DataAccess.Infra
 
         protected AsyncLock GetQueryAsyncLock(string cacheKeyForUrl)
 		{
-			if (AsyncLocksMaps.TryGetValue(cacheKeyForUrl, out var asyncLock))
-				return asyncLock;
-
 			lock (AsyncLocksMaps)
 			{
-				if (AsyncLocksMaps.TryGetValue(cacheKeyForUrl, out asyncLock))
+				if (AsyncLocksMaps.TryGetValue(cacheKeyForUrl, out var asyncLock))
 					return asyncLock;
 
 				asyncLock = new AsyncLock();
@@ -73,12 +72,9 @@ namespace Podcasts.DataAccess.Infra
 		protected Dictionary<string, object> GetInMemoryCacheForQuery(Type tye)
 		{
 			var queryName = tye.Name;
-			if (InMemoryCaches.TryGetValue(queryName, out var res))
-				return res;
-
 			lock (InMemoryCaches)
 			{
-				if (InMemoryCaches.TryGetValue(queryName, out res))
+				if (InMemoryCaches.TryGetValue(queryName, out var res))
 					return res;
 
 				res = new Dictionary<string, object>();
@@ -97,13 +93,16 @@ namespace Podcasts.DataAccess.Infra
 		{
 			get
 			{
-				if (_SqLiteAsyncConnection == null)
+				lock (_DbConnectionLock)
 				{
-					_SqLiteAsyncConnection = new SQLiteAsyncConnection(System.IO.Path.Combine(DbPath, "LocalCache.db"), SQLiteOpenFlags.Create | SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex , true);
-					_SqLiteAsyncConnection.GetConnection().BusyTimeout = TimeSpan.FromSeconds(7);
-                }
+					if (_SqLiteAsyncConnection == null)
+					{
+						_SqLiteAsyncConnection = new SQLiteAsyncConnection(System.IO.Path.Combine(DbPath, "LocalCache.db"), SQLiteOpenFlags.Create | SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex , true);
+						_SqLiteAsyncConnection.GetConnection().BusyTimeout = TimeSpan.FromSeconds(7);
+					}
 
-				return _SqLiteAsyncConnection;
+					return _SqLiteAsyncConnection;
+				}
 			}
 		}
 
@@ -138,7 +137,7 @@ namespace Podcasts.DataAccess.Infra
 		{
 			lock (InMemoryCaches)
 			{
-				InMemoryCaches = new Dictionary<string, Dictionary<string, object>>();
+				InMemoryCaches.Clear();
 			}
 		}
 

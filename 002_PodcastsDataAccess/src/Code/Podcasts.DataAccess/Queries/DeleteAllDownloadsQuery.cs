@@ -11,6 +11,10 @@ public class DeleteAllDownloadsQuery : LocalQuery<OperationResult>
     {
         await DbConnectionAsync.Table<DownloadedItem>().DeleteAsync(di => true).ConfigureAwait(false);
 
+        ClearMemoryCacheForQueryType<GetDownloadedItemsOfPodcast>();
+        ClearMemoryCacheForQueryType<GetSeenAndDownloadedItemsQuery>();
+        ClearMemoryCacheForQueryType<GetDownloadedItemOfPodcastEpisodeLocalQuery>();
+
         return OperationResult.True;
     }
 }

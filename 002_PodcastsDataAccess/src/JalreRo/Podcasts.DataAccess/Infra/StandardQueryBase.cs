@@ -272,7 +272,7 @@ public abstract class StandardQueryBase<T> : RemoteQueryBase
 	{
 		lock (InMemoryCaches)
 		{
-			InMemoryCaches = new Dictionary<string, Dictionary<string, object?>>();
+			InMemoryCaches.Clear();
 		}
 
 		ClearAsync();

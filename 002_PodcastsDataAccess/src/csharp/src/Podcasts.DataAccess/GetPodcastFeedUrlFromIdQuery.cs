@@ -48,7 +48,7 @@ public class GetPodcastFeedUrlFromIdQuery : RemoteQueryBase
         client.DefaultRequestHeaders.UserAgent.Clear();
         client.DefaultRequestHeaders.UserAgent.ParseAdd("iTunes/12.8.0");
         var uri = "https://itunes.apple.com/lookup?entity=podcast&id="+id;
-        var response = await client.GetAsync(new Uri(uri), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+        using var response = await client.GetAsync(new Uri(uri), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
         if(response.StatusCode != System.Net.HttpStatusCode.Found)
             response.EnsureSuccessStatusCode();
         var content = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
@@ -56,7 +56,7 @@ public class GetPodcastFeedUrlFromIdQuery : RemoteQueryBase
         if (downloadResult.StartsWith(_byteOrderMarkUtf8, StringComparison.OrdinalIgnoreCase))
             downloadResult = downloadResult[_byteOrderMarkUtf8.Length..];
         if (DumpAnswer)
-            _ = response.IsSuccessStatusCode;
+            System.Diagnostics.Debug.WriteLine(downloadResult);
         var newResult = JsonConvert.DeserializeObject<NewResultDTO>(downloadResult);
         if(newResult != null && newResult.results != null && newResult.results.Length > 0 && !string.IsNullOrEmpty(newResult.results[0].feedUrl))
             return new List<Podcast>() { new Podcast() { FeedUrl = newResult.results[0].feedUrl } };
@@ -70,7 +70,7 @@ public class GetPodcastFeedUrlFromIdQuery : RemoteQueryBase
         client.DefaultRequestHeaders.UserAgent.ParseAdd("iTunes/12.12.9");
         client.DefaultRequestHeaders.Add("X-Apple-Store-Front","143442-3,32");
         var uri = "https://podcasts.apple.com/podcast/id"+id+"?app=podcast";
-        var response = await client.GetAsync(new Uri(uri), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+        using var response = await client.GetAsync(new Uri(uri), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
         if(response.StatusCode != System.Net.HttpStatusCode.Found)
             response.EnsureSuccessStatusCode();
         var content = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
@@ -78,9 +78,11 @@ public class GetPodcastFeedUrlFromIdQuery : RemoteQueryBase
         if (downloadResult.StartsWith(_byteOrderMarkUtf8, StringComparison.OrdinalIgnoreCase))
             downloadResult = downloadResult[_byteOrderMarkUtf8.Length..];
         if (DumpAnswer)
-            _ = response.IsSuccessStatusCode;
+            System.Diagnostics.Debug.WriteLine(downloadResult);
         var startString = "feedUrl\"";
         var startIndex = downloadResult.IndexOf(startString,StringComparison.InvariantCultureIgnoreCase);
+        if (startIndex < 0)
+            return new List<Podcast>();
         var firstQuoteIndex = downloadResult.IndexOf("\"",startIndex+startString.Length,StringComparison.InvariantCultureIgnoreCase)+1;
         var secondQuoteIndex = downloadResult.IndexOf("\"",firstQuoteIndex,StringComparison.InvariantCultureIgnoreCase);
         var url = downloadResult.Substring(firstQuoteIndex,secondQuoteIndex-firstQuoteIndex);

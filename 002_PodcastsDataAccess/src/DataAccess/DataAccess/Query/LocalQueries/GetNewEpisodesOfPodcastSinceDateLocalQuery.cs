@@ -10,7 +10,7 @@ public class GetNewEpisodesOfPodcastSinceDateLocalQuery : LocalQuery<List<Podcas
 {
     readonly string _podcastId;
     readonly DateTimeOffset _sinceDate;
-    protected override string TargetUri => nameof(GetLatestsEpisodesOfPodcastLocalQuery) + _podcastId + $"_{nameof(_sinceDate)}={_sinceDate}";
+    protected override string TargetUri => nameof(GetNewEpisodesOfPodcastSinceDateLocalQuery) + _podcastId + $"_{nameof(_sinceDate)}={_sinceDate}";
     public GetNewEpisodesOfPodcastSinceDateLocalQuery(string podcastId, DateTimeOffset sinceDate)
     {
         DisableMemoryCache = true;

@@ -24,12 +24,12 @@ public class GetStatsLocalQuery : LocalQuery<StatsDto>
         var now = DateTime.Now;
 
         var startDate = new DateTime(now.Year, now.Month, 1);
-        var endDate = startDate.AddMonths(1).AddDays(-1);
+        var endDate = startDate.AddMonths(1).AddTicks(-1);
         var episodeListenedThisMonthCount = await DbConnectionAsync.Table<SeenEpisode>()
             .Where(e => e.When >= startDate && e.When <= endDate).CountAsync().ConfigureAwait(false);
 
         startDate = new DateTime(now.Year, now.Month, 1).AddMonths(-1);
-        endDate = startDate.AddMonths(1).AddDays(-1);
+        endDate = startDate.AddMonths(1).AddTicks(-1);
         var episodeListenedLastMonthCount = await DbConnectionAsync.Table<SeenEpisode>()
             .Where(e => e.When >= startDate && e.When <= endDate).CountAsync().ConfigureAwait(false);
 
