@@ -151,6 +151,13 @@ namespace Android.Content
     public abstract class BroadcastReceiver : Java.Lang.Object
     {
         public abstract void OnReceive(Context? context, Intent? intent);
+        // Keeps the broadcast active after OnReceive returns, until Finish (no process is killed here)
+        public PendingResult? GoAsync() => new();
+
+        public sealed class PendingResult : Java.Lang.Object
+        {
+            public void Finish() { }
+        }
     }
 
     public sealed class ComponentName : Java.Lang.Object

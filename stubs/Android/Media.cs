@@ -299,7 +299,7 @@ namespace Android.Media
     public sealed class MediaDescription : Java.Lang.Object
     {
         internal string? Title, Subtitle, Description, MediaId;
-        internal Android.Net.Uri? MediaUri;
+        internal Android.Net.Uri? MediaUri, IconUri;
 
         public sealed class Builder : Java.Lang.Object
         {
@@ -310,6 +310,7 @@ namespace Android.Media
             public Builder SetExtras(Bundle? extras) => this;
             public Builder SetMediaId(string? mediaId) { _d.MediaId = mediaId; return this; }
             public Builder SetMediaUri(Android.Net.Uri? mediaUri) { _d.MediaUri = mediaUri; return this; }
+            public Builder SetIconUri(Android.Net.Uri? iconUri) { _d.IconUri = iconUri; return this; }
             public MediaDescription Build() => _d;
         }
     }

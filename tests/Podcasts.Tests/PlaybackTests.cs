@@ -56,14 +56,14 @@ public abstract class UserTest : IDisposable
 
     static PodcastDetailsPage _page = null!;
 
-    /// <summary> The page of a podcast of the server, opened on the Podcasts tab, subscribed with its button </summary>
-    protected static PodcastDetailsPage Open(string id)
+    /// <summary> The page of a podcast of the server, opened on the Podcasts tab, subscribed with its button (unless only looked at) </summary>
+    protected static PodcastDetailsPage Open(string id, bool subscribe = true)
     {
         Home(1);
         Run(() => VisiblePage!.Navigation.PushAsync(_page = new PodcastDetailsPage(new Podcast { FeedUrl = Server.FeedUrl(id) })));
         Until(() => _page.ViewModel.Episodes.Count > 0 && !_page.ViewModel.IsLoading);
-        if (!_page.ViewModel.IsInLibrary) Touch(T.Podcast_Subscribe);
-        Until(() => _page.ViewModel.IsInLibrary);
+        if (subscribe && !_page.ViewModel.IsInLibrary) Touch(T.Podcast_Subscribe);
+        Until(() => _page.ViewModel.IsInLibrary == subscribe);
         return _page;
     }
 
@@ -361,11 +361,24 @@ public class PlaybackTests : UserTest
     }
 
     [Fact]
-    public void VoiceSearchPlaysTheNamedPodcast()
+    public async Task VoiceSearchPlaysTheNamedPodcast()
     {
         Open(Cc);
         NewIntent(new Intent("android.media.action.MEDIA_PLAY_FROM_SEARCH").PutExtra("query", "circuits"));
         Playing("Sensors Everywhere");
+        // nothing found in the library (the latest episode is of a podcast only looked at), nothing queued: the library's
+        // latest episode plays, the next ones queued after it; so for a search of the phone and one of Android Auto
+        Open("1700000003", subscribe: false);
+        var latest = (await new GetAllEpisodesListLocalQuery(true).ExecuteAsync()).Take(10).Select(e => e.Title).ToArray();
+        foreach (var search in new Action[] { () => NewIntent(new Intent("android.media.action.MEDIA_PLAY_FROM_SEARCH").PutExtra("query", "zzz")),
+            () => Run(() => MediaSessionCallback!.OnPlayFromSearch("zzz", null)) })
+        {
+            await Ui(() => A.ClearPlayQueueAsync());
+            Until(() => A.IsEmpty && A.PlayingStatus == PlayingState.Stopped);
+            search();
+            Playing(latest[0]);
+            Until(() => Queue().SequenceEqual(latest));
+        }
     }
 
     [Fact]
@@ -374,6 +387,17 @@ public class PlaybackTests : UserTest
         Player(B);
         SendBecomingNoisy();
         Paused();
+        Touch("PlayPauseButton");
+        Playing(B);
+        SimulateRecording(true); // another app records: paused until it ends, then not played again by a later change
+        Paused();
+        SimulateRecording(false);
+        Playing(B);
+        Touch("PlayPauseButton");
+        Paused();
+        SimulateRecording(false);
+        Thread.Sleep(1100);
+        Assert.Equal(PlayingState.Loaded, A.PlayingStatus);
         Touch("PlayPauseButton");
         Playing(B);
         SimulateCall(CallState.Ringing, "0123");

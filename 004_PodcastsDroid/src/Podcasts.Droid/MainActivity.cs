@@ -509,7 +509,7 @@ namespace Podcasts.Droid
                 {
                     string columnName = OpenableColumns.DisplayName;
                     string[] projection = { columnName };
-                    var query = Platform.CurrentActivity.ContentResolver.Query((Android.Net.Uri)intent.Data, projection, null, null, null);
+                    using var query = Platform.CurrentActivity.ContentResolver.Query((Android.Net.Uri)intent.Data, projection, null, null, null);
                     if (query != null && query.Count != 0)
                     {
                         var column_index = query.GetColumnIndexOrThrow(columnName);
@@ -614,7 +614,7 @@ namespace Podcasts.Droid
                 await audioService.EnsureInitializedAsync();
 
                 string input;
-                Action playSomething = async () =>
+                Func<Task> playSomething = async () =>
                 {
                     if (audioService.CurrentlyPlaying == null && !(audioService?.PlayQueue?.Any() ?? false))
                     {
@@ -639,7 +639,7 @@ namespace Podcasts.Droid
                             {
                                 if (podcastsDic.TryGetValue(e.PodcastId, out Podcast podcast2))
                                 {
-                                    await audioService.PlayAsync(new PlayQueueItem(podcast2, e));
+                                    await audioService.AddToQueueAsync(new PlayQueueItem(podcast2, e));
                                 }
                             }
                         }
@@ -679,12 +679,12 @@ namespace Podcasts.Droid
                         }
                         else
                         {
-                            playSomething();
+                            await playSomething();
                         }
                     }
                     else
                     {
-                        playSomething();
+                        await playSomething();
                     }
                 };
 
@@ -700,7 +700,7 @@ namespace Podcasts.Droid
                         {
                             if (string.IsNullOrEmpty(query))
                             {
-                                playSomething();
+                                await playSomething();
                             }
                             else
                             {
@@ -730,15 +730,15 @@ namespace Podcasts.Droid
                             }
                         }
 
-                        playSomething();
+                        await playSomething();
                         break;
 
                     case MediaStore.Audio.Playlists.EntryContentType: // Playlist-focused search
-                        playSomething();
+                        await playSomething();
                         break;
 
                     case MediaStore.Audio.Media.EntryContentType: // Song-focused search
-                        playSomething();
+                        await playSomething();
                         break;
 
                     default:

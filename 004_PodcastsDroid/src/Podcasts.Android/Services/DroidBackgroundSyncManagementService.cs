@@ -58,9 +58,13 @@ namespace Podcasts.Droid.Services
 
                         using (var builder = new JobInfo.Builder(BackgroundJobId, componentName))
                         {
+                            if ((int)Build.VERSION.SdkInt >= 26)
+                            {
+                                builder.SetRequiresBatteryNotLow(false);
+                            }
+
                             using (var jobRequest = builder
                                                  .SetPersisted(true)
-                                                 .SetRequiresBatteryNotLow(false)
                                                  .SetRequiresDeviceIdle(false)
                                                  .SetRequiresCharging(false)
                                                  .SetPeriodic(durationMsSec)

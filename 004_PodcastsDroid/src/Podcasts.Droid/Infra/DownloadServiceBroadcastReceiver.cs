@@ -28,6 +28,7 @@ namespace Podcasts.Droid.Infra
 
         public async override void OnReceive(Context context, Intent intent)
         {
+            var pendingResult = GoAsync(); // the broadcast is over at Finish, not at the first await
             try
             {
                 if (global::Microsoft.Maui.Controls.Application.Current is null)
@@ -63,7 +64,7 @@ namespace Podcasts.Droid.Infra
                 }
                 var query = new DownloadManager.Query();
                 query.SetFilterById(androidDownloadId);
-                var queryResult = downloadManager.InvokeQuery(query);
+                using var queryResult = downloadManager.InvokeQuery(query);
                 if (queryResult == null ||
                     queryResult.Count <= 0 ||
                     !queryResult.MoveToFirst())
@@ -78,6 +79,10 @@ namespace Podcasts.Droid.Infra
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                pendingResult?.Finish();
             }
         }
 
@@ -170,6 +175,10 @@ namespace Podcasts.Droid.Infra
                             if (!string.IsNullOrEmpty(targetFilePath))
                             {
                                 await targetDld.SetAsSuccessfulAsync(targetFilePath!);
+                            }
+                            else
+                            {
+                                targetDld.SetAsFailed(DownloadErrorReason.DownloadMakeAsSuccessfulFailed, -2);
                             }
 
                         }

@@ -17,6 +17,7 @@ namespace Podcasts.Droid.Infra
         public override async void OnReceive(Context context, Intent intent)
         {
             string action = "unassigned";
+            var pendingResult = GoAsync(); // the broadcast is over at Finish, not at the first await
             try
             {
                 string episodeId = intent.GetStringExtra("EpisodeIdToPlay");
@@ -85,6 +86,8 @@ namespace Podcasts.Droid.Infra
                 {
                     ErrorManagementService.RecordExceptionForAnalytic(ex2, nameof(PlayEpisodeBroadcastReceiver), $"OnReceive/finally : '{action}'");
                 }
+
+                pendingResult?.Finish();
             }
         }
     }

@@ -50,7 +50,7 @@ namespace Podcasts.Droid.Infra
             var offscreenBitmap = Bitmap.CreateBitmap(canvas.Width, canvas.Height, Bitmap.Config.Argb8888);
             var offscreenCanvas = new Canvas(offscreenBitmap);
             base.Draw(offscreenCanvas);
-            if (maskBitmap == null)
+            if (maskBitmap == null || maskBitmap.Width != canvas.Width || maskBitmap.Height != canvas.Height)
             {
                 maskBitmap = CreateMask(canvas.Width, canvas.Height);
             }

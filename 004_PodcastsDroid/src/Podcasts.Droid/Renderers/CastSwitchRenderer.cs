@@ -48,6 +48,7 @@ namespace Podcasts.Droid.Renderers
 
         protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
+            base.OnElementPropertyChanged(sender, e);
             SetColorToThumb();
         }
     }

@@ -56,6 +56,7 @@ public class PodcastSwitchRenderer : SwitchRenderer
 
   protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
   {
+    base.OnElementPropertyChanged(sender, e);
     SetColorToThumb();
   }
 }

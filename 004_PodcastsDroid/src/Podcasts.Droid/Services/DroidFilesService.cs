@@ -91,7 +91,7 @@ namespace Podcasts.Droid.Services
 		{
 			try
 			{
-				var path = GetPotentialLocalPathForFileName(fileName);
+				var path = GetLocalPathForFileName(fileName);
 				File.Delete(path);
 			}
 			catch (Exception ex)
@@ -154,7 +154,7 @@ namespace Podcasts.Droid.Services
 			Java.IO.File[] externalFileDirectories;
 			externalFileDirectories = Application.Context.GetExternalFilesDirs(Android.OS.Environment.DirectoryPodcasts);
 
-			var pathsInternal = externalFileDirectories.Select(s => s.AbsolutePath).ToArray();
+			var pathsInternal = externalFileDirectories.Where(s => s != null).Select(s => s.AbsolutePath).ToArray();
 			var chosenPath = pathsInternal.OrderBy(s => s.IndexOf("emulated", StringComparison.OrdinalIgnoreCase))
 			.FirstOrDefault();
 			return chosenPath;
@@ -203,15 +203,20 @@ namespace Podcasts.Droid.Services
 
 			var name = Path.GetFileName(localFileName);
 			var destination = GetPotentialLocalPathForFileName(name);
-			if (System.IO.File.Exists(destination))
-			{
-				File.Delete(destination);
-			}
-
 			var pathToOldFile = GetPotentialLocalPathForFileName(localFileName);
 			if (!File.Exists(pathToOldFile))
 			{
 				return string.Empty;
+			}
+
+			if (pathToOldFile == destination)
+			{
+				return destination;
+			}
+
+			if (System.IO.File.Exists(destination))
+			{
+				File.Delete(destination);
 			}
 
 			File.Move(pathToOldFile, destination);

@@ -957,7 +957,7 @@ namespace Podcasts.Droid.Services
             CurrentlyPlayingDuration = 0;
             LocalPlayingStatus = PlayingState.Stopped;
 
-            if (_automaticShutdown == AutomaticShutdown.AtPlayqueueEnd && PlayQueue.Count == 0)
+            if ((_automaticShutdown == AutomaticShutdown.AtPlayqueueEnd || _episodesBeforeAutomaticStop > 0) && PlayQueue.Count == 0)
             {
                 SelectAutoShutdown(AutomaticShutdown.None);
             }

@@ -1060,7 +1060,7 @@ namespace Podcasts.Droid.Services
 
                 await mp.SetDataSourceAsync(mediaUrl);
 
-                if (CurrentlyPlaying.Data != item)
+                if (CurrentlyPlaying?.Data != item)
                 {
                     // If current media is no longer the one we want to used. Abort
                     return;
@@ -1081,7 +1081,7 @@ namespace Podcasts.Droid.Services
                     return;
                 }
 
-                if (CurrentlyPlaying.Data != item)
+                if (CurrentlyPlaying?.Data != item)
                 {
                     // If current media is no longer the one we want to used. Abort
                     return;
@@ -1097,7 +1097,7 @@ namespace Podcasts.Droid.Services
 
                 item.Duration = CurrentlyPlayingDuration = duration / 1000;
 
-                if (CurrentlyPlaying.Data != item)
+                if (CurrentlyPlaying?.Data != item)
                 {
                     // If current media is no longer the one we want to used. Abort
                     return;
@@ -1333,6 +1333,7 @@ namespace Podcasts.Droid.Services
                                 return;
                             }
 
+                            IsPausedBecauseOfRecording = false;
                             s.Play();
                         }
                     }
@@ -1377,7 +1378,7 @@ namespace Podcasts.Droid.Services
                 _seekTcs = new TaskCompletionSource<bool>();
 
                 await mediaPlayer.SeekToAsync(posInSec * 1000);
-                await _seekTcs.Task;
+                await Task.WhenAny(_seekTcs.Task, Task.Delay(15000)); // a seek the player never completes does not hold its caller
 
                 if (_targetService?._mediaPlayer == mediaPlayer)
                 {
@@ -1670,7 +1671,7 @@ namespace Podcasts.Droid.Services
                 {
                     if (podcastsDic.TryGetValue(item.PodcastId, out var p))
                     {
-                        await audioService.PlayAsync(new PlayQueueItem(p, item, false));
+                        await audioService.AddToQueueAsync(new PlayQueueItem(p, item, false));
                     }
                 }
 
@@ -1877,7 +1878,7 @@ namespace Podcasts.Droid.Services
                         {
                             var iconUri = Android.Net.Uri.Parse(item.Image600);
 
-                            builder?.SetMediaUri(iconUri);
+                            builder?.SetIconUri(iconUri);
                         }
                         catch
                         { }

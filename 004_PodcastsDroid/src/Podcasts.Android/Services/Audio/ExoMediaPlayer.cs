@@ -53,7 +53,7 @@ namespace Podcasts.Droid.Services.Audio
             get
             {
                 var tcs = new TaskCompletionSource<int>();
-                EnsureCorrectThreadUsed(() => { tcs.SetResult((int)(_mediaPlayer?.CurrentPosition ?? 0)); });
+                EnsureCorrectThreadUsed(() => { tcs.SetResult((int)(_mediaPlayer?.CurrentPosition ?? 0)); }, () => tcs.TrySetResult(0));
                 return tcs.Task;
             }
         }
@@ -63,7 +63,7 @@ namespace Podcasts.Droid.Services.Audio
             get
             {
                 var tcs = new TaskCompletionSource<bool>();
-                EnsureCorrectThreadUsed(() => { tcs.SetResult(_mediaPlayer?.IsPlaying ?? false); });
+                EnsureCorrectThreadUsed(() => { tcs.SetResult(_mediaPlayer?.IsPlaying ?? false); }, () => tcs.TrySetResult(false));
                 return tcs.Task;
             }
         }
@@ -73,7 +73,7 @@ namespace Podcasts.Droid.Services.Audio
             get
             {
                 var tcs = new TaskCompletionSource<int>();
-                EnsureCorrectThreadUsed(() => { tcs.SetResult(_mediaPlayer?.AudioSessionId ?? 0); });
+                EnsureCorrectThreadUsed(() => { tcs.SetResult(_mediaPlayer?.AudioSessionId ?? 0); }, () => tcs.TrySetResult(0));
                 return tcs.Task;
             }
         }
@@ -97,7 +97,7 @@ namespace Podcasts.Droid.Services.Audio
                     {
                         tcs.TrySetResult(0);
                     }
-                });
+                }, () => tcs.TrySetResult(0));
                 return tcs.Task;
             }
         }
@@ -222,6 +222,8 @@ namespace Podcasts.Droid.Services.Audio
             _seekToTaskCompletionSource?.TrySetResult(true);
             var tcs = _seekToTaskCompletionSource = new TaskCompletionSource<bool>();
 
+            var delayTask = Task.Delay(DELAY_MAX_LONG);
+
             EnsureCorrectThreadUsed(() =>
             {
                 try
@@ -231,11 +233,12 @@ namespace Podcasts.Droid.Services.Audio
                 catch (Exception e)
                 {
                     Podcasts.Services.ErrorManagementService.RecordExceptionForAnalytic(e, nameof(ExoMediaPlayer), nameof(SeekToAsync));
+                    tcs.TrySetResult(false);
                 }
             });
 
 
-            return tcs.Task;
+            return Task.WhenAny(delayTask, tcs.Task);
         }
 
         public Task SetSpeedAsync(float playingSpeed)
@@ -345,10 +348,11 @@ namespace Podcasts.Droid.Services.Audio
             });
         }
 
-        private void EnsureCorrectThreadUsed(System.Action action)
+        private void EnsureCorrectThreadUsed(System.Action action, System.Action skipped = null)
         {
             if (_disposed || _released)
             {
+                skipped?.Invoke();
                 return;
             }
 
@@ -356,6 +360,7 @@ namespace Podcasts.Droid.Services.Audio
             {
                 if (_disposed || _released)
                 {
+                    skipped?.Invoke();
                     return;
                 }
 

@@ -41,7 +41,8 @@ namespace Podcasts.Droid.Renderers
 
             if (_inAppPurchaseService.ShouldRemoveAds)
             {
-                Element.IsVisible = false;
+                if (Element is not null)
+                    Element.IsVisible = false;
                 return;
             }
 

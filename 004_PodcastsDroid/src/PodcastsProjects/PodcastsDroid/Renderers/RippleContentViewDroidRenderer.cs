@@ -99,7 +99,7 @@ namespace Podcasts.Droid.Renderers
             ResolveValue();
             SetBackgroundResource(_resolvedValue.ResourceId);
 
-            Context?.SetTheme(Podcasts.Infra.ThemeHelper.SelectedTheme == Podcasts.Services.AvailableTheme.Dark ? Resource.Style.Theme_LightTheme_ActionMode : Resource.Style.Theme_DarkTheme_ActionMode);
+            Context?.SetTheme(Podcasts.Infra.ThemeHelper.SelectedTheme == Podcasts.Services.AvailableTheme.Dark ? Resource.Style.Theme_DarkTheme_ActionMode : Resource.Style.Theme_LightTheme_ActionMode);
         }
 
         private void ResolveValue()

@@ -39,7 +39,7 @@ namespace Podcasts.Droid.Services
             {
                 EpisodeDownloadService episodeDownloadService = EpisodeDownloadService.Instance;
                 var query = new DownloadManager.Query();
-                ICursor cursor = _downloadManager.InvokeQuery(query);
+                using ICursor cursor = _downloadManager.InvokeQuery(query);
                 if (cursor != null && cursor.Count > 0 && cursor.MoveToFirst())
                 {
                     int idColumnIdx = cursor.GetColumnIndex("_id");
@@ -98,7 +98,7 @@ namespace Podcasts.Droid.Services
                         }
 
                         var query = new DownloadManager.Query();
-                        ICursor cursor = _downloadManager.InvokeQuery(query);
+                        using ICursor cursor = _downloadManager.InvokeQuery(query);
                         if (cursor == null || cursor.Count <= 0 || !cursor.MoveToFirst())
                         {
                             return;
@@ -189,7 +189,7 @@ namespace Podcasts.Droid.Services
                 }
 
                 var query = new DownloadManager.Query();
-                ICursor c = downloadManager.InvokeQuery(query);
+                using ICursor c = downloadManager.InvokeQuery(query);
                 if (c == null)
                 {
                     return;

@@ -44,6 +44,7 @@ namespace Podcasts.Droid.Services
             }
         }
         Android.Gms.Cast.Framework.CastContext _previousCastContextInstance;
+        readonly IExecutorService _castContextExecutor = Executors.NewSingleThreadExecutor();
 
         IAudioService _targetService;
         IAudioService TargetService => _targetService ?? (_targetService = ServiceLocatorPodcast.AudioService);
@@ -54,8 +55,8 @@ namespace Podcasts.Droid.Services
 
             try
             {
-                var test = GetSharedInstanceAsync();
                 IsSupported = true;
+                var test = GetSharedInstanceAsync();
                 RaisePropertyChanged(nameof(IsSupported));
             }
             catch (Exception ex)
@@ -120,7 +121,7 @@ namespace Podcasts.Droid.Services
 
             try
             {
-                var task = CastContext.GetSharedInstance(Android.App.Application.Context, Executors.NewSingleThreadExecutor());
+                var task = CastContext.GetSharedInstance(Android.App.Application.Context, _castContextExecutor);
 
                 _previousCastContextInstance = (await task) as CastContext;
                 return _previousCastContextInstance;
