@@ -268,6 +268,11 @@ public class DiscoverTests
             Assert.Equal(50, Rows(details).Count);
             Assert.Equal("Long Archive 03", Rows(details)[^1]);
 
+            SetInCatalogue("1799000002"); // the feed gone for a moment: the next page fails once, then is asked again
+            var toasts = AndroidHost.Toasts.Count;
+            StandInHost.Tap(TestData.Shown(Translations.Global_LoadMoreItems));
+            TestData.Until(() => AndroidHost.Toasts.Skip(toasts).Any(t => t.Text?.Contains(Translations.Global_Toast_GenericContent) == true) && !details.ViewModel.IsLoading);
+            SetInCatalogue("1799000002", "Long Archive", 53);
             StandInHost.Tap(TestData.Shown(Translations.Global_LoadMoreItems));
             TestData.Until(() => details.ViewModel.Episodes.Count == 53);
             Assert.Equal(["Long Archive 02", "Long Archive 01", "Long Archive 00"], Rows(details)[^3..]);
@@ -407,6 +412,8 @@ public class DiscoverTests
         StandInHost.EnterText(StandInHost.Find<SearchBar>()!, "parking");
         TestData.Until(() => Rows(page).Count == 1);
         Assert.Equal(["Monday, March 10"], Rows(page));
+        StandInHost.EnterText(StandInHost.Find<SearchBar>()!, "monday "); // a space typed after the word
+        TestData.Until(() => Rows(page).Count == 2);
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using Android.StandIn;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.StandIn;
+using Podcasts.DataAccess;
 using T = Podcasts.i18n.Translations;
 
 namespace Podcasts.Tests;
@@ -94,6 +96,17 @@ public class DownloadTests : UserTest
         TapItem(list, Row(Knitting));
         Answer(T.Episode_DeleteDownload);
         Until(() => Row(Knitting) < 0 && !File.Exists(knitting) && Shows(Total()));
+
+        new RemovePodcastFromLibraryQuery(Server.FeedUrl(Wkt)).ExecuteAsync().Wait(); // unsubscribed: its download stays, without its podcast
+        Home(1);
+        Touch("PODCASTS");
+        Until(() => Shows(T.Global_GoToDownloadedEpisodePage));
+        Touch(T.Global_GoToDownloadedEpisodePage);
+        Until(() => Find<CollectionView>() is { } shown && shown != list && (list = shown) != null && Row(Films) >= 0);
+        TapItem(list, Row(Films));
+        Answer(T.Episode_Menu_SeeFullDescription);
+        Until(() => PendingDialogs.Any(d => d.Kind == DialogKind.Alert));
+        Assert.Equal($"{Films}\n\nOur favourite rainy-day films", PendingDialogs.First(d => d.Kind == DialogKind.Alert).Message);
     }
 
     [Fact]

@@ -95,7 +95,11 @@ public class SettingsTests
             Toggle("Show downloads as a tab"); // one extra tab at most: the stats one goes
             Assert.Contains(AndroidHost.Toasts, t => t.Text?.Contains(Settings_TooMuchTab) == true);
             Close();
-            Assert.IsType<DownloadedEpisodesPage>(FifthTab());
+            var downloads = (DownloadedEpisodesPage)FifthTab();
+            TestData.Home(4);
+            Assert.False(StandInHost.Back()); // a tab's back key is Android's: no modal page to close
+            TestData.Until(() => !downloads.ViewModel.IsLoading);
+
 
             Open<SettingsPage>("Settings");
             Toggle("Show downloads as a tab");
@@ -246,6 +250,17 @@ public class SettingsTests
         var backup = Shared("Export full backup");
         await new RemovePodcastFromLibraryQuery(kept.FeedUrl).ExecuteAsync();
         var added = await new InsertPodcastInLibraryQuery(new Podcast { FeedUrl = kept.FeedUrl + "?added" }).ExecuteAsync();
+
+        // a file that is not a backup: an error, and the library as it was
+        var notABackup = Path.Combine(TestData.Folder, "notes.ptbackup");
+        File.WriteAllText(notABackup, "not a backup");
+        var toasts = AndroidHost.Toasts.Count;
+        PickFile("Import full backup", 445, notABackup);
+        Dialog(Import_FullConfirmTitle).Answer(Global_Ok);
+        Dialog(Import_FullConfirmAgainTitle).Answer(Global_Ok);
+        TestData.Until(() => AndroidHost.Toasts.Skip(toasts).Any(t => t.Text?.Contains(Global_Toast_GenericContent) == true));
+        StandInHost.WaitIdle();
+        Assert.True(await InLibraryAsync(added.FeedUrl));
 
         PickFile("Import full backup", 445, backup);
         Dialog(Import_FullConfirmTitle).Answer(Global_Ok);

@@ -188,6 +188,11 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
         var episodes = Server.Catalogue.Podcasts.Where(p => p.Id is T or C or L or W or F)
             .SelectMany(p => p.Episodes.Select(e => (Key: G(p.Id, e.Guid), e.Date, Explicit: e.Explicit ?? p.Explicit))).OrderByDescending(e => e.Date).ToList();
         Until(() => Row(episodes[^1].Key) > 0);
+        var toasts = Toasts.Count;
+        TapItem((ListView)Shown("MainListView"), Header(Rows(), episodes[0].Key)); // a day's heading: no episode to act on
+        WaitIdle();
+        Assert.DoesNotContain(Toasts.Skip(toasts), t => t.Text!.StartsWith(Tr.Global_Toast_Error));
+        Assert.Empty(PendingDialogs);
         Assert.Equal(episodes.Select(e => e.Key), Rows().Select(r => r.Key).Intersect(episodes.Select(e => e.Key)));
         foreach (var e in episodes) Assert.StartsWith($"{e.Date.ToString("M").ToUpperInvariant()}, {e.Date.Year} - ", Heading(e.Key));
         Assert.True(Row(G(O, "soq-e1")) < 0); // listened
@@ -233,6 +238,7 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
         SwipeRow(a, SwipeDirection.Right);
         SwipeRow(b, SwipeDirection.Right);
         Until(() => Queued().IndexOf(b) > Queued().IndexOf(a));
+        Assert.StartsWith("How small offices keep", Audio.PlayQueueReadOnly.First(i => i.Data.Id == b).Data.Description); // though the tab's rows come without it
         SelectedLeftSwipeAction = SwipeAction.AfterCurrent;
         SwipeRow(c, SwipeDirection.Right);
         Until(() => Queued().IndexOf(c) < Queued().IndexOf(b)); // next, not last

@@ -126,13 +126,16 @@ public class HomePage : TabbedPage
     {
         base.OnHandlerChanged();
 
-        if (Handler is { VirtualView: null })
+        if (Handler?.VirtualView is null)
         {
             return;
         }
 
         GetNavigationViewFromHandler();
-        RegisterBottomMenuItemClicks();
+        if (_navView is not null)
+        {
+            RegisterBottomMenuItemClicks();
+        }
     }
 
     void GetNavigationViewFromHandler()

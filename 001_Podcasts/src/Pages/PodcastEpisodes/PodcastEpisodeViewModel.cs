@@ -299,15 +299,16 @@ namespace Podcasts.Pages
 
                 try
                 {
-                    var subtitle = Data.Subtitle?.Replace(_Separator + ParentPodcast.Title, string.Empty);
-                    var description = Data.Description?.Replace(_Separator + ParentPodcast.Title, string.Empty);
+                    var parentPodcastTitle = ParentPodcast?.Title ?? string.Empty;
+                    var subtitle = Data.Subtitle?.Replace(_Separator + parentPodcastTitle, string.Empty);
+                    var description = Data.Description?.Replace(_Separator + parentPodcastTitle, string.Empty);
                     var descriptionNew = (string.IsNullOrEmpty(subtitle) ||
                                           string.Equals(subtitle, Data.Title, StringComparison.OrdinalIgnoreCase) ||
-                                          string.Equals(subtitle, ParentPodcast.Title, StringComparison.OrdinalIgnoreCase)
+                                          string.Equals(subtitle, parentPodcastTitle, StringComparison.OrdinalIgnoreCase)
                         ? description
                         : subtitle).RemoveHtml(afterBrNewLine: true);
 
-                    if (descriptionNew == Data.Title || descriptionNew == ParentPodcast.Title)
+                    if (descriptionNew == Data.Title || descriptionNew == parentPodcastTitle)
                     {
                         _descriptionNoHtmlNewLineCache = string.Empty;
                         return _descriptionNoHtmlNewLineCache;
@@ -607,13 +608,14 @@ namespace Podcasts.Pages
 
         internal async Task DownloadAsync(string reason, bool evenMobile = false)
         {
-            if (!(EpisodeDownloadService.Instance.Downloads.Count > 0 && EpisodeDownloadService.Instance.Downloads.Any(dl => dl.TargetEpisode.Guid == Data.Guid)))
+            var alreadyDownloading = EpisodeDownloadService.Instance.Downloads.Count > 0 && EpisodeDownloadService.Instance.Downloads.Any(dl => dl.TargetEpisode.Guid == Data.Guid);
+            if (!alreadyDownloading)
             {
                 ServiceLocatorPodcast.AnalyticsService.TrackAction("episodeAction", "download (reason : " + reason + ")");
             }
 
             CurrentDownload = await EpisodeDownloadService.Instance.StartDownloadAsync(Data, evenMobile);
-            if (SettingsService.AddToPlayQueueDownloadedEpisodes)
+            if (!alreadyDownloading && SettingsService.AddToPlayQueueDownloadedEpisodes)
             {
                 AddToQueueAsync(true);
             }
@@ -696,7 +698,7 @@ namespace Podcasts.Pages
                 return;
             }
 
-            await audioService.AddToQueueAsync(playqueueItem, true);
+            await audioService.AddToQueueAsync(new PlayQueueItem(ParentPodcast, Data, IsDownloaded), true);
             _ = ServiceLocatorPodcast.MessageService.DisplayToastAsync(Translations.CurrentlyPlaying_AddedToPlayqueue);
             if (returnAfter)
             {
@@ -736,6 +738,7 @@ namespace Podcasts.Pages
             }
 
             await FetchDescriptionIfNeededAsync();
+            await FetchParentPodcastIfNeededAsync();
             var audioService = ServiceLocatorPodcast.AudioService;
             ServiceLocatorPodcast.AnalyticsService.TrackAction("episodeAction", "playAfterCurrent");
 
@@ -756,7 +759,11 @@ namespace Podcasts.Pages
             try
             {
                 var query = new GetPodcastEpisodeLocalQuery(Data.Guid);
-                Data = await query.ExecuteAsync();
+                Data = await query.ExecuteAsync() ?? Data;
+                _descriptionNoHtmlCache = _descriptionNoHtmlNewLineCache = _durationAsString = null;
+                _isHtmlDescription = null;
+                RaisePropertyChanged(nameof(DescriptionNoHtml));
+                RaisePropertyChanged(nameof(DurationAsString));
             }
             catch (Exception e)
             {

@@ -152,7 +152,7 @@ public class PlayQueueItemViewModel : BindableBase
 
                     if (toReturn == Data.Title || toReturn == Data.PodcastTitle)
                     {
-                        _descriptionNoHtmlNewLineCache = toReturn;
+                        toReturn = string.Empty;
                     }
                 }
                 catch (Exception ex)

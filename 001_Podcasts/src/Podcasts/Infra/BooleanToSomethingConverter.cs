@@ -10,7 +10,7 @@ public class BooleanToSomethingConverter : IValueConverter
     public object Convert(object value, System.Type targetType, object parameter, CultureInfo culture)
     {
         if (value == null)
-            return false;
+            return IfFalse;
 
         if (!System.Convert.ToBoolean(value.ToString()))
         {

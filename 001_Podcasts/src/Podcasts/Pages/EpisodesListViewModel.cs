@@ -145,7 +145,7 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
                 }
                 if (!_isInit)
                 {
-                    this.IsLoading = IsLoading;
+                    this.IsLoading = true;
                     this.FlattenedItems = new ObservableCollection<EpisodeListFlattenedItem>();
                 }
                 try

@@ -285,7 +285,7 @@ namespace Podcasts.Services
 
                                         if (newEpisodes.Count == 0) { continue; }
 
-                                        content = string.Format(Podcasts.i18n.Translations.Notification_NewEpisodeFound_ContentPluralFormat, count);
+                                        content = string.Format(Podcasts.i18n.Translations.Notification_NewEpisodeFound_ContentPluralFormat, newEpisodes.Count);
                                         content += "\n" + string.Join("\n", newEpisodes.Select(ep => ep.Title));
                                     }
 

@@ -208,7 +208,7 @@ public class SettingsViewModel : BaseViewModel
         ];
 
         BackgroundSyncFrequency myBackgroundSyncFrequency = SettingsService.BackgroundSyncFrequency;
-        SelectedDurationBetween2BackgroundSynchronizations = AvailableBackgroundSyncFrequencies.FirstOrDefault(a => a.Value == myBackgroundSyncFrequency)
+        _SelectedDurationBetween2BackgroundSynchronizations = AvailableBackgroundSyncFrequencies.FirstOrDefault(a => a.Value == myBackgroundSyncFrequency)
                                                              ?? AvailableBackgroundSyncFrequencies.FirstOrDefault();
 
         AvailableStreamingModes =

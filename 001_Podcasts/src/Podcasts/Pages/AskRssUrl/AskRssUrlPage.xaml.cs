@@ -17,6 +17,13 @@ namespace Podcasts.Pages.AskRssUrl
         {
             InitializeComponent();
             _taskCompletionSource = taskCompletionSource;
+
+            UrlInput.Focused += (sender, args) =>
+            {
+                var text = UrlInput.Text;
+                UrlInput.Text = string.Empty;
+                UrlInput.Text = text;
+            };
         }
 
         private void Handle_CloseIconTapped(object sender, EventArgs e)
@@ -43,7 +50,7 @@ namespace Podcasts.Pages.AskRssUrl
                     var userInfo = string.Join(string.Empty, urlLower.Take(urlLower.Length - 1));
                     if (!string.IsNullOrEmpty(userInfo))
                     {
-                        var encoded = Uri.EscapeDataString(userInfo);
+                        var encoded = string.Join(":", userInfo.Split(':', 2).Select(Uri.EscapeDataString)); // user and password each, the colon kept between them
                         urlToCheck = urlToCheck.Replace(userInfo, encoded);
                     }
                 }
@@ -69,14 +76,8 @@ namespace Podcasts.Pages.AskRssUrl
             base.OnAppearing();
             ServiceLocatorPodcast.AnalyticsService.TrackPageView(nameof(AskRssUrlPage));
 
-            UrlInput.Focused += (sender, args) =>
-            {
-                var text = UrlInput.Text;
-                UrlInput.Text = string.Empty;
-                UrlInput.Text = text;
-            };
-
             UrlInput.Focus();
+            UrlInput.TextChanged -= Handle_UrlInputTextChanged;
             UrlInput.TextChanged += Handle_UrlInputTextChanged;
 
             ManageClipboardAsync();

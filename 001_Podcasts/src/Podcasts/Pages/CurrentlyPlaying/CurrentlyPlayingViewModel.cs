@@ -182,6 +182,7 @@ namespace Podcasts.Pages.CurrentlyPlaying
             }
 
             //  set current
+            _selectedPlayingSpeed = null;
             foreach (var ps in playingSpeedChoices)
             {
                 if (System.Math.Abs(ps.Value - SettingsService.PlayingSpeed) < 0.001f)

@@ -77,7 +77,7 @@ namespace Podcasts.Pages.DownloadedEpisodes
                 _initCancellationTokenSource?.Cancel();
                 _initCancellationTokenSource = new CancellationTokenSource();
                 // We don't refresh all episodes, just their size and the total size
-                ComputeSizesAndSortDisplayedItemsAsync(DownloadedEpisodes, _initCancellationTokenSource.Token);
+                await ComputeSizesAndSortDisplayedItemsAsync(DownloadedEpisodes, _initCancellationTokenSource.Token);
             }
         }
 
@@ -132,7 +132,7 @@ namespace Podcasts.Pages.DownloadedEpisodes
                         DownloadedEpisodes.ReplaceBy(query2.OrderByDescending(ep => ep.Data.Date).ThenBy(ep => ep.Data.Title));
                         IsEmpty = DownloadedEpisodes == null || !DownloadedEpisodes.Any();
 
-                        ComputeSizesAndSortDisplayedItemsAsync(DownloadedEpisodes, _initCancellationTokenSource.Token);
+                        await ComputeSizesAndSortDisplayedItemsAsync(DownloadedEpisodes, _initCancellationTokenSource.Token);
                         _isInit = true;
                     });
                 }

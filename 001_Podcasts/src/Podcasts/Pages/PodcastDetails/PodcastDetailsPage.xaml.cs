@@ -658,13 +658,13 @@ public partial class PodcastDetailsPage : ContentPage
 		}
 	}
 
-	private void SwipeWrapper_Tapped(object sender, object a)
+	private async void SwipeWrapper_Tapped(object sender, object a)
 	{
 		var episode = (sender as Element)?.BindingContext as PodcastEpisodeViewModel;
 
 		try
 		{
-			episode?.PlayAsync(false);
+			await (episode?.PlayAsync(false) ?? Task.CompletedTask);
 		}
 		catch (Exception ex)
 		{

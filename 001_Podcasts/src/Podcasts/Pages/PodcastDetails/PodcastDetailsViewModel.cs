@@ -257,6 +257,7 @@ public class PodcastDetailsViewModel : BaseViewModel, ISelectedEpisodeHolder
             }
             catch (Exception ex)
             {
+                _pageNumber--; // the page is asked again next time
                 ErrorManagementService.DisplayErrorAsync(ex);
             }
             finally

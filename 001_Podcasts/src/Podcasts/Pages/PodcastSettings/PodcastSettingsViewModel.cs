@@ -24,6 +24,7 @@ public partial class PodcastSettingsPage
 
         ViewModel.AnalyticService.TrackPageView(nameof(PodcastSettingsPage));
 
+        AutoSkipSecondsAtStartEntry.TextChanged -= OnAutoSkipSecondsAtStartEntryTextChanged;
         AutoSkipSecondsAtStartEntry.TextChanged += OnAutoSkipSecondsAtStartEntryTextChanged;
     }
 
@@ -34,7 +35,7 @@ public partial class PodcastSettingsPage
 
     protected override bool OnBackButtonPressed()
     {
-        ExitPageAsync();
+        ExitPageAsync().FireAndForgetSafeAsync(_ => ViewModel.IsLoading = false);
 
         return true;
     }
@@ -53,7 +54,7 @@ public partial class PodcastSettingsPage
 
     void Handle_CloseIconTapped(object sender, EventArgs e)
     {
-        ExitPageAsync();
+        ExitPageAsync().FireAndForgetSafeAsync(_ => ViewModel.IsLoading = false);
     }
 
     void Handle_ResetTapped(object sender, EventArgs e)

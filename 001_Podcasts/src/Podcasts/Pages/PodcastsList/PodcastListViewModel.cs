@@ -244,7 +244,7 @@ public class PodcastListViewModel : BaseViewModel
             var sortedResultsList = sortedResult.ToList();
             groupToDisplay = sortedResultsList.GroupBy(vm => 
                     SettingsService.PutPausedPodcastsInASeparateGroup == false ? $"HasNextEpisode={vm.Data.HasNextEpisode}" : vm.Data.IsSynchronizationPaused ? "IsSynchronizationPaused" : $"HasNextEpisode={vm.Data.HasNextEpisode}")
-                .Select((g, index) =>
+                .Select(g =>
                 {
                     var first = g.First();
                     var count = g.Count();
@@ -261,8 +261,9 @@ public class PodcastListViewModel : BaseViewModel
                     {
                         labelFormat =  count > 1 ? Translations.PodcastList_WithNextEpisodeGroupLabelFormatlural : Translations.PodcastList_WithNextEpisodeGroupLabelFormat;
                     }
-                    return new PodcastGroup(g) { Heading = string.Format(labelFormat, count, count > 1 ? "S" : string.Empty), IsNotFirstGroup = index > 0 };
+                    return new PodcastGroup(g) { Heading = string.Format(labelFormat, count, count > 1 ? "S" : string.Empty) };
             }).OrderByDescending(v => v.First().Data.HasNextEpisode).ThenByDescending(v => v.First().Data.IsSynchronizationPaused == false).ToList();
+            groupToDisplay.ForEach(g => g.IsNotFirstGroup = g != groupToDisplay[0]);
 
             //this is the moment where we deal with the ad group
             var displayAd = groupToDisplay.Count >= 1 && sortedResultsList.Count >= 3 && ServiceLocatorPodcast.InAppPurchaseService.ShouldRemoveAds == false;
@@ -288,7 +289,7 @@ public class PodcastListViewModel : BaseViewModel
 
     internal async Task ApplySortAsync(PodcastsSortChoice sortChoice)
     {
-        var doWeForceRefresh = SettingsService.SelectedPodcastsSortChoice is PodcastsSortChoice.LastListenedEpisodeAsc  or PodcastsSortChoice.LastListenedEpisodeDsc;
+        var doWeForceRefresh = sortChoice is PodcastsSortChoice.LastListenedEpisodeAsc  or PodcastsSortChoice.LastListenedEpisodeDsc;
         SettingsService.SelectedPodcastsSortChoice = sortChoice;
 
         await InitAsync(forceRefresh: doWeForceRefresh);

@@ -140,7 +140,7 @@ public class SearchInPodcastViewModel : BaseViewModel
             if (token.IsCancellationRequested)
                 return;
             
-            if (toSearch != _searchedText)
+            if (toSearch != _searchedText?.Trim())
                 return;
             
             IsLoading = true;

@@ -495,12 +495,12 @@ public partial class SettingsPage
         }
     }
 
-    private void Handle_ExportOpmlClicked(object? sender, EventArgs e)
+    private async void Handle_ExportOpmlClicked(object? sender, EventArgs e)
     {
         try
         {
             ViewModel.IsLoading = true;
-            ServiceLocatorPodcast.BackupAndRestoreService.ExportOpmlAsync();
+            await ServiceLocatorPodcast.BackupAndRestoreService.ExportOpmlAsync();
         }
         catch (Exception ex)
         {
@@ -513,13 +513,13 @@ public partial class SettingsPage
         }
     }
 
-    private void Handle_ImportOpmlClicked(object? sender, EventArgs e)
+    private async void Handle_ImportOpmlClicked(object? sender, EventArgs e)
     {
         try
         {
             //On some device the user close the file picking UI after opening it : the loading is then never cancelled
             ViewModel.IsLoading = true;
-            ServiceLocatorPodcast.BackupAndRestoreService.ImportOpmlBackupAsync();
+            await ServiceLocatorPodcast.BackupAndRestoreService.ImportOpmlBackupAsync();
         }
         catch (Exception ex)
         {
@@ -532,12 +532,12 @@ public partial class SettingsPage
         }
     }
 
-    private void Handle_ExportFullClicked(object? sender, EventArgs e)
+    private async void Handle_ExportFullClicked(object? sender, EventArgs e)
     {
         try
         {
             ViewModel.IsLoading = true;
-            ServiceLocatorPodcast.BackupAndRestoreService.ExportFullBackupAsync();
+            await ServiceLocatorPodcast.BackupAndRestoreService.ExportFullBackupAsync();
         }
         catch (Exception ex)
         {
@@ -550,13 +550,13 @@ public partial class SettingsPage
         }
     }
 
-    private void Handle_ImportFullClicked(object? sender, EventArgs e)
+    private async void Handle_ImportFullClicked(object? sender, EventArgs e)
     {
         try
         {
             //On some device the user close the file picking UI after opening it : the loading is then never cancelled
             ViewModel.IsLoading = true;
-            ServiceLocatorPodcast.BackupAndRestoreService.ImportFullBackupAsync();
+            await ServiceLocatorPodcast.BackupAndRestoreService.ImportFullBackupAsync();
         }
         catch (Exception ex)
         {

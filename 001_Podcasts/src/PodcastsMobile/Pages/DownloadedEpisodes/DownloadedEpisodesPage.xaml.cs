@@ -95,15 +95,15 @@ public partial class DownloadedEpisodesPage : ContentPage, IPodcastPage
             }
             else if (result == Translations.Episode_AddToQueue)
             {
-                episode.AddToQueueAsync();
+                await episode.AddToQueueAsync();
             }
             else if (result == Translations.Episode_RemoveFromQueue)
             {
-                episode.RemoveFromPlayQueueAsync();
+                await episode.RemoveFromPlayQueueAsync();
             }
             else if (result == Translations.Episode_Download)
             {
-                episode.DownloadAsync(reason: "asked from download page");
+                await episode.DownloadAsync(reason: "asked from download page");
             }
             else if (result == Translations.Episode_DeleteDownload)
             {
@@ -117,7 +117,7 @@ public partial class DownloadedEpisodesPage : ContentPage, IPodcastPage
             }
             else if (result == Translations.Episode_PlayAfterCurrent)
             {
-                episode.PlayAfterCurrentAsync();
+                await episode.PlayAfterCurrentAsync();
             }
             else if (result == Translations.Episode_Menu_SeeFullDescription)
             {
@@ -128,7 +128,7 @@ public partial class DownloadedEpisodesPage : ContentPage, IPodcastPage
                 }
                 else
                 {
-                    await DisplayAlert(episode.ParentPodcast.Title,
+                    await DisplayAlert(episode.ParentPodcast?.Title,
                         $"{episode.Data.Title}\n\n{episode.DescriptionNoHtmlNewLineCache}",
                         Translations.Global_Ok);
                 }
@@ -143,6 +143,11 @@ public partial class DownloadedEpisodesPage : ContentPage, IPodcastPage
 
     protected override bool OnBackButtonPressed()
     {
+        if (SettingsService.DisplayDownloadedPageAsATab)
+        {
+            return base.OnBackButtonPressed(); // a tab: no modal page to close
+        }
+
         ExitPage();
         return true;
     }

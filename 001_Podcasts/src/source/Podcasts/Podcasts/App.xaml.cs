@@ -300,10 +300,21 @@ public class App : Application
                         if (File.Exists(dbWalPath))
                             File.Delete(dbWalPath);
 
-                        using (FileStream dbStream = File.Open(dbPath, FileMode.Create))
+                        try
                         {
-                            stream.CopyTo(dbStream);
-                            await dbStream.FlushAsync();
+                            using (FileStream dbStream = File.Open(dbPath, FileMode.Create))
+                            {
+                                stream.CopyTo(dbStream);
+                                await dbStream.FlushAsync();
+                            }
+                        }
+                        catch
+                        {
+                            // not a backup (or a broken one): the library as it was
+                            await StandardQueryBase.CloseConnectionAsync();
+                            File.Delete(dbPath);
+                            File.Move(oldPath, dbPath);
+                            throw;
                         }
                     }
                 }
@@ -340,6 +351,7 @@ public class App : Application
         }
         catch (Exception ex)
         {
+            _InitTcs.TrySetResult(false);
             ErrorManagementService.RecordExceptionForAnalytic(ex, nameof(Application), nameof(InitAsync));
         }
     }

@@ -154,6 +154,11 @@ public partial class EpisodesListPage : IPodcastPage
 
         ((ListView)sender).SelectedItem = null; //https://stackoverflow.com/questions/24670530/listview-in-xamarin-forms-hiding-text-underneath-when-pressed
         EpisodeListFlattenedItem? item = e.Item as EpisodeListFlattenedItem;
+        if (item is null || !item.IsEpisode)
+        {
+            return;
+        }
+
         MoreActionForEpisodeAsync(item).FireAndForgetSafeAsync();
     }
 
@@ -287,7 +292,7 @@ public partial class EpisodesListPage : IPodcastPage
             else if (action == i18n.Translations.Episode_ForceDownloadOnMobile)
             {
                 parameter.CancelDownload(true);
-                parameter.DownloadAsync("asked from podcast details page (forced download on mobile)", true);
+                await parameter.DownloadAsync("asked from podcast details page (forced download on mobile)", true);
             }
             else if (action == i18n.Translations.Episode_DeleteDownload)
             {

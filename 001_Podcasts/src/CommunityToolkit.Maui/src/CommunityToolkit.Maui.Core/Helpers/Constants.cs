@@ -140,7 +140,7 @@ public static class Constants
         new()
         {
             Code = "CG",
-            Country = "Democratic Republic of the Congo"
+            Country = "Republic of the Congo"
         },
         new()
         {

@@ -23,6 +23,8 @@ namespace Podcasts
             base.OnAppearing();
             ServiceLocatorPodcast.AnalyticsService.TrackPageView(nameof(ChangelogPage));
 
+            ChangeLogItemsContainer.Children.Clear();
+
             ChangeLogItemsContainer.Children.Add(new Label()
             {
                 Text = $"You are using version {AppInfo.Version} - {AppInfo.BuildString}.",
