@@ -45,7 +45,7 @@ public class GetEpisodesListQuery : StandardQueryBase<List<PodcastEpisode>>
         var request = new HttpRequestMessage(HttpMethod.Get, feedUri.Uri.GetComponents(UriComponents.AbsoluteUri & ~UriComponents.UserInfo, UriFormat.UriEscaped));
         if (!string.IsNullOrEmpty(feedUri.UserName))
         {
-            // the user info as a whole: AskRssUrlPage escapes it at once (user%3Apassword), the credentials prompt part by part
+            // the user info as a whole: user:password escaped part by part (AskRssUrlPage, the credentials prompt), or user%3Apassword of older entries
             var credentials = Uri.UnescapeDataString(feedUri.Uri.UserInfo);
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)));
         }

@@ -312,8 +312,8 @@ public class App : Application
                         {
                             // not a backup (or a broken one): the library as it was
                             await StandardQueryBase.CloseConnectionAsync();
-                            File.Delete(dbPath);
-                            File.Move(oldPath, dbPath);
+                            File.Move(oldPath, dbPath, true);
+                            await StandardQueryBase.CloseConnectionAsync(); // a query run meanwhile may have opened the file that was no backup
                             throw;
                         }
                     }
