@@ -369,6 +369,8 @@ public class PlaybackTests : UserTest
         // nothing found in the library (the latest episode is of a podcast only looked at), nothing queued: the library's
         // latest episode plays, the next ones queued after it; so for a search of the phone and one of Android Auto
         Open("1700000003", subscribe: false);
+        foreach (var p in (await new GetAllPodcastLocalQuery().ExecuteAsync()).Where(p => !p.FeedUrl.StartsWith(Server.BaseUrl)))
+            await new RemovePodcastFromLibraryQuery(p.FeedUrl).ExecuteAsync(); // other tests' podcasts: their episodes are newer, and no server has them
         var latest = (await new GetAllEpisodesListLocalQuery(true).ExecuteAsync()).Take(10).Select(e => e.Title).ToArray();
         foreach (var search in new Action[] { () => NewIntent(new Intent("android.media.action.MEDIA_PLAY_FROM_SEARCH").PutExtra("query", "zzz")),
             () => Run(() => MediaSessionCallback!.OnPlayFromSearch("zzz", null)) })
