@@ -121,7 +121,11 @@ namespace Podcasts.DataAccess.Infra
             var connection = _SqLiteAsyncConnection;
             _SqLiteAsyncConnection = null;
             if (connection != null)
-                await connection.CloseAsync();
+                await Task.Run(() =>
+                {
+                    using (connection.GetConnection().Lock()) // no query halfway: closed under one, it would hold the -wal and -shm files until it ends
+                        connection.CloseAsync().Wait();
+                });
         }
 
         public static void ClearMemoryCacheForQueryType<T>()
