@@ -172,6 +172,7 @@ public class DiscoverTests
 
         // subscribed from its page, the row still reads Subscribe: a swipe does so, and the row reads Unsubscribe
         TapRow("Field Notes on Science");
+        Details("Field Notes on Science"); // its page shown, not the row's swipe item of the same text
         StandInHost.Tap(TestData.Shown(Translations.Podcast_Subscribe));
         TestData.Until(() => StandInHost.FindByText(Translations.Podcast_Unsubscribe) is not null);
         StandInHost.Back();
