@@ -311,7 +311,6 @@ public class App : Application
                         catch
                         {
                             // not a backup (or a broken one): the library as it was
-                            await StandardQueryBase.CloseConnectionAsync();
                             File.Move(oldPath, dbPath, true);
                             await StandardQueryBase.CloseConnectionAsync(); // a query run meanwhile may have opened the file that was no backup
                             throw;
