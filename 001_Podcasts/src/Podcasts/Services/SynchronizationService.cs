@@ -493,7 +493,7 @@ namespace Podcasts.Services
                 {
                     var q = new GetEpisodesListQuery(p, localPodcastSettings.SortChoice, 0, 50, logger, needAFullRefresh)
                     {
-                        NoNeedToDezerializeOnASeparateThread = true, // to display information before the treatment is completelly finished
+                        NoNeedToDeserializeOnASeparateThread = true, // to display information before the treatment is completelly finished
                         DisableReadFromCache = true,
                         DisableMemoryCache = true,
                         ResultWillBeIgnored = true

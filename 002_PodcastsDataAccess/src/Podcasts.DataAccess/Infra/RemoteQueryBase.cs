@@ -21,8 +21,7 @@ namespace Podcasts.DataAccess.Infra
     {
         private static int _HowMuchHttpClientCreated = 0;
 
-        internal static Func<HttpMessageHandler> QueryHandlerBuilder { get => HttpMessageHandlerProvider; set => HttpMessageHandlerProvider = value; }
-        internal static Func<HttpMessageHandler> HttpMessageHandlerProvider = null;
+        internal static Func<HttpMessageHandler> QueryHandlerBuilder { get; set; }
 
         /// <summary>
         /// Makes concurrent requests wait until the first request has been sent. 
@@ -41,7 +40,7 @@ namespace Podcasts.DataAccess.Infra
         };
         private static readonly object _Locker = new object();
         protected bool DumpAnswer { get; set; }
-        public bool NoNeedToDezerializeOnASeparateThread { get; set; }
+        public bool NoNeedToDeserializeOnASeparateThread { get; set; }
         
         /// <summary>
         /// Parameters to define before calling the Execute function
@@ -227,7 +226,7 @@ namespace Podcasts.DataAccess.Infra
                 cancelToken.ThrowIfCancellationRequested();
                 
                 T result;
-                if (NoNeedToDezerializeOnASeparateThread)
+                if (NoNeedToDeserializeOnASeparateThread)
                 {
                     result = await DeserializeAnswerAsync<T>(response).ConfigureAwait( false );
                 }

@@ -69,9 +69,9 @@ namespace Podcasts.DataAccess.Infra
 			}
 		}
 
-		protected Dictionary<string, object> GetInMemoryCacheForQuery(Type tye)
+		protected Dictionary<string, object> GetInMemoryCacheForQuery(Type type)
 		{
-			var queryName = tye.Name;
+			var queryName = type.Name;
 			lock (InMemoryCaches)
 			{
 				if (InMemoryCaches.TryGetValue(queryName, out var res))
@@ -85,7 +85,7 @@ namespace Podcasts.DataAccess.Infra
 
 		public static void SetAppValues(string path, Func<HttpMessageHandler> httpMessageHandlerProvider)
 		{
-			RemoteQueryBase.HttpMessageHandlerProvider = httpMessageHandlerProvider;
+			RemoteQueryBase.QueryHandlerBuilder = httpMessageHandlerProvider;
 			DbPath = path;
         }
 
@@ -336,7 +336,7 @@ namespace Podcasts.DataAccess.Infra
             var connection = DbConnectionAsync;
 
             var hashDict = (await new GetAllPodcastLocalQuery().ExecuteAsync()).ToDictionary(k => k.Id, k => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(k.Id)));
-            using (var peee = new Helpers.Helpers.PerfMonitor("Update "))
+            using (var perfMon = new Helpers.Helpers.PerfMonitor("Update "))
             {
                 foreach (var podcastIdHash in hashDict)
                 {
@@ -347,7 +347,7 @@ namespace Podcasts.DataAccess.Infra
                     await connection.ExecuteScalarAsync<string>("UPDATE SeenEpisode SET Guid = ?||Guid WHERE PodcastId=? AND NOT EXISTS (SELECT 1 FROM SeenEpisode AS c WHERE c.Guid = ?|| SeenEpisode.Guid)", prefix, podcastIdHash.Key, prefix).ConfigureAwait(false);
                     await connection.ExecuteScalarAsync<string>("UPDATE PlayQueueItem SET Id = ?||Id WHERE PodcastId=? AND NOT EXISTS (SELECT 1 FROM PlayQueueItem AS c WHERE c.Id = ?|| PlayQueueItem.Id)", prefix, podcastIdHash.Key, prefix).ConfigureAwait(false);
 
-                    peee.TraceSinceLast($"UPDATED {podcastIdHash}");
+                    perfMon.TraceSinceLast($"UPDATED {podcastIdHash}");
                 }
             }
         }

@@ -103,10 +103,10 @@ namespace Podcasts.Pages.DownloadedEpisodes
 
                     await Task.Run(async () =>
                     {
-                        var query = new GetDownloadedEpisodesQuery { NoNeedToDezerializeOnASeparateThread = true };
+                        var query = new GetDownloadedEpisodesQuery { NoNeedToDeserializeOnASeparateThread = true };
                         var episodes = await query.ExecuteAsync();
 
-                        var queryLocalPodcast = new GetAllPodcastLocalQuery { NoNeedToDezerializeOnASeparateThread = true };
+                        var queryLocalPodcast = new GetAllPodcastLocalQuery { NoNeedToDeserializeOnASeparateThread = true };
                         var podcasts = await queryLocalPodcast.ExecuteAsync();
 
                         // Get all current and remaining downloads without their equivalent downloaded episodes in database
