@@ -26,13 +26,13 @@ public class GetPodcastEpisodeUrlFromItunesQuery : RemoteQueryBase
 	{
 		var url = "https://podcasts.apple.com/fr/podcast/" + _podcastId + "?uo=4";
 
-		var request = await CreateHttpClientAsync();
+		var httpClient = await CreateHttpClientAsync();
 
 		// mimic iTunes/12.8.0 to receive the mp3 from itunes on android
-		request.DefaultRequestHeaders.UserAgent.Clear();
-		request.DefaultRequestHeaders.UserAgent.ParseAdd("iTunes/12.8.0");
+		httpClient.DefaultRequestHeaders.UserAgent.Clear();
+		httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("iTunes/12.8.0");
 
-		using var response = await request.GetAsync(new Uri(url), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+		using var response = await httpClient.GetAsync(new Uri(url), HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
 
 		if (response.StatusCode != HttpStatusCode.Redirect)
 			response.EnsureSuccessStatusCode();
@@ -68,9 +68,9 @@ public class GetPodcastEpisodeUrlFromItunesQuery : RemoteQueryBase
 		if (endIndex < 0)
 			throw new NotFoundException("episode not found in XML");
 		
-		var url2 = answer.Substring(startIndex, endIndex - startIndex);
-		if (!Uri.IsWellFormedUriString(url2, UriKind.RelativeOrAbsolute))
+		var episodeUrl = answer.Substring(startIndex, endIndex - startIndex);
+		if (!Uri.IsWellFormedUriString(episodeUrl, UriKind.RelativeOrAbsolute))
 			throw new NotFoundException("episode not found in XML - now well formed URI");
-		return url2;
+		return episodeUrl;
 	}
 }

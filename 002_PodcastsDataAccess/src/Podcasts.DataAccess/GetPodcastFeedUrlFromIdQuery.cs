@@ -89,13 +89,13 @@ public class GetPodcastFeedUrlFromIdQuery : RemoteQueryBase
         return new List<Podcast>() { new Podcast() { FeedUrl = url } };
     }
 
-    internal class NewItutneResultDTO
+    internal class NewItunesResultDTO
     {
         public string feedUrl { get; set; } = default!;
     }
 
     internal class NewResultDTO
     {
-        public NewItutneResultDTO[] results { get; set; } = default!;
+        public NewItunesResultDTO[] results { get; set; } = default!;
     }
 }

@@ -12,7 +12,7 @@ namespace Podcasts.DataAccess;
 
 public class GetTopPodcastInGenreQuery : StandardQueryBase<List<Podcast>>
 {
-    public static readonly Dictionary<int, string> KnowTopGenresIds =
+    public static readonly Dictionary<int, string> KnownTopGenresIds =
         new()
         {
             { 1489, "News & Politics" },
@@ -36,9 +36,9 @@ public class GetTopPodcastInGenreQuery : StandardQueryBase<List<Podcast>>
             { 1488, "True Crime" },
         };
 
-    public static readonly List<KeyValuePair<int, string>> KnowTopGenresIdsList =
-        KnowTopGenresIds.ToList();
-    public static Dictionary<int, string> KnowGenresIds =
+    public static readonly List<KeyValuePair<int, string>> KnownTopGenresIdsList =
+        KnownTopGenresIds.ToList();
+    public static Dictionary<int, string> KnownGenresIds =
         new()
         {
             // 1306: "Food" n'a pas de sous menu

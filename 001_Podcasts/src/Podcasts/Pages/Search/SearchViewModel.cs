@@ -25,7 +25,7 @@ public class SearchViewModel : BaseViewModel
     /// <summary>
     /// The genres of the store's top lists, named from the Genres resources
     /// </summary>
-    public List<KeyValuePair<int, string>> Genres { get; } = GetTopPodcastInGenreQuery.KnowTopGenresIdsList
+    public List<KeyValuePair<int, string>> Genres { get; } = GetTopPodcastInGenreQuery.KnownTopGenresIdsList
         .Select(g => new KeyValuePair<int, string>(g.Key, i18n.Genres.ResourceManager.GetString(g.Value.Replace(" & ", "_")) ?? g.Value))
         .ToList();
 
