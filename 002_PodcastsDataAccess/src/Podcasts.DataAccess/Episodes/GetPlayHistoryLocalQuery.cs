@@ -23,7 +23,7 @@ public class GetPlayHistoryLocalQuery : LocalQuery<List<PodcastEpisode>>
         var origin = string.Empty;
         if (_listenedOrigin != null)
         {
-            origin = _listenedOrigin == default(ListenedOrigin)
+            origin = _listenedOrigin == ListenedOrigin.Unknown
                 ? $" WHERE se.Origin={(int)_listenedOrigin.Value} OR se.Origin IS NULL "
                 : $" WHERE se.Origin={(int)_listenedOrigin.Value} ";
         }

@@ -24,15 +24,15 @@ public class SetAllEpisodesOfPodcastAsListenedQuery : LocalQuery<OperationResult
 
     protected override async Task<OperationResult> ExecuteLocalAsync()
     {
-        var ALL = "SELECT Guid FROM PodcastEpisode WHERE PodcastId=?";
+        var allEpisodesSql = "SELECT Guid FROM PodcastEpisode WHERE PodcastId=?";
         if (_untilDate.HasValue)
         {
-            ALL += $" AND Date <= {_untilDate.Value.Ticks}";
+            allEpisodesSql += $" AND Date <= {_untilDate.Value.Ticks}";
         }
 
-        ALL += " order by Date desc";
+        allEpisodesSql += " order by Date desc";
 
-        var allEpisodeIds = await DbConnectionAsync.QueryAsync<PodcastEpisodeId>(ALL, _podcastId).ConfigureAwait(false);
+        var allEpisodeIds = await DbConnectionAsync.QueryAsync<PodcastEpisodeId>(allEpisodesSql, _podcastId).ConfigureAwait(false);
 
         var seenEpisodes = await
             (from se in DbConnectionAsync.Table<SeenEpisode>()
@@ -54,9 +54,9 @@ public class SetAllEpisodesOfPodcastAsListenedQuery : LocalQuery<OperationResult
         if (!_includeTheOneInThePlayQueue)
         {
             var playqueueitems = await DbConnectionAsync.Table<PlayQueueItem>().Where(pi => pi.PodcastId == _podcastId).ToListAsync().ConfigureAwait(false);
-            foreach (var playqueItem in playqueueitems)
+            foreach (var playQueueItem in playqueueitems)
             {
-                var index = finalSet.FindIndex(ep => ep.Guid == playqueItem.Id);
+                var index = finalSet.FindIndex(ep => ep.Guid == playQueueItem.Id);
                 if (index >= 0)
                 {
                     finalSet.RemoveAt(index);

@@ -35,6 +35,6 @@ public class GetAllEpisodesListLocalQuery : LocalQuery<List<PodcastEpisodeWithou
             query = await DbConnectionAsync.QueryAsync<PodcastEpisodeWithoutDescription>(q2);
         }
 
-        return query.Cast<PodcastEpisodeWithoutDescription>().ToList();
+        return query.ToList();
     }
 }

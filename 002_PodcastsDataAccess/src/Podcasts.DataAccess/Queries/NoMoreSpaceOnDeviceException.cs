@@ -4,7 +4,7 @@ namespace Podcasts.DataAccess;
 
 public class NoMoreSpaceOnDeviceException : Exception
 {
-    public NoMoreSpaceOnDeviceException(string messsage, Exception innerException) : base(messsage, innerException)
+    public NoMoreSpaceOnDeviceException(string message, Exception innerException) : base(message, innerException)
     {
 
     }

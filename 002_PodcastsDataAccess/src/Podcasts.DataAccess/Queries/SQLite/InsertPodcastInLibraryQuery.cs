@@ -20,9 +20,9 @@ public class InsertPodcastInLibraryQuery : LocalQuery<Podcast>
 
     protected override async Task<Podcast> ExecuteLocalAsync()
     {
-        var val = await DbConnectionAsync.Table<Podcast>().Where(p => p.FeedUrl == _podcast.FeedUrl).FirstOrDefaultAsync().ConfigureAwait(false);
+        var existingPodcast = await DbConnectionAsync.Table<Podcast>().Where(p => p.FeedUrl == _podcast.FeedUrl).FirstOrDefaultAsync().ConfigureAwait(false);
 
-        if (val == null)
+        if (existingPodcast == null)
         {
             await DbConnectionAsync.InsertAsync(_podcast).ConfigureAwait(false);
         }

@@ -20,11 +20,11 @@ public class RemovePodcastFromLibraryQuery : LocalQuery<OperationResult>
 
     protected override async Task<OperationResult> ExecuteLocalAsync()
     {
-        Podcast val = await DbConnectionAsync.Table<Podcast>().Where(p => p.FeedUrl == _feedUrl).FirstOrDefaultAsync().ConfigureAwait(false);
+        Podcast podcast = await DbConnectionAsync.Table<Podcast>().Where(p => p.FeedUrl == _feedUrl).FirstOrDefaultAsync().ConfigureAwait(false);
 
-        if (val != null)
+        if (podcast != null)
         {
-            await DbConnectionAsync.DeleteAsync(val).ConfigureAwait(false);
+            await DbConnectionAsync.DeleteAsync(podcast).ConfigureAwait(false);
 
             return OperationResult.True;
         }
