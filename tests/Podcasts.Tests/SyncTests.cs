@@ -372,7 +372,7 @@ public class SyncTests : IClassFixture<SyncLibrary>, IAsyncLifetime
         var single = Notified("Circuits & Coffee", NewEpisode("Solo circuit"));
         Assert.Equal(Tr.EpisodeNotification_PlayAfterCurrent, single.Actions[1]);
         PressNotificationAction(single.Id, 2);
-        await UntilAsync(async () => (await Db.FindAsync<SeenEpisode>(solo))?.Origin == ListenedOrigin.App);
+        await UntilAsync(async () => (await Db.FindAsync<SeenEpisode>(solo))?.Origin == ListenedOrigin.User);
         Assert.DoesNotContain(Notifications, n => n.Title is "Weekend Kitchen Table" or "Laugh Track Lounge");
     }
 

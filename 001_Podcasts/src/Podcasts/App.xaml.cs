@@ -216,7 +216,7 @@ public class App : Application
                     try
                     {
                         await new InsertPodcastInLibraryQuery(podcast).ExecuteAsync();
-                        await new GetEpisodesListQuery(podcast, EpisodesSortChoice.DESC).ExecuteAsync();
+                        await new GetEpisodesListQuery(podcast, EpisodesSortChoice.DateDsc).ExecuteAsync();
 
                         SettingsService.HowMuchPodcast = (await new CreateInfoOnHomeQuery().ExecuteAsync()).Count;
                         Mediator.RaiseRefreshNeeded();

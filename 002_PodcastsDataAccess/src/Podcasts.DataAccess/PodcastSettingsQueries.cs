@@ -24,7 +24,7 @@ public class GetOrCreatePodcastSettingsLocalQuery : LocalQuery<PodcastSettings>
 
 	public static PodcastSettings GenerateDefaultSettings(string podcastId)
 	{
-		return new PodcastSettings { SortChoice = EpisodesSortChoice.FollowNewEpisodes, Id = podcastId };
+		return new PodcastSettings { SortChoice = EpisodesSortChoice.DateDsc, Id = podcastId };
 	}
 }
 

@@ -589,7 +589,7 @@ namespace Podcasts.Droid
 
                     var topEpisodes = await new GetEpisodesListQuery(
                         podcast, 
-                        EpisodesSortChoice.EpisodeReleaseDateDescending, 
+                        EpisodesSortChoice.DateDsc, 
                         0, 
                         20).ExecuteAsync();
 

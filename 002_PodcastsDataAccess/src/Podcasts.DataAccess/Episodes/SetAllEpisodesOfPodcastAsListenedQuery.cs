@@ -42,7 +42,7 @@ public class SetAllEpisodesOfPodcastAsListenedQuery : LocalQuery<OperationResult
 
         var set = allEpisodeIds
             .Where(ep => seenEpisodes.All(se => se.Guid != ep.Guid))
-            .Select(ep => new SeenEpisode(ep.Guid, _podcastId, ListenedOrigin.SetManually));
+            .Select(ep => new SeenEpisode(ep.Guid, _podcastId, ListenedOrigin.User));
 
         var finalSet = set.ToList();
 

@@ -32,7 +32,7 @@ namespace Podcasts.DataAccess
         {
             return new PodcastSettings()
             {
-                SortChoice = EpisodesSortChoice.Date,
+                SortChoice = EpisodesSortChoice.DateDsc,
                 Id = podcastId
             };
         }

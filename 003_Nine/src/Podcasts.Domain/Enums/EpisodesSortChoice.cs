@@ -8,17 +8,5 @@ namespace Podcasts.Domain.Enums
         DurationDsc,
         NameAsc,
         NameDsc,
-        // Other names of the same choices (values are stored in PodcastSettings)
-        Date = DateDsc,
-        FollowNewEpisodes = DateDsc,
-        DESC = DateDsc,
-        NewestFirst = DateDsc,
-        EpisodeReleaseDateDescending = DateDsc,
-        DateAscending = DateAsc,
-        DateDescending = DateDsc,
-        DurationAscending = DurationAsc,
-        DurationDescending = DurationDsc,
-        NameAscending = NameAsc,
-        NameDescending = NameDsc,
     }
 }

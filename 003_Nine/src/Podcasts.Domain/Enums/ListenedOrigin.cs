@@ -19,10 +19,5 @@ namespace Podcasts.Domain.Enums
         /// Set as listened because its title contains a keyword of the podcast's settings.
         /// </summary>
         AutomaticallyFromKeyWord,
-        // Other names of the same origins (values are stored in SeenEpisode)
-        Unknow = Unknown,
-        UnkownYet = Unknown,
-        SetManually = User,
-        App = User,
     }
 }

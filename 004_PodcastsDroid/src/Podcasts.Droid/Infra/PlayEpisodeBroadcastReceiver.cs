@@ -35,7 +35,7 @@ namespace Podcasts.Droid.Infra
 
                     if(action == "SetAsListened")
                     {
-                        await new SetEpisodeAsListenedQuery(new SeenEpisode(episodeId, episode.PodcastId, ListenedOrigin.App)).ExecuteAsync();
+                        await new SetEpisodeAsListenedQuery(new SeenEpisode(episodeId, episode.PodcastId, ListenedOrigin.User)).ExecuteAsync();
                         Mediator.RaiseEpisodePlayed();
                         return;
                     }

@@ -1605,7 +1605,7 @@ namespace Podcasts.Droid.Services
                     var apodcast = await new GetPodcastFeedUrlFromIdQuery(itunesId).ExecuteAsync();
                     var podcast = apodcast.First();
 
-                    var topEpisodes = await new GetEpisodesListQuery(podcast, Domain.Enums.EpisodesSortChoice.NewestFirst, 0, 20).ExecuteAsync();
+                    var topEpisodes = await new GetEpisodesListQuery(podcast, Domain.Enums.EpisodesSortChoice.DateDsc, 0, 20).ExecuteAsync();
 
                     if (topEpisodes.Any() == true)
                     {

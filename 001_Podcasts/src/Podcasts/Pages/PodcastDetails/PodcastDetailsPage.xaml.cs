@@ -233,27 +233,27 @@ public partial class PodcastDetailsPage : ContentPage
 
 		if (result == Translations.PodcastDetails_Sort_Choice_ByDateAscending)
 		{
-			this.ViewModel.ApplySortAsync(EpisodesSortChoice.DateAscending).FireAndForgetSafeAsync();
+			this.ViewModel.ApplySortAsync(EpisodesSortChoice.DateAsc).FireAndForgetSafeAsync();
 		}
 		else if (result == Translations.PodcastDetails_Sort_Choice_ByDateDescending)
 		{
-			this.ViewModel.ApplySortAsync(EpisodesSortChoice.DateDescending).FireAndForgetSafeAsync();
+			this.ViewModel.ApplySortAsync(EpisodesSortChoice.DateDsc).FireAndForgetSafeAsync();
 		}
 		else if (result == Translations.PodcastDetails_Sort_Choice_ByDurationAscending)
 		{
-			this.ViewModel.ApplySortAsync(EpisodesSortChoice.DurationAscending).FireAndForgetSafeAsync();
+			this.ViewModel.ApplySortAsync(EpisodesSortChoice.DurationAsc).FireAndForgetSafeAsync();
 		}
 		else if (result == Translations.PodcastDetails_Sort_Choice_ByDurationDescending)
 		{
-			this.ViewModel.ApplySortAsync(EpisodesSortChoice.DurationDescending).FireAndForgetSafeAsync();
+			this.ViewModel.ApplySortAsync(EpisodesSortChoice.DurationDsc).FireAndForgetSafeAsync();
 		}
 		else if (result == Translations.PodcastDetails_Sort_Choice_ByNameAscending)
 		{
-			this.ViewModel.ApplySortAsync(EpisodesSortChoice.NameAscending).FireAndForgetSafeAsync();
+			this.ViewModel.ApplySortAsync(EpisodesSortChoice.NameAsc).FireAndForgetSafeAsync();
 		}
 		else if (result == Translations.PodcastDetails_Sort_Choice_ByNameDescending)
 		{
-			this.ViewModel.ApplySortAsync(EpisodesSortChoice.NameDescending).FireAndForgetSafeAsync();
+			this.ViewModel.ApplySortAsync(EpisodesSortChoice.NameDsc).FireAndForgetSafeAsync();
 		}
 	}
 
