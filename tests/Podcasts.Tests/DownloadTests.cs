@@ -196,7 +196,7 @@ public class DownloadTests : UserTest
             Assert.Same(first, await Ui(() => service.StartDownloadAsync(Episode(Clocks).Data, false))); // one download an episode
             await first.WaitEndOfDownloadAsync().WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal((100, false, false, true), (first.Progress, first.IsLoading, first.IsWaitingForWifi, File.Exists(Downloaded(Clocks)!.LocalPath)));
-            first.SetAsFailed(DownloadErrorReason.ErrorUnknown, 1); // too late: ignored
+            first.SetAsFailed(DownloadErrorReason.Unknown, 1); // too late: ignored
             Assert.True(first.WaitEndOfDownloadAsync().IsCompletedSuccessfully);
 
             Network = NetworkKind.Mobile;

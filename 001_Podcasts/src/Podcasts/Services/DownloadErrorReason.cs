@@ -15,19 +15,5 @@ namespace Podcasts.Services
         InternalManagementIssue=1011,
         UnauthorizedAccess = 403,  // lorsqu'on n'a pas autorisé l'utilisateur à accéder à son stockage (possible sur les nouvelles versions d'Android)
         Forbidden = 1012, // the server answered 403
-        // the names the Android download service gives them
-        HttpForbidden = Forbidden,
-        ErrorCannotResume = CannotResume,
-        ErrorDeviceNotFound = DeviceNotFound,
-        ErrorFileAlreadyExists = FileAlreadyExists,
-        ErrorFileError = FileError,
-        ErrorHttpDataError = HttpDataError,
-        ErrorInsufficientSpace = InsufficientSpace,
-        ErrorTooManyRedirects = TooManyRedirects,
-        ErrorUnhandledHttpCode = UnhandledHttpCode,
-        ErrorUnknown = Unknown,
-        NoQueryResult = InternalManagementIssue,
-        UnknownTargetEpisode = InternalManagementIssue,
-        DownloadMakeAsSuccessfulFailed = InternalManagementIssue,
     }
 }

@@ -69,7 +69,7 @@ namespace Podcasts.Droid.Infra
                     queryResult.Count <= 0 ||
                     !queryResult.MoveToFirst())
                 {
-                    targetDld.SetAsFailed(DownloadErrorReason.NoQueryResult, -1);
+                    targetDld.SetAsFailed(DownloadErrorReason.InternalManagementIssue, -1);
                     return;
                 }
                 var statusIndexInQueryResult = queryResult.GetColumnIndex(DownloadManager.ColumnStatus);
@@ -112,36 +112,36 @@ namespace Podcasts.Droid.Infra
                             switch (reason)
                             {
                                 case 403:
-                                    enumReason = DownloadErrorReason.HttpForbidden;
+                                    enumReason = DownloadErrorReason.Forbidden;
                                     break;
                                 case DownloadManager.ErrorHttpDataError:
-                                    enumReason = DownloadErrorReason.ErrorHttpDataError;
+                                    enumReason = DownloadErrorReason.HttpDataError;
                                     break;
                                 case DownloadManager.ErrorCannotResume:
-                                    enumReason = DownloadErrorReason.ErrorCannotResume;
+                                    enumReason = DownloadErrorReason.CannotResume;
                                     break;
                                 case DownloadManager.ErrorDeviceNotFound:
-                                    enumReason = DownloadErrorReason.ErrorDeviceNotFound;
+                                    enumReason = DownloadErrorReason.DeviceNotFound;
                                     break;
                                 case DownloadManager.ErrorFileAlreadyExists:
-                                    enumReason = DownloadErrorReason.ErrorFileAlreadyExists;
+                                    enumReason = DownloadErrorReason.FileAlreadyExists;
                                     break;
                                 case DownloadManager.ErrorFileError:
-                                    enumReason = DownloadErrorReason.ErrorFileError;
+                                    enumReason = DownloadErrorReason.FileError;
                                     break;
                                 case DownloadManager.ErrorInsufficientSpace:
-                                    enumReason = DownloadErrorReason.ErrorInsufficientSpace;
+                                    enumReason = DownloadErrorReason.InsufficientSpace;
                                     break;
                                 case DownloadManager.ErrorTooManyRedirects:
-                                    enumReason = DownloadErrorReason.ErrorTooManyRedirects;
+                                    enumReason = DownloadErrorReason.TooManyRedirects;
                                     break;
                                 case DownloadManager.ErrorUnhandledHttpCode:
-                                    enumReason = DownloadErrorReason.ErrorUnhandledHttpCode;
+                                    enumReason = DownloadErrorReason.UnhandledHttpCode;
                                     break;
                                 case DownloadManager.ErrorUnknown:
                                 case DownloadManager.PausedUnknown:
                                 default:
-                                    enumReason = DownloadErrorReason.ErrorUnknown;
+                                    enumReason = DownloadErrorReason.Unknown;
                                     break;
                             }
 
@@ -178,7 +178,7 @@ namespace Podcasts.Droid.Infra
                             }
                             else
                             {
-                                targetDld.SetAsFailed(DownloadErrorReason.DownloadMakeAsSuccessfulFailed, -2);
+                                targetDld.SetAsFailed(DownloadErrorReason.InternalManagementIssue, -2);
                             }
 
                         }
@@ -187,7 +187,7 @@ namespace Podcasts.Droid.Infra
             }
             catch (Exception)
             {
-                targetDld.SetAsFailed(DownloadErrorReason.DownloadMakeAsSuccessfulFailed, -2);
+                targetDld.SetAsFailed(DownloadErrorReason.InternalManagementIssue, -2);
                 downloadManager.Remove(androidDownloadId);
                 try
                 {

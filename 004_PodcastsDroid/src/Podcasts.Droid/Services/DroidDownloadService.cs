@@ -68,7 +68,7 @@ namespace Podcasts.Droid.Services
                         {
                             ErrorManagementService.RecordExceptionForAnalytic(ex, "DroidDownloadService", "InitAsync innerLoop");
                             _downloadManager.Remove(androidDldId);
-                            download?.SetAsFailed(DownloadErrorReason.UnknownTargetEpisode, -2);
+                            download?.SetAsFailed(DownloadErrorReason.InternalManagementIssue, -2);
                         }
                         finally
                         {
