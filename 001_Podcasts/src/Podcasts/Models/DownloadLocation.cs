@@ -4,8 +4,5 @@ namespace Podcasts.Models
     {
         AppInternalStorage,
         AppExternalStorage,
-        // the names of an older version
-        Phone = AppInternalStorage,
-        SDCard = AppExternalStorage,
     }
 }

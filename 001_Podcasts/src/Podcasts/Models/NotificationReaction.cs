@@ -4,7 +4,5 @@ namespace Podcasts.Models
     {
         Pause,
         Duck,
-        // Other name of the same choice (the value is stored in the settings): pause when another sound asks for the focus, resume when it gives it back
-        SilentUntilGainAgain = Pause,
     }
 }

@@ -9,7 +9,7 @@ namespace Podcasts.Services
 {
     public enum PlayingState
     {
-        Unknow,
+        Unknown,
         
         Buffering,
         Playing,

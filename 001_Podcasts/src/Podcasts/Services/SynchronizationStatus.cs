@@ -5,6 +5,5 @@ namespace Podcasts.Services
         None,
         InProgress,
         Error,
-        NotSyncing = None,
     }
 }

@@ -1157,7 +1157,7 @@ namespace Podcasts.Droid.Services
                     _audioFocusRequest = new AudioFocusRequestClass.
                         Builder(AudioFocus.Gain)
                         .SetAudioAttributes(ab)
-                        .SetWillPauseWhenDucked(SettingsService.SelectedNotificationReaction == NotificationReaction.SilentUntilGainAgain)
+                        .SetWillPauseWhenDucked(SettingsService.SelectedNotificationReaction == NotificationReaction.Pause)
                         .SetOnAudioFocusChangeListener(this)
                         .Build();
                 }

@@ -49,7 +49,7 @@ namespace Podcasts.Droid.Services
 
 		public bool EnsureDownloadLocationReachable(DownloadLocation value)
 		{
-			if (value == DownloadLocation.SDCard && !CanUseExternalStorage)
+			if (value == DownloadLocation.AppExternalStorage && !CanUseExternalStorage)
 			{
 				return false;
 			}
@@ -129,11 +129,11 @@ namespace Podcasts.Droid.Services
 
 			string standardEmulatedPath = null;
 
-			if (locationToUse == DownloadLocation.Phone) // standard apps folder storage has priority when Phone (or default) is selected
+			if (locationToUse == DownloadLocation.AppInternalStorage) // standard apps folder storage has priority when Phone (or default) is selected
 			{
 				standardEmulatedPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
 			}
-			else if (locationToUse == DownloadLocation.SDCard)
+			else if (locationToUse == DownloadLocation.AppExternalStorage)
 			{
 				standardEmulatedPath = GetExternalDirPath();
 				EnsureExternalDirectoryExists();
@@ -167,9 +167,9 @@ namespace Podcasts.Droid.Services
 
 		string GetPotentialOtherNonDefaultLocalPathForFileName(string fileName)
 		{
-			return GetPotentialLocalPathForFileName(fileName, SettingsService.SelectedDownloadLocation == DownloadLocation.SDCard
-				? DownloadLocation.Phone
-				: DownloadLocation.SDCard
+			return GetPotentialLocalPathForFileName(fileName, SettingsService.SelectedDownloadLocation == DownloadLocation.AppExternalStorage
+				? DownloadLocation.AppInternalStorage
+				: DownloadLocation.AppExternalStorage
 			);
 		}
 

@@ -73,7 +73,7 @@ public class PodcastListViewModel : BaseViewModel
         IsRateAppDisplayed = RateAppManager.ShouldDisplayRateApp();
 
         SynchronizationService = ServiceLocatorPodcast.SynchronizationService;
-        IsSynchronizing = SynchronizationService.Status != SynchronizationStatus.NotSyncing;
+        IsSynchronizing = SynchronizationService.Status != SynchronizationStatus.None;
         SynchronizationService.SynchronisationEnded += OnSynchronisationEnded;
         SynchronizationService.SynchronisationStarted += OnSynchronisationStarted;
         SynchronizationService.SynchronisationProgress += OnSynchronisationProgress;

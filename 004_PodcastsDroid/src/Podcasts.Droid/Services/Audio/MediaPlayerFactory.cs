@@ -9,9 +9,9 @@ namespace Podcasts.Droid.Services.Audio
         {
             switch (SettingsService.SelectedPlayingEngine)
             {
-                case Podcasts.Models.PlayingEngine.Exo:
+                case Podcasts.Models.PlayingEngine.ExoPlayer:
                     return new ExoMediaPlayer();
-                case Podcasts.Models.PlayingEngine.Legacy:
+                case Podcasts.Models.PlayingEngine.Android:
                 default:
                     return new LegacyMediaPlayer(new MediaPlayer());
             }
