@@ -40,7 +40,7 @@ public class RulesTests
 
         var higherThanTwo = new IsHigherThanXVisibleConverter { HowMuch = 2 };
         Assert.Equal([false, true, false], new object[] { 2, 3, null }.Select(v => Convert(higherThanTwo, v)));
-        Assert.Equal(0.5d, Convert(new PorgressToDoubleConverter(), 50));
+        Assert.Equal(0.5d, Convert(new ProgressToDoubleConverter(), 50));
         Assert.Equal([true, false], new object[] { "x", null }.Select(v => Convert(new IsNotNullConverter(), v)));
         Assert.Equal("\uf04c", Convert(new PlayingStatusConverter(), PlayingState.Playing));
         Assert.Equal("\uf04b", Convert(new PlayingStatusConverter(), PlayingState.Paused));

@@ -264,12 +264,12 @@ public class App : Application
                     return;
 
                 // Get opened zip file
-                using (var compresssedStream = await ServiceLocatorPodcast.FilesService.OpenFileAsync(absolute))
+                using (var compressedStream = await ServiceLocatorPodcast.FilesService.OpenFileAsync(absolute))
                 {
                     var dbPath = await StandardQueryBase.GetPathToDbAsync(false);
 
                     // Unzip file
-                    using (var stream = new GZipStream(compresssedStream, CompressionMode.Decompress))
+                    using (var stream = new GZipStream(compressedStream, CompressionMode.Decompress))
                     {
                         var audioService = ServiceLocatorPodcast.AudioService;
 

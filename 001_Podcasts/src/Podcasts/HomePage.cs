@@ -22,7 +22,7 @@ public class HomePage : TabbedPage
     public static HomePage Instance;
 
     private readonly bool _firstAppearanceDone;
-    private readonly TaskCompletionSource<bool> _mainMenuDisplayTaskCompletionSouce = new();
+    private readonly TaskCompletionSource<bool> _mainMenuDisplayTaskCompletionSource = new();
 
     private MainMenuPage _mainMenuPage;
     private NavigationBarView _navView;
@@ -50,7 +50,7 @@ public class HomePage : TabbedPage
             BackgroundColor = Colors.White;
         }
 
-        _mainMenuPage = new MainMenuPage(_mainMenuDisplayTaskCompletionSouce.Task);
+        _mainMenuPage = new MainMenuPage(_mainMenuDisplayTaskCompletionSource.Task);
         perfMonitor.TraceSinceLast("main menu page generated");
 
         if (SettingsService.DisplayStatsPageAsATab
@@ -247,7 +247,7 @@ public class HomePage : TabbedPage
             openingMenu = true;
             innerPage.OpeningAppMenu();
             await navigationPage.Navigation.PushModalAsync(_mainMenuPage);
-            _mainMenuDisplayTaskCompletionSouce.TrySetResult(true);
+            _mainMenuDisplayTaskCompletionSource.TrySetResult(true);
             await Task.Delay(1000);
             openingMenu = false;
         };

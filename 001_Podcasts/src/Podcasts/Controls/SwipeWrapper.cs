@@ -58,7 +58,7 @@ public class SwipeWrapper : ContentView
     /// </summary>
     public ListView ParentListView { get; set; }
 
-    public bool IsSwipping { get; private set; }
+    public bool IsSwiping { get; private set; }
 
     public event EventHandler<SwipeWrapperStartedEventArgs> SwipeStarted;
     public event EventHandler<object> LeftActionTriggered;
@@ -68,7 +68,7 @@ public class SwipeWrapper : ContentView
 
     private void OnSwiped(SwipeDirection direction)
     {
-        IsSwipping = true;
+        IsSwiping = true;
         SwipeStarted?.Invoke(this, new SwipeWrapperStartedEventArgs { Direction = direction });
         if (direction == SwipeDirection.Right && LeftActionEnabled)
         {
@@ -82,7 +82,7 @@ public class SwipeWrapper : ContentView
         CompleteSwipe();
     }
 
-    public void CompleteSwipe() => IsSwipping = false;
+    public void CompleteSwipe() => IsSwiping = false;
 
     public void RaiseTapped() => Tapped?.Invoke(this, BindingContext);
 

@@ -25,7 +25,7 @@ public class ExplicitEpisodeImage : Label
 /// <summary>
 /// A download progress (0 to 100) -> a ProgressBar's progress (0 to 1)
 /// </summary>
-public class PorgressToDoubleConverter : IValueConverter, IMarkupExtension
+public class ProgressToDoubleConverter : IValueConverter, IMarkupExtension
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {

@@ -62,7 +62,7 @@ public class SwipeWrapperRenderer : ViewRenderer<SwipeWrapper, View>, GestureDet
     {
       case MotionEventActions.Down:
       case MotionEventActions.Move:
-        if (Element.IsSwipping && !_disallowed)
+        if (Element.IsSwiping && !_disallowed)
         {
           RequestDisallowInterceptTouchEvent(true);
           _disallowed = true;
