@@ -103,7 +103,7 @@ namespace Podcasts.Services
             {
                 var messageService = ServiceLocatorPodcast.MessageService;
 
-                // Migration de la base SQLite ; les requÃªtes des migrations boucleront tant que les migrations auront des Ã©volutions Ã  gÃ©rer
+                // Migration de la base SQLite ; les requêtes des migrations boucleront tant que les migrations auront des évolutions à gérer
                 switch (SettingsService.TechnicalDataMigrationIteration)
                 {
                     case 0:
@@ -171,8 +171,8 @@ namespace Podcasts.Services
 
                 CurrentSyncProgress = 0;
 
-                var errorsOccured = false;
-                var atLeastOnSyncHasBeenDone = false; // If no sync ie no need to refresh
+                var errorsOccurred = false;
+                var atLeastOneSyncHasBeenDone = false; // If no sync ie no need to refresh
                 var syncOperationsResults = new List<SyncOperationResult>();
 
                 try
@@ -233,7 +233,7 @@ namespace Podcasts.Services
 
                         if (syncResults.Any(r => !r.Success))
                         {
-                            errorsOccured = true;
+                            errorsOccurred = true;
                         }
 
                         syncOperationsResults.AddRange(syncResults);
@@ -357,7 +357,7 @@ namespace Podcasts.Services
                         catch (Exception ex2) { ErrorManagementService.RecordExceptionForAnalytic(ex2, nameof(SynchronizationService), "AutoDownloadOfNewEpisodesFound"); }
                     }
 
-                    atLeastOnSyncHasBeenDone = errorsOccured ? syncOperationsResults.Any(sor => sor.Success) : false; // if atLeastOnSyncHasBeenDone = false : no need to refresh the podcasts
+                    atLeastOneSyncHasBeenDone = errorsOccurred ? syncOperationsResults.Any(sor => sor.Success) : false; // if atLeastOneSyncHasBeenDone = false : no need to refresh the podcasts
 
                     // Update SynchronizationSettings in case errors occured
                     allPodcastsSettings = await new GetAllPodcastSettingsLocalQuery().ExecuteAsync();
@@ -380,7 +380,7 @@ namespace Podcasts.Services
 
                     SettingsService.HowMuchPodcast = (await new CreateInfoOnHomeQuery().ExecuteAsync()).Count;
 
-                    if (errorsOccured)
+                    if (errorsOccurred)
                     {
                         var e = syncOperationsResults.FirstOrDefault(sor => !sor.Success)?.Exception;
                         if (e != null)
@@ -428,7 +428,7 @@ namespace Podcasts.Services
                         ErrorManagementService.RecordExceptionForAnalytic(ex, nameof(SynchronizationService), nameof(StartInternalAsync));
 
 
-                    string content = atLeastOnSyncHasBeenDone ? string.Format(Podcasts.i18n.Translations.Synchronisation_PartialErrorMessage, string.Join(", ", syncOperationsResults.Where(sor => !sor.Success).Select(sor => sor.Podcast?.Title))) : Podcasts.i18n.Translations.Synchronisation_ErrorMessage;
+                    string content = atLeastOneSyncHasBeenDone ? string.Format(Podcasts.i18n.Translations.Synchronisation_PartialErrorMessage, string.Join(", ", syncOperationsResults.Where(sor => !sor.Success).Select(sor => sor.Podcast?.Title))) : Podcasts.i18n.Translations.Synchronisation_ErrorMessage;
                     await Task.WhenAll(
                         Task.Delay(3000),
                         ErrorManagementService.DisplayErrorAsync(ex, false, content, true)
