@@ -239,7 +239,7 @@ namespace Podcasts.Services
                         syncOperationsResults.AddRange(syncResults);
 
                         var progress = i + _ToTakeForSmallBatchTreatments;
-                        CurrentSyncProgress = progressStep + (int)(((float)progress / (float)podcasts.Count) * 96);
+                        CurrentSyncProgress = progressStep + (int)(((float)progress / podcasts.Count) * 96);
                         syncResults = null; // To be sure to free memory that is no more used
                     }
 
@@ -491,14 +491,14 @@ namespace Podcasts.Services
 
                 else
                 {
-                    var q = new GetEpisodesListQuery(p, localPodcastSettings.SortChoice, 0, 50, logger, needAFullRefresh)
+                    var query = new GetEpisodesListQuery(p, localPodcastSettings.SortChoice, 0, 50, logger, needAFullRefresh)
                     {
                         NoNeedToDezerializeOnASeparateThread = true, // to display information before the treatment is completelly finished
                         DisableReadFromCache = true,
                         DisableMemoryCache = true,
                         ResultWillBeIgnored = true
                     };
-                    await q.ExecuteAsync().ConfigureAwait(false);
+                    await query.ExecuteAsync().ConfigureAwait(false);
                     return new SyncOperationResult(p);
                 }
             }
@@ -611,12 +611,11 @@ namespace Podcasts.Services
         {
             get
             {
-                long a = Preferences.Default.Get(_lastSuccessFullSyncDateSettingsKey, -1L);
-                if (a <= 0)
+                long fileTime = Preferences.Default.Get(_lastSuccessFullSyncDateSettingsKey, -1L);
+                if (fileTime <= 0)
                     return DateTime.MinValue;
 
-                var ret = DateTime.FromFileTimeUtc(a);
-                return ret;
+                return DateTime.FromFileTimeUtc(fileTime);
             }
             private set
             {
@@ -635,12 +634,11 @@ namespace Podcasts.Services
         {
             get
             {
-                long a = Preferences.Default.Get(_LastSuccessFullBackgroundSyncDateKey, -1L);
-                if (a <= 0)
+                long fileTime = Preferences.Default.Get(_LastSuccessFullBackgroundSyncDateKey, -1L);
+                if (fileTime <= 0)
                     return DateTime.MinValue;
 
-                var ret = DateTime.FromFileTimeUtc(a);
-                return ret;
+                return DateTime.FromFileTimeUtc(fileTime);
             }
             private set
             {
@@ -659,12 +657,11 @@ namespace Podcasts.Services
         {
             get
             {
-                long a = Preferences.Default.Get(_lastTryDateBackgroundSyncDateKey, -1L);
-                if (a <= 0)
+                long fileTime = Preferences.Default.Get(_lastTryDateBackgroundSyncDateKey, -1L);
+                if (fileTime <= 0)
                     return DateTime.MinValue;
 
-                var ret = DateTime.FromFileTimeUtc(a);
-                return ret;
+                return DateTime.FromFileTimeUtc(fileTime);
             }
             private set
             {
@@ -689,12 +686,11 @@ namespace Podcasts.Services
         {
             get
             {
-                long a = Preferences.Default.Get(_lastSyncTryDateSettingsKey, -1L);
-                if (a <= 0)
+                long fileTime = Preferences.Default.Get(_lastSyncTryDateSettingsKey, -1L);
+                if (fileTime <= 0)
                     return DateTime.MinValue;
 
-                var ret = DateTime.FromFileTimeUtc(a);
-                return ret;
+                return DateTime.FromFileTimeUtc(fileTime);
             }
             private set
             {

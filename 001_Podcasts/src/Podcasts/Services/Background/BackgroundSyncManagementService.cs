@@ -5,7 +5,7 @@ public abstract class BackgroundSyncManagementServiceBase
 
     public static uint GetDurationOfBackgroundTask()
     {
-        uint eachxMinutes = SettingsService.BackgroundSyncFrequency switch
+        return SettingsService.BackgroundSyncFrequency switch
         {
             BackgroundSyncFrequency._15Minutes => 15,
             BackgroundSyncFrequency._30Minutes => 30,
@@ -16,6 +16,5 @@ public abstract class BackgroundSyncManagementServiceBase
             BackgroundSyncFrequency._24Hours => 1440,
             _ => 360, //_6Hours
         };
-        return eachxMinutes;
     }
 }
