@@ -23,7 +23,7 @@ public class App : Application
 
     public App()
     {
-        using var p = new PerfMonitor("App creation");
+        using var perfMonitor = new PerfMonitor("App creation");
 
         Current.Resources["PlayingStatusConverter"] = new PlayingStatusConverter();
         Current.Resources["BufferingReasonLevelToColorConverter"] = new BufferingReasonLevelToColorConverter();
@@ -43,21 +43,21 @@ public class App : Application
         Current.Resources["IsTrueToSomething"] = new BooleanToSomethingConverter { IfTrue = 1, IfFalse = null };
         Current.Resources["BlankLine"] = "\n";
 
-        p.TraceSinceLast("InitializeComponent");
+        perfMonitor.TraceSinceLast("InitializeComponent");
 
         SetupLanguage();
 
-        p.TraceSinceLast("SetupLanguage");
+        perfMonitor.TraceSinceLast("SetupLanguage");
 
         ThemeHelper.UpdateTheme();
 
-        p.TraceSinceLast("UpdateTheme");
+        perfMonitor.TraceSinceLast("UpdateTheme");
 
-        p.TraceSinceLast("HomePage");
+        perfMonitor.TraceSinceLast("HomePage");
 
         ServiceLocatorPodcast.BackgroundSyncManagementService.StartOrDisableAsync();
 
-        p.TraceSinceLast("IBackgroundSyncManagementService StartOrDisableAsync");
+        perfMonitor.TraceSinceLast("IBackgroundSyncManagementService StartOrDisableAsync");
     }
 
     protected override Window CreateWindow(IActivationState? activationState)
@@ -228,10 +228,10 @@ public class App : Application
                     }
                 }
 
-                var message2 = success > 1 ? Translations.Import_OpmlSuccesFormatPlural : Translations.Import_OpmlSuccesFormat;
+                var successMessage = success > 1 ? Translations.Import_OpmlSuccesFormatPlural : Translations.Import_OpmlSuccesFormat;
                 Current.Windows[0].Page.DisplayAlert(
                                     Translations.Import_OpmlConfirmTitle,
-                                    string.Format(message2, success, success > 1 ? "s" : ""),
+                                    string.Format(successMessage, success, success > 1 ? "s" : ""),
                                     Translations.Global_Ok);
             }
         }
@@ -254,13 +254,13 @@ public class App : Application
 
             if (userOk)
             {
-                var userOk2 = await Current.Windows[0].Page.DisplayAlert(
+                var userOkAgain = await Current.Windows[0].Page.DisplayAlert(
                     Translations.Import_FullConfirmAgainTitle,
                     Translations.Import_FullConfirmAgainMessage,
                     Translations.Global_Ok,
                     Translations.Global_Cancel);
 
-                if (userOk2 == false)
+                if (userOkAgain == false)
                     return;
 
                 // Get opened zip file

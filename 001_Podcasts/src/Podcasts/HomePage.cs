@@ -170,13 +170,13 @@ public class HomePage : TabbedPage
             {
                 for (var j = 0; j < navigationBarMenuView.ChildCount; j++)
                 {
-                    var closure = j;
+                    var index = j;
 
                     if (navigationBarMenuView.GetChildAt(j) is Google.Android.Material.BottomNavigation.BottomNavigationItemView bottomNavigationItemView)
                     {
                         var handler = new EventHandler((o, e) =>
                         {
-                            SelectPageAtIndex(closure);
+                            SelectPageAtIndex(index);
                         });
 
                         bottomNavigationItemView.Click += handler;
@@ -190,9 +190,9 @@ public class HomePage : TabbedPage
         }
     }
 
-    private void SelectPageAtIndex(int closure)
+    private void SelectPageAtIndex(int index)
     {
-        var selectedPage = Children[closure];
+        var selectedPage = Children[index];
         var wasAlreadySelected = ReferenceEquals(SelectedItem, selectedPage);
         SelectedItem = selectedPage;
         if (wasAlreadySelected)

@@ -1,7 +1,7 @@
 namespace Podcasts.Controls
 {
     /// <summary>
-    /// The bar at the top of a modal page: its close icon raises Handle_CloseIconTapped
+    /// The bar at the top of a modal page: its close icon raises CloseIconTapped
     /// </summary>
     public class AppTitleBar : ContentView
     {
@@ -13,7 +13,7 @@ namespace Podcasts.Controls
         public AppTitleBar()
         {
             var tap = new TapGestureRecognizer();
-            tap.Tapped += (_, e) => Handle_CloseIconTapped?.Invoke(this, e);
+            tap.Tapped += (_, e) => CloseIconTapped?.Invoke(this, e);
             _closeIcon.GestureRecognizers.Add(tap);
             Content = _closeIcon;
         }
@@ -24,7 +24,7 @@ namespace Podcasts.Controls
             set => SetValue(IsOnModalPageProperty, value);
         }
 
-        public event EventHandler Handle_CloseIconTapped;
+        public event EventHandler CloseIconTapped;
     }
 
     /// <summary>

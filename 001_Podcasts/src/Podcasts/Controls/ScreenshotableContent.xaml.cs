@@ -32,15 +32,15 @@ public partial class ScreenshotableContent
             var filesService = ServiceLocatorPodcast.FilesService;
             using (var file = await filesService.OpenFileAsync(screenshotFileName))
                 await file.WriteAsync(screenshot, 0, screenshot.Length);
-            var screenShotfile = filesService.GetLocalPathForFileName(screenshotFileName);
+            var screenshotPath = filesService.GetLocalPathForFileName(screenshotFileName);
 
-            var file1 = new ShareFileRequest
+            var shareFileRequest = new ShareFileRequest
             {
                 Title = podcastTitle + " - " + episodeTitle,
-                File = new ShareFile(screenShotfile)
+                File = new ShareFile(screenshotPath)
             };
 
-            MainThread.BeginInvokeOnMainThread(() => ShareUsingSystemAsync(file1));            
+            MainThread.BeginInvokeOnMainThread(() => ShareUsingSystemAsync(shareFileRequest));            
         }
         catch (Exception ex)
         {

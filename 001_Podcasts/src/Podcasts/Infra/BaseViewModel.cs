@@ -64,13 +64,13 @@ namespace Podcasts.Infra
             return OnNavigatedToAsync(PageNavigationMode.Back, new Dictionary<string, string>());
         }
 
-        private async Task OnNavigatedToAsync(PageNavigationMode args, IDictionary<string, string> context = null)
+        private async Task OnNavigatedToAsync(PageNavigationMode navMode, IDictionary<string, string> context = null)
         {
             RefreshOnPageCts();
 
             await Task.Yield();
 
-            await OnNavigatedToCoreAsync(args, context);
+            await OnNavigatedToCoreAsync(navMode, context);
         }
 
         /// <summary>
