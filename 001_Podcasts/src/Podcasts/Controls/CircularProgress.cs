@@ -27,7 +27,7 @@ namespace Podcasts.Controls {
 			}
 
 			public void Draw(ICanvas canvas, RectF dirtyRect) {
-				using var _ = new PerfMonitor($"Draw CircleDrawable");
+				using var _ = new PerfMonitor("Draw CircleDrawable");
 				const bool clockwise = true;
 				var drawAllCircle = Progress == 100;
 
@@ -98,7 +98,6 @@ namespace Podcasts.Controls {
 			else {
 				// Stop the rotation
 				StopRotation();
-				return;
 			}
 		}
 

@@ -56,7 +56,7 @@ public class PlayQueueItemViewModel : BindableBase
         {
             return;
         }
-        _durationComputationTask = Task.Run((Action)
+        _durationComputationTask = Task.Run(
             (() =>
             {
                 var result = GetDurationAsString(duration);
@@ -133,7 +133,7 @@ public class PlayQueueItemViewModel : BindableBase
 
     private void ComputeDescriptionNoHtmlNewLineCache()
     {
-        Task.Run((Action)
+        Task.Run(
             (() =>
             {
                 var toReturn = string.Empty;
@@ -182,12 +182,12 @@ public class PlayQueueItemViewModel : BindableBase
         }
     }
 
-    private bool _CanGoUp;
+    private bool _canGoUp;
 
     public bool CanGoUp
     {
-        get => _CanGoUp;
-        set => SetProperty(ref _CanGoUp, value);
+        get => _canGoUp;
+        set => SetProperty(ref _canGoUp, value);
     }
 
     private bool _canGoDown;
@@ -235,7 +235,7 @@ public class PlayQueueItemViewModel : BindableBase
 
     private Task PrecomputeElementsInTask()
     {
-        return Task.Run((Action)
+        return Task.Run(
             (() =>
             {
                 ComputeDateToDisplay();

@@ -27,7 +27,7 @@ namespace Podcasts.Helpers.WeakSubscription
         {
             if (_target is null)
             {
-                _method.Invoke(null, new[] { sender, (object)args });
+                _method.Invoke(null, new[] { sender, args });
                 return;
             }
 
@@ -38,7 +38,7 @@ namespace Podcasts.Helpers.WeakSubscription
                 return;
             }
 
-            _method.Invoke(target, new[] { sender, (object)args });
+            _method.Invoke(target, new[] { sender, args });
         }
 
         public void Dispose()

@@ -36,7 +36,7 @@ public static class ThemeHelper
     {
         get
         {
-            return (AvailableTheme)Preferences.Default.Get<int>("SelectedTheme", 0);
+            return (AvailableTheme)Preferences.Default.Get<int>("SelectedTheme", (int)AvailableTheme.Light);
         }
         set
         {
@@ -68,7 +68,7 @@ public static class ThemeHelper
 
     public static AvailableTheme ComputeSelectedTheme()
     {
-        var savedTheme = (AvailableTheme)Preferences.Default.Get<int>("SelectedTheme", 0);
+        var savedTheme = (AvailableTheme)Preferences.Default.Get<int>("SelectedTheme", (int)AvailableTheme.Light);
 
         if (savedTheme != AvailableTheme.FollowOsTheme)
         {
