@@ -13,7 +13,7 @@ namespace Podcasts.Services
     public abstract class MessageServiceBase : IMessageService
     {
         /// <summary>
-        /// Where "Contact me" writes to. The first commit names no address: this is a placeholder of the app's domain.
+        /// Where "Contact me" writes to
         /// </summary>
         public const string DeveloperEmailAddress = "contact@podcast-app.example";
 
