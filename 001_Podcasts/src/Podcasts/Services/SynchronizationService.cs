@@ -103,7 +103,7 @@ namespace Podcasts.Services
             {
                 var messageService = ServiceLocatorPodcast.MessageService;
 
-                // Migration de la base SQLite ; les requÃªtes des migrations boucleront tant que les migrations auront des Ã©volutions Ã  gÃ©rer
+                // Migration de la base SQLite ; les requêtes des migrations boucleront tant que les migrations auront des évolutions à gérer
                 switch (SettingsService.TechnicalDataMigrationIteration)
                 {
                     case 0:
@@ -171,8 +171,8 @@ namespace Podcasts.Services
 
                 CurrentSyncProgress = 0;
 
-                var errorsOccured = false;
-                var atLeastOnSyncHasBeenDone = false; // If no sync ie no need to refresh
+                var errorsOccurred = false;
+                var atLeastOneSyncHasBeenDone = false; // If no sync ie no need to refresh
                 var syncOperationsResults = new List<SyncOperationResult>();
 
                 try
@@ -233,13 +233,13 @@ namespace Podcasts.Services
 
                         if (syncResults.Any(r => !r.Success))
                         {
-                            errorsOccured = true;
+                            errorsOccurred = true;
                         }
 
                         syncOperationsResults.AddRange(syncResults);
 
                         var progress = i + _ToTakeForSmallBatchTreatments;
-                        CurrentSyncProgress = progressStep + (int)(((float)progress / (float)podcasts.Count) * 96);
+                        CurrentSyncProgress = progressStep + (int)(((float)progress / podcasts.Count) * 96);
                         syncResults = null; // To be sure to free memory that is no more used
                     }
 
@@ -357,7 +357,7 @@ namespace Podcasts.Services
                         catch (Exception ex2) { ErrorManagementService.RecordExceptionForAnalytic(ex2, nameof(SynchronizationService), "AutoDownloadOfNewEpisodesFound"); }
                     }
 
-                    atLeastOnSyncHasBeenDone = errorsOccured ? syncOperationsResults.Any(sor => sor.Success) : false; // if atLeastOnSyncHasBeenDone = false : no need to refresh the podcasts
+                    atLeastOneSyncHasBeenDone = errorsOccurred ? syncOperationsResults.Any(sor => sor.Success) : false; // if atLeastOneSyncHasBeenDone = false : no need to refresh the podcasts
 
                     // Update SynchronizationSettings in case errors occured
                     allPodcastsSettings = await new GetAllPodcastSettingsLocalQuery().ExecuteAsync();
@@ -380,7 +380,7 @@ namespace Podcasts.Services
 
                     SettingsService.HowMuchPodcast = (await new CreateInfoOnHomeQuery().ExecuteAsync()).Count;
 
-                    if (errorsOccured)
+                    if (errorsOccurred)
                     {
                         var e = syncOperationsResults.FirstOrDefault(sor => !sor.Success)?.Exception;
                         if (e != null)
@@ -428,7 +428,7 @@ namespace Podcasts.Services
                         ErrorManagementService.RecordExceptionForAnalytic(ex, nameof(SynchronizationService), nameof(StartInternalAsync));
 
 
-                    string content = atLeastOnSyncHasBeenDone ? string.Format(Podcasts.i18n.Translations.Synchronisation_PartialErrorMessage, string.Join(", ", syncOperationsResults.Where(sor => !sor.Success).Select(sor => sor.Podcast?.Title))) : Podcasts.i18n.Translations.Synchronisation_ErrorMessage;
+                    string content = atLeastOneSyncHasBeenDone ? string.Format(Podcasts.i18n.Translations.Synchronisation_PartialErrorMessage, string.Join(", ", syncOperationsResults.Where(sor => !sor.Success).Select(sor => sor.Podcast?.Title))) : Podcasts.i18n.Translations.Synchronisation_ErrorMessage;
                     await Task.WhenAll(
                         Task.Delay(3000),
                         ErrorManagementService.DisplayErrorAsync(ex, false, content, true)
@@ -491,14 +491,14 @@ namespace Podcasts.Services
 
                 else
                 {
-                    var q = new GetEpisodesListQuery(p, localPodcastSettings.SortChoice, 0, 50, logger, needAFullRefresh)
+                    var query = new GetEpisodesListQuery(p, localPodcastSettings.SortChoice, 0, 50, logger, needAFullRefresh)
                     {
                         NoNeedToDeserializeOnASeparateThread = true, // to display information before the treatment is completelly finished
                         DisableReadFromCache = true,
                         DisableMemoryCache = true,
                         ResultWillBeIgnored = true
                     };
-                    await q.ExecuteAsync().ConfigureAwait(false);
+                    await query.ExecuteAsync().ConfigureAwait(false);
                     return new SyncOperationResult(p);
                 }
             }
@@ -611,12 +611,11 @@ namespace Podcasts.Services
         {
             get
             {
-                long a = Preferences.Default.Get(_lastSuccessFullSyncDateSettingsKey, -1L);
-                if (a <= 0)
+                long fileTime = Preferences.Default.Get(_lastSuccessFullSyncDateSettingsKey, -1L);
+                if (fileTime <= 0)
                     return DateTime.MinValue;
 
-                var ret = DateTime.FromFileTimeUtc(a);
-                return ret;
+                return DateTime.FromFileTimeUtc(fileTime);
             }
             private set
             {
@@ -635,12 +634,11 @@ namespace Podcasts.Services
         {
             get
             {
-                long a = Preferences.Default.Get(_LastSuccessFullBackgroundSyncDateKey, -1L);
-                if (a <= 0)
+                long fileTime = Preferences.Default.Get(_LastSuccessFullBackgroundSyncDateKey, -1L);
+                if (fileTime <= 0)
                     return DateTime.MinValue;
 
-                var ret = DateTime.FromFileTimeUtc(a);
-                return ret;
+                return DateTime.FromFileTimeUtc(fileTime);
             }
             private set
             {
@@ -659,12 +657,11 @@ namespace Podcasts.Services
         {
             get
             {
-                long a = Preferences.Default.Get(_lastTryDateBackgroundSyncDateKey, -1L);
-                if (a <= 0)
+                long fileTime = Preferences.Default.Get(_lastTryDateBackgroundSyncDateKey, -1L);
+                if (fileTime <= 0)
                     return DateTime.MinValue;
 
-                var ret = DateTime.FromFileTimeUtc(a);
-                return ret;
+                return DateTime.FromFileTimeUtc(fileTime);
             }
             private set
             {
@@ -689,12 +686,11 @@ namespace Podcasts.Services
         {
             get
             {
-                long a = Preferences.Default.Get(_lastSyncTryDateSettingsKey, -1L);
-                if (a <= 0)
+                long fileTime = Preferences.Default.Get(_lastSyncTryDateSettingsKey, -1L);
+                if (fileTime <= 0)
                     return DateTime.MinValue;
 
-                var ret = DateTime.FromFileTimeUtc(a);
-                return ret;
+                return DateTime.FromFileTimeUtc(fileTime);
             }
             private set
             {
