@@ -103,10 +103,10 @@ public class PodcastListViewModel : BaseViewModel
             var howMuchInPlayQueueResults = new Dictionary<PodcastViewModel, int>();
             await Task.Run(async () =>
             {
-                PodcastGroup[] _podcasts;
+                PodcastGroup[] groups;
                 lock (podcasts)
                 {
-                    _podcasts = podcasts?.ToArray();
+                    groups = podcasts?.ToArray();
                 }
 
                 //we get the playqueue
@@ -116,7 +116,7 @@ public class PodcastListViewModel : BaseViewModel
                     : ServiceLocatorPodcast.AudioService.PlayQueueReadOnly.Select(pqi => pqi.Data);
 
                 //now, for each podcast, we see how many episode this podcasts has in the playqueue..
-                foreach (var group in _podcasts)
+                foreach (var group in groups)
                 {
                     if (group == null)
                         continue;
@@ -125,7 +125,7 @@ public class PodcastListViewModel : BaseViewModel
                         if (podcast == null || podcast.IsAd)
                             continue;
                         
-                        howMuchInPlayQueueResults[podcast] = playQueue.Count(pqi => pqi.PodcastId == ((PodcastEpisode)podcast.Data).PodcastId);
+                        howMuchInPlayQueueResults[podcast] = playQueue.Count(pqi => pqi.PodcastId == podcast.Data.PodcastId);
                     }
                 }
             });
@@ -225,19 +225,19 @@ public class PodcastListViewModel : BaseViewModel
 
             SettingsService.HowMuchPodcast = podcasts.Count;
             //map to podcastgroupviewmodel
-            var podcastWithGroup = podcasts.Select(p => new PodcastViewModel(p, playQueue.Count(pi => pi.PodcastId == ((PodcastEpisode)p).PodcastId)));
+            var podcastWithGroup = podcasts.Select(p => new PodcastViewModel(p, playQueue.Count(pi => pi.PodcastId == p.PodcastId)));
 
             //sort them
             var sortedResult = SettingsService.SelectedPodcastsSortChoice switch
             {
                 PodcastsSortChoice.LastListenedEpisodeAsc => podcastWithGroup.OrderBy(vm => vm.Data.LastSeenEpisodeTime),
                 PodcastsSortChoice.LastListenedEpisodeDsc => podcastWithGroup.OrderByDescending(vm => vm.Data.LastSeenEpisodeTime),
-                PodcastsSortChoice.DateAsc => podcastWithGroup.OrderBy(vm => ((PodcastEpisode)vm.Data).Date),
+                PodcastsSortChoice.DateAsc => podcastWithGroup.OrderBy(vm => vm.Data.Date),
                 PodcastsSortChoice.EpisodeLeftAsc => podcastWithGroup.OrderBy(vm => vm.Data.EpisodeLeft),
                 PodcastsSortChoice.EpisodeLeftDsc => podcastWithGroup.OrderByDescending(vm => vm.Data.EpisodeLeft),
                 PodcastsSortChoice.NameAsc => podcastWithGroup.OrderBy(vm => vm.Data.PodcastTitleForSort),
                 PodcastsSortChoice.NameDsc => podcastWithGroup.OrderByDescending(vm => vm.Data.PodcastTitleForSort),
-                _ => podcastWithGroup.OrderByDescending(vm => ((PodcastEpisode)vm.Data).Date)
+                _ => podcastWithGroup.OrderByDescending(vm => vm.Data.Date)
             };
 
             //group them
@@ -300,9 +300,9 @@ public class PodcastListViewModel : BaseViewModel
         try
         {
             AnalyticService.TrackAction("podcastAction", "removeFromLibrary");
-            var _ = await new RemovePodcastFromLibraryQuery(((PodcastEpisode)target.Data).PodcastId).ExecuteAsync();
+            await new RemovePodcastFromLibraryQuery(target.Data.PodcastId).ExecuteAsync();
             //to force the recomputation of the info on home
-            var __ = await new CreateInfoOnHomeQuery().ExecuteAsync();
+            await new CreateInfoOnHomeQuery().ExecuteAsync();
             InitAsync(forceRefresh: true);
             ServiceLocatorPodcast.MessageService.DisplayToastAsync(Translations.Podcast_ToastUnsubscribeSuccess);
             Mediator.RaisePodcastRemoved();
@@ -319,8 +319,8 @@ public class PodcastListViewModel : BaseViewModel
         try
         {
             AnalyticService.TrackAction("podcastAction", "Share");
-            var podcast = await new GetPodcastLocalQuery(((PodcastEpisode)target.Data).PodcastId).ExecuteAsync();
-            Microsoft.Maui.ApplicationModel.DataTransfer.Share.RequestAsync($"{podcast.Title}, {podcast.Author} : {((PodcastEpisode)target.Data).Description} {podcast.Uri}", Translations.Podcast_Menu_ShareShort);
+            var podcast = await new GetPodcastLocalQuery(target.Data.PodcastId).ExecuteAsync();
+            Microsoft.Maui.ApplicationModel.DataTransfer.Share.RequestAsync($"{podcast.Title}, {podcast.Author} : {target.Data.Description} {podcast.Uri}", Translations.Podcast_Menu_ShareShort);
         }
         catch (Exception ex)
         {
@@ -334,9 +334,9 @@ public class PodcastListViewModel : BaseViewModel
         try
         {
             AnalyticService.TrackAction("podcastAction", "SetAsFullyListened");
-            var podcast = await new GetPodcastLocalQuery(((PodcastEpisode)target.Data).PodcastId).ExecuteAsync();
-            var _ = await new SetAllEpisodesOfPodcastAsListenedQuery(podcast.Id, includeTheOneInThePlayQueue: !SettingsService.WhenSetPodcastAsListenedDoNotIncludeTheOneInPlayqueue).ExecuteAsync();
-            var __ = await new CreateInfoOnHomeQuery().ExecuteAsync();
+            var podcast = await new GetPodcastLocalQuery(target.Data.PodcastId).ExecuteAsync();
+            await new SetAllEpisodesOfPodcastAsListenedQuery(podcast.Id, includeTheOneInThePlayQueue: !SettingsService.WhenSetPodcastAsListenedDoNotIncludeTheOneInPlayqueue).ExecuteAsync();
+            await new CreateInfoOnHomeQuery().ExecuteAsync();
             Mediator.RaiseEpisodePlayed();
             InitAsync(forceRefresh: true);
         }
@@ -352,14 +352,14 @@ public class PodcastListViewModel : BaseViewModel
         try
         {
             AnalyticService.TrackAction("podcastAction", "ManualSynchronisation");
-            var podcast = await new GetPodcastLocalQuery(((PodcastEpisode)target.Data).PodcastId).ExecuteAsync();
+            var podcast = await new GetPodcastLocalQuery(target.Data.PodcastId).ExecuteAsync();
 
             var query = new GetEpisodesListQuery(podcast: podcast, sortType: EpisodesSortChoice.DateDsc, pageNumber: 0, pageSize: 50);
             query.DisableReadFromCache = true;
             query.DisableWriteToPersistentCache = false; //this one is very important so we limit the requests
             await query.ExecuteAsync();
             //to force the recomputation of the info on home.
-            var __ = await new CreateInfoOnHomeQuery().ExecuteAsync();
+            await new CreateInfoOnHomeQuery().ExecuteAsync();
             InitAsync(forceRefresh: true);
         }
         catch (Exception ex)
@@ -398,7 +398,7 @@ public class PodcastViewModel : BindableBase
     {
         get
         {
-            return ((PodcastEpisode)Data)?.IsExplicit == true ? " E" : string.Empty;
+            return Data?.IsExplicit == true ? " E" : string.Empty;
         }
     }
 

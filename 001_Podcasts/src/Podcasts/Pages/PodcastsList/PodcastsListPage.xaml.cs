@@ -33,7 +33,7 @@ public partial class PodcastsListPage : ContentPage, IPodcastPage
     {
         if (((Element)sender).BindingContext is PodcastViewModel { IsAd: false } podcast)
         {
-            Navigation.PushAsync(new PodcastDetailsPage(((PodcastEpisode)podcast.Data).PodcastId, podcast.Data.HasNextEpisode));
+            Navigation.PushAsync(new PodcastDetailsPage(podcast.Data.PodcastId, podcast.Data.HasNextEpisode));
         }
     }
 
@@ -58,7 +58,7 @@ public partial class PodcastsListPage : ContentPage, IPodcastPage
 
         if (result == Translations.Global_MoreDetails)
         {
-            await Navigation.PushAsync(new PodcastDetailsPage(((PodcastEpisode)podcast.Data).PodcastId, podcast.Data.HasNextEpisode));
+            await Navigation.PushAsync(new PodcastDetailsPage(podcast.Data.PodcastId, podcast.Data.HasNextEpisode));
         }
         else if (result == Translations.Podcast_SetAsListened)
         {
