@@ -52,10 +52,10 @@ public partial class SettingsPage
 
     private void ExitPage()
     {
-        var themeChanged = !(_atStartTheme == ViewModel.SelectedTheme.Value);
+        var themeChanged = _atStartTheme != ViewModel.SelectedTheme.Value;
         var languageChanged = _atStartLanguage != ViewModel.SelectedLanguage.Value;
-        var statsPageConfigChanged = !(_atStartDisplayStatsPage == ViewModel.DisplayStatsPage);
-        var downloadedPageConfigChanged = !(_atStartDisplayDownloadedPage == ViewModel.DisplayDownloadedPageAsATab);
+        var statsPageConfigChanged = _atStartDisplayStatsPage != ViewModel.DisplayStatsPage;
+        var downloadedPageConfigChanged = _atStartDisplayDownloadedPage != ViewModel.DisplayDownloadedPageAsATab;
 
         if (languageChanged || themeChanged || statsPageConfigChanged || downloadedPageConfigChanged)
         {
@@ -64,7 +64,7 @@ public partial class SettingsPage
                 ThemeHelper.UpdateTheme();
             }
 
-            ReassingMainWindowPage();
+            ReassignMainWindowPage();
         }
         else
         {
@@ -76,12 +76,12 @@ public partial class SettingsPage
             }
             else
             {
-                ReassingMainWindowPage();
+                ReassignMainWindowPage();
             }
         }
     }
 
-    private static void ReassingMainWindowPage()
+    private static void ReassignMainWindowPage()
     {
         MainThread.BeginInvokeOnMainThread(() =>
         {
@@ -96,7 +96,7 @@ public partial class SettingsPage
         ExitPage();
     }
 
-    private void Handle_StopInClicked(object sender, EventArgs e)
+    private void Handle_LanguageClicked(object sender, EventArgs e)
     {
         if (_openingPicker)
         {
@@ -348,7 +348,7 @@ public partial class SettingsPage
         HomePage.Instance.Navigation.PushModalAsync(settingsPage, false);
     }
 
-    private void Handle_SelectedIndexChanged(object sender, EventArgs e)
+    private void Handle_LanguageSelectedIndexChanged(object sender, EventArgs e)
     {
         var pickerExtended = sender as Picker;
         if (pickerExtended?.SelectedItem is AvailableValue<string> selectedPickerValue)
@@ -367,7 +367,7 @@ public partial class SettingsPage
         HomePage.Instance.Navigation.PushModalAsync(settingsPage, false);
     }
 
-    private void Handle_StartPageInClicked(object sender, EventArgs e)
+    private void Handle_StartPageClicked(object sender, EventArgs e)
     {
         if (_openingPicker)
         {
