@@ -207,8 +207,7 @@ public class SettingsViewModel : BaseViewModel
             }
         ];
 
-        BackgroundSyncFrequency myBackgroundSyncFrequency = SettingsService.BackgroundSyncFrequency;
-        _SelectedDurationBetween2BackgroundSynchronizations = AvailableBackgroundSyncFrequencies.FirstOrDefault(a => a.Value == myBackgroundSyncFrequency)
+        _SelectedDurationBetween2BackgroundSynchronizations = AvailableBackgroundSyncFrequencies.FirstOrDefault(a => a.Value == SettingsService.BackgroundSyncFrequency)
                                                              ?? AvailableBackgroundSyncFrequencies.FirstOrDefault();
 
         AvailableStreamingModes =
