@@ -44,10 +44,10 @@ namespace Podcasts.Pages.AskRssUrl
                 if (string.IsNullOrWhiteSpace(urlToCheck))
                     return;
 
-                var urlLower = urlToCheck.Replace("http://", string.Empty).Replace("https://", string.Empty).Split('@');
-                if (urlLower.Any() && urlLower.Length > 1)
+                var urlParts = urlToCheck.Replace("http://", string.Empty).Replace("https://", string.Empty).Split('@');
+                if (urlParts.Any() && urlParts.Length > 1)
                 {
-                    var userInfo = string.Join(string.Empty, urlLower.Take(urlLower.Length - 1));
+                    var userInfo = string.Join(string.Empty, urlParts.Take(urlParts.Length - 1));
                     if (!string.IsNullOrEmpty(userInfo))
                     {
                         var encoded = string.Join(":", userInfo.Split(':', 2).Select(Uri.EscapeDataString)); // user and password each, the colon kept between them
