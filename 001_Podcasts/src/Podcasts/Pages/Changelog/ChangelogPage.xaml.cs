@@ -60,13 +60,13 @@ namespace Podcasts
 
             try
             {
-				var timeZoneLabel = new Label()
+				var languageLabel = new Label()
 				{
 					Text = "\n" + "DEBUG " + System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToUpperInvariant(),
 					TextColor = ThemeHelper.MainColor,
 					Margin = new Thickness(0, 15, 0, 0)
 				};
-				ChangeLogItemsContainer.Children.Add(timeZoneLabel);
+				ChangeLogItemsContainer.Children.Add(languageLabel);
 
 				var debugButton = new Button()
 				{
