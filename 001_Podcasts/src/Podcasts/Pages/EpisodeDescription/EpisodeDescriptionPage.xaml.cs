@@ -10,7 +10,7 @@ namespace Podcasts
         {
             InitializeComponent();
 
-            TitleLable.Text = title;
+            TitleLabel.Text = title;
             var source = new HtmlWebViewSource { Html = content };
 #if ANDROID
             WebView.HandlerChanged += (s, e) =>
