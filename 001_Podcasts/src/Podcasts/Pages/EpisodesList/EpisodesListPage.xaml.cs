@@ -17,7 +17,7 @@ public partial class EpisodesListPage : IPodcastPage
 {
     bool _initDone;
     bool _movingToPremium;
-    bool _navigatingToSettingsPAge;
+    bool _navigatingToSettingsPage;
     public EpisodesListViewModel ViewModel { get; private set; }
     public ListView MainListViewLoaded { get; private set; }
     public ScreenshotableContent ScreenshotableViewLoaded { get; private set; }
@@ -94,25 +94,25 @@ public partial class EpisodesListPage : IPodcastPage
 
     private async void Handle_SettingsActionTapped(object? sender, EventArgs e)
     {
-        if (_navigatingToSettingsPAge)
+        if (_navigatingToSettingsPage)
         {
             return;
         }
-        _navigatingToSettingsPAge = true;
+        _navigatingToSettingsPage = true;
 
         await Navigation.PushModalAsync(new SettingsPage());
 
-        _navigatingToSettingsPAge = false;
+        _navigatingToSettingsPage = false;
     }
 
     private async Task MoreActionForGroupAsync(EpisodeListFlattenedItem item)
     {
-        var parameter = item.Group;
+        var group = item.Group;
 
-        string groupOnly = string.Format(i18n.Translations.EpisodesList_GroupActions_MarkAsListenedFormat, parameter.Count <= 1 ? "" : "s");
-        string withPrevious = string.Format(i18n.Translations.EpisodesList_GroupActions_MarkAllBeforeAsListenedFormat, parameter.Count <= 1 ? "" : "s");
+        string groupOnly = string.Format(i18n.Translations.EpisodesList_GroupActions_MarkAsListenedFormat, group.Count <= 1 ? "" : "s");
+        string withPrevious = string.Format(i18n.Translations.EpisodesList_GroupActions_MarkAllBeforeAsListenedFormat, group.Count <= 1 ? "" : "s");
 
-        string action = await DisplayActionSheet(parameter.Heading, i18n.Translations.Global_DoNothing, null, groupOnly, withPrevious);
+        string action = await DisplayActionSheet(group.Heading, i18n.Translations.Global_DoNothing, null, groupOnly, withPrevious);
 
         if (action == groupOnly)
         {
@@ -233,27 +233,27 @@ public partial class EpisodesListPage : IPodcastPage
     {
         try
         {
-            var parameter = item.Episode;
-            ViewModel.SelectedEpisode = parameter;
+            var episode = item.Episode;
+            ViewModel.SelectedEpisode = episode;
 
             var options = new List<string>
             {
                 i18n.Translations.Episode_Play,
-                parameter.IsInThePlayqueue ? i18n.Translations.Episode_RemoveFromQueue : i18n.Translations.Episode_AddToQueue,
-                parameter.IsDownloaded
+                episode.IsInThePlayqueue ? i18n.Translations.Episode_RemoveFromQueue : i18n.Translations.Episode_AddToQueue,
+                episode.IsDownloaded
                     ? i18n.Translations.Episode_DeleteDownload
-                    : parameter.IsDownloading
+                    : episode.IsDownloading
                         ? i18n.Translations.Episode_CancelDownload
                         : i18n.Translations.Episode_Download,
-                parameter.IsListened ? i18n.Translations.Episode_SetAsNotListened : i18n.Translations.Episode_SetAsListened,
+                episode.IsListened ? i18n.Translations.Episode_SetAsNotListened : i18n.Translations.Episode_SetAsListened,
                 i18n.Translations.PodcastEpisode_Menu_Share,
                 i18n.Translations.Episode_Menu_SeeFullDescription,
                 i18n.Translations.EpisodesList_Episode_GoToPodcast
             };
 
-            if (parameter.IsDownloading)
+            if (episode.IsDownloading)
             {
-                if (parameter.CurrentDownload?.IsWaitingForWifi ?? false)
+                if (episode.CurrentDownload?.IsWaitingForWifi ?? false)
                 {
                     options.Insert(3, i18n.Translations.Episode_ForceDownloadOnMobile);
                 }
@@ -264,39 +264,39 @@ public partial class EpisodesListPage : IPodcastPage
                 options.Insert(1, i18n.Translations.Episode_PlayAfterCurrent);
             }
 
-            var action = await DisplayActionSheet(parameter.Data.Title, i18n.Translations.Global_DoNothing, null, options.ToArray());
+            var action = await DisplayActionSheet(episode.Data.Title, i18n.Translations.Global_DoNothing, null, options.ToArray());
             if (action == i18n.Translations.Episode_Play)
             {
-                await parameter.PlayAsync(true);
+                await episode.PlayAsync(true);
             }
             else if (action == i18n.Translations.EpisodesList_Episode_GoToPodcast)
             {
-                await Navigation.PushAsync(new PodcastDetailsPage(parameter?.Data?.PodcastId));
+                await Navigation.PushAsync(new PodcastDetailsPage(episode?.Data?.PodcastId));
             }
             else if (action == i18n.Translations.Episode_AddToQueue)
             {
-                await parameter.AddToQueueAsync();
+                await episode.AddToQueueAsync();
             }
             else if (action == i18n.Translations.Episode_RemoveFromQueue)
             {
-                await parameter.RemoveFromPlayQueueAsync();
+                await episode.RemoveFromPlayQueueAsync();
             }
             else if (action == i18n.Translations.Episode_Download)
             {
-                await parameter.DownloadAsync("asked from episode list page");
+                await episode.DownloadAsync("asked from episode list page");
             }
             else if (action == i18n.Translations.Episode_CancelDownload)
             {
-                parameter.CancelDownload(false);
+                episode.CancelDownload(false);
             }
             else if (action == i18n.Translations.Episode_ForceDownloadOnMobile)
             {
-                parameter.CancelDownload(true);
-                await parameter.DownloadAsync("asked from podcast details page (forced download on mobile)", true);
+                episode.CancelDownload(true);
+                await episode.DownloadAsync("asked from podcast details page (forced download on mobile)", true);
             }
             else if (action == i18n.Translations.Episode_DeleteDownload)
             {
-                await parameter.DeleteDownloadAsync();
+                await episode.DeleteDownloadAsync();
             }
             else if (action == i18n.Translations.Episode_SetAsListened)
             {
@@ -304,39 +304,39 @@ public partial class EpisodesListPage : IPodcastPage
             }
             else if (action == i18n.Translations.Episode_SetAsNotListened)
             {
-                await parameter.SetAsNotListenedAsync();
+                await episode.SetAsNotListenedAsync();
             }
             else if (action == i18n.Translations.Episode_PlayAfterCurrent)
             {
-                await parameter.PlayAfterCurrentAsync();
+                await episode.PlayAfterCurrentAsync();
             }
             else if (action == i18n.Translations.Episode_Menu_SeeFullDescription)
             {
-                await parameter.FetchDescriptionIfNeededAsync();
+                await episode.FetchDescriptionIfNeededAsync();
 
-                if (parameter.IsHtmlDescription)
+                if (episode.IsHtmlDescription)
                 {
-                    EpisodeDescriptionpage page = new EpisodeDescriptionpage(parameter.Data.Title, parameter.Data.Description);
+                    EpisodeDescriptionpage page = new EpisodeDescriptionpage(episode.Data.Title, episode.Data.Description);
                     await Navigation.PushModalAsync(page);
                 }
                 else
                 {
-                    await DisplayAlert(parameter.ParentPodcast.Title, parameter.Data.Title + "\n" + "\n" + parameter.DescriptionNoHtmlNewLineCache, i18n.Translations.Global_Ok);
+                    await DisplayAlert(episode.ParentPodcast.Title, episode.Data.Title + "\n" + "\n" + episode.DescriptionNoHtmlNewLineCache, i18n.Translations.Global_Ok);
                 }
             }
             else if (action == i18n.Translations.PodcastEpisode_Menu_Share)
             {
-                if(string.IsNullOrEmpty(parameter.Data.Link))
+                if(string.IsNullOrEmpty(episode.Data.Link))
                 {
-                    if (parameter.ParentPodcast.ItunesId != null)
+                    if (episode.ParentPodcast.ItunesId != null)
                     {
                         try
                         {
-                            string url = await new GetPodcastEpisodeUrlFromItunesQuery(parameter.ParentPodcast.ItunesId, parameter.Data.RealId).ExecuteAsync();
+                            string url = await new GetPodcastEpisodeUrlFromItunesQuery(episode.ParentPodcast.ItunesId, episode.Data.RealId).ExecuteAsync();
 
                             var shareRequest = new ShareTextRequest
                             {
-                                Text = parameter.ParentPodcast.Title,
+                                Text = episode.ParentPodcast.Title,
                                 Title = url,
                                 Uri = Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out _) ? url : null
                             };
@@ -351,15 +351,15 @@ public partial class EpisodesListPage : IPodcastPage
                         }
                     } 
 
-                    ScreenshotableViewLoaded.ShareAsync(parameter.ParentPodcast.Title, parameter.Data.Title);
+                    ScreenshotableViewLoaded.ShareAsync(episode.ParentPodcast.Title, episode.Data.Title);
                     return;
                 }
 
                 var shareEpisodeRequest = new ShareTextRequest
                 {
-                    Text = parameter.ParentPodcast.Title,
-                    Title = parameter.Data.Link,
-                    Uri = Uri.TryCreate(parameter.Data.Link, UriKind.RelativeOrAbsolute, out _) ? parameter.Data.Link : null
+                    Text = episode.ParentPodcast.Title,
+                    Title = episode.Data.Link,
+                    Uri = Uri.TryCreate(episode.Data.Link, UriKind.RelativeOrAbsolute, out _) ? episode.Data.Link : null
                 };
 
                 MainThread.BeginInvokeOnMainThread(() => Share.RequestAsync(shareEpisodeRequest));
