@@ -14,7 +14,7 @@ public partial class PodcastDetailsPage : ContentPage
 
     private async Task ToggleFullscreenImage()
     {
-        using var lockReleased = await _toggleFullScreenAsyncLock.LockAsync();
+        using var releaser = await _toggleFullScreenAsyncLock.LockAsync();
 
         ServiceLocatorPodcast.AnalyticsService.TrackAction(nameof(PodcastDetailsPage), "Display Fullscreen Podcast Image");
 

@@ -74,17 +74,17 @@ public partial class PodcastDetailsPage : ContentPage
 		}
 		else
 		{
-			this.InitAfterADelayAsync(podcast);
+			this.Init(podcast);
 		}
 	}
 
 	/// <summary>
 	/// The constructor
 	/// </summary>
-	public PodcastDetailsPage(string podcast, bool? isInLibraryAndSomethingToListen = null)
+	public PodcastDetailsPage(string podcastId, bool? isInLibraryAndSomethingToListen = null)
 		: this()
 	{
-		this.InitAfterADelayAsync(podcast, isInLibraryAndSomethingToListen);
+		this.Init(podcastId, isInLibraryAndSomethingToListen);
 	}
 
 	private void OnViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -151,11 +151,11 @@ public partial class PodcastDetailsPage : ContentPage
 		}
 	}
 
-	private void InitAfterADelayAsync(Podcast podcast)
+	private void Init(Podcast podcast)
 	{
 		this.ViewModel.InitAsync(podcast, false, false);
 	}
-	private void InitAfterADelayAsync(string podcastId, bool? isInLibraryAndSomethingToListen = null)
+	private void Init(string podcastId, bool? isInLibraryAndSomethingToListen = null)
 	{
 		this.ViewModel.InitAsync(podcastId, false, false, isInLibraryAndSomethingToListen);
 	}
@@ -658,7 +658,7 @@ public partial class PodcastDetailsPage : ContentPage
 		}
 	}
 
-	private async void SwipeWrapper_Tapped(object sender, object a)
+	private async void SwipeWrapper_Tapped(object sender, object e)
 	{
 		var episode = (sender as Element)?.BindingContext as PodcastEpisodeViewModel;
 
