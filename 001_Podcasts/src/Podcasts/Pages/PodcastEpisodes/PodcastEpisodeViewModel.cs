@@ -543,26 +543,26 @@ namespace Podcasts.Pages
         {
             var audioService = ServiceLocatorPodcast.AudioService;
             var messageService = ServiceLocatorPodcast.MessageService;
-            var episodeFeedUrl = ParentPodcast;
+            var podcast = ParentPodcast;
             await FetchDescriptionIfNeededAsync();
-            if (episodeFeedUrl == null)
+            if (podcast == null)
             {
                 try
                 {
                     var query = new GetPodcastLocalQuery(Data.PodcastId);
-                    episodeFeedUrl = await query.ExecuteAsync();
+                    podcast = await query.ExecuteAsync();
                 }
                 catch
                 {
-                    episodeFeedUrl = new Podcast { FeedUrl = Data.PodcastId };
+                    podcast = new Podcast { FeedUrl = Data.PodcastId };
                 }
             }
-            if (episodeFeedUrl == null)
+            if (podcast == null)
             {
-                episodeFeedUrl = new Podcast { FeedUrl = Data.PodcastId };
+                podcast = new Podcast { FeedUrl = Data.PodcastId };
             }
 
-            ServiceLocatorPodcast.AnalyticsService.SetCurrentPodcastFeedUrl(episodeFeedUrl?.FeedUrl);
+            ServiceLocatorPodcast.AnalyticsService.SetCurrentPodcastFeedUrl(podcast?.FeedUrl);
             if (audioService.CurrentlyPlaying != null && !force)
             {
                 var currentAction = await messageService.DisplayActionSheet(Translations.Episode_AlreadyAPlayingEpisode,
@@ -578,7 +578,7 @@ namespace Podcasts.Pages
 
                     _ = messageService.DisplayToastAsync(Translations.CurrentlyPlaying_PlayLaunched);
                     ServiceLocatorPodcast.AnalyticsService.TrackAction("episodeAction", "play");
-                    await audioService.PlayAsync(new PlayQueueItem(episodeFeedUrl, Data, IsDownloaded));
+                    await audioService.PlayAsync(new PlayQueueItem(podcast, Data, IsDownloaded));
                     Refresh();
                 }
                 else if (currentAction == Translations.Episode_AddToQueue)
@@ -600,7 +600,7 @@ namespace Podcasts.Pages
                     DownloadAsync("set to be played");
                 }
 
-                await audioService.PlayAsync(new PlayQueueItem(episodeFeedUrl, Data, IsDownloaded));
+                await audioService.PlayAsync(new PlayQueueItem(podcast, Data, IsDownloaded));
                 Refresh();
             }
         }
