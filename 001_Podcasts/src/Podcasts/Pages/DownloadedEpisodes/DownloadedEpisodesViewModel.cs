@@ -72,7 +72,7 @@ namespace Podcasts.Pages.DownloadedEpisodes
 
         private async Task RefreshSizesAsync()
         {
-            using (var a = await _initAsyncLock.LockAsync())
+            using (await _initAsyncLock.LockAsync())
             {
                 _initCancellationTokenSource?.Cancel();
                 _initCancellationTokenSource = new CancellationTokenSource();
@@ -83,7 +83,7 @@ namespace Podcasts.Pages.DownloadedEpisodes
 
         public async Task InitAsync(bool forceRefresh = false)
         {
-            using (var a = await _initAsyncLock.LockAsync())
+            using (await _initAsyncLock.LockAsync())
             {
                 _initCancellationTokenSource?.Cancel();
                 _initCancellationTokenSource = new CancellationTokenSource();
@@ -111,10 +111,10 @@ namespace Podcasts.Pages.DownloadedEpisodes
 
                         // Get all current and remaining downloads without their equivalent downloaded episodes in database
                         var remainingDownloaded = EpisodeDownloadService.Instance.Downloads
-                                .Where(dld => episodes.All(ex => ex.Guid != dld.TargetEpisode.Guid))
+                                .Where(dld => episodes.All(ep => ep.Guid != dld.TargetEpisode.Guid))
                                 .ToList();
 
-                        var query2 = episodes
+                        var episodeViewModels = episodes
                             .Select(ep =>
                                 new PodcastEpisodeViewModel(
                                     podcasts.FirstOrDefault(po => po.Id == ep.PodcastId),
@@ -129,7 +129,7 @@ namespace Podcasts.Pages.DownloadedEpisodes
                                                                     isDownloaded: false,
                                                                     isListened: null)));
 
-                        DownloadedEpisodes.ReplaceBy(query2.OrderByDescending(ep => ep.Data.Date).ThenBy(ep => ep.Data.Title));
+                        DownloadedEpisodes.ReplaceBy(episodeViewModels.OrderByDescending(ep => ep.Data.Date).ThenBy(ep => ep.Data.Title));
                         IsEmpty = DownloadedEpisodes == null || !DownloadedEpisodes.Any();
 
                         await ComputeSizesAndSortDisplayedItemsAsync(DownloadedEpisodes, _initCancellationTokenSource.Token);
