@@ -138,16 +138,16 @@ namespace Podcasts.Pages.CurrentlyPlaying
                 bool normalSpeedAlreadyInserted = false;
                 for (int i = 0; i < 99; i++)
                 {
-                    var value = 0.2f + (float)i * 0.05f;
-                    var label1 = value.ToString("0.00").Replace(',', '.') + "x";
-                    var label2 = label1;
+                    var value = 0.2f + i * 0.05f;
+                    var label = value.ToString("0.00").Replace(',', '.') + "x";
+                    var shortLabel = label;
                     if (!normalSpeedAlreadyInserted && System.Math.Abs(value - 1f) < 0.0001f)
                     {
-                        label1 += " - " + Translations.PlayingSpeed_NormalSpeed;
+                        label += " - " + Translations.PlayingSpeed_NormalSpeed;
                         normalSpeedAlreadyInserted = true;
                     }
 
-                    playingSpeedChoices.Add(new AvailableValue<float>(value, label1, label2));
+                    playingSpeedChoices.Add(new AvailableValue<float>(value, label, shortLabel));
                 }
 
                 playingSpeedChoices.Add(new AvailableValue<float>(float.MaxValue, Translations.Global_LessChoice, string.Empty));
