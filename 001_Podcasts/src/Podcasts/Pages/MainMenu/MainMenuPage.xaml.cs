@@ -21,8 +21,7 @@ public partial class MainMenuPage : ContentPage
     {
         await displayTask;
 
-        var mainListViewItemsSource = GenerateMainMenuItems();
-        MainListView.ItemsSource = mainListViewItemsSource;
+        MainListView.ItemsSource = GenerateMainMenuItems();
 
         ActivityIndicator.IsRunning = false;
         ActivityIndicator.IsVisible = false;
