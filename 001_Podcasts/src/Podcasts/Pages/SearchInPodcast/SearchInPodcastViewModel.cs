@@ -154,7 +154,7 @@ public class SearchInPodcastViewModel : BaseViewModel
             {
                 CurrentResults = await Task.Run(() => _allEpisodes
                         .Where(ep => ep != null && ep.Data != null)
-                        .Where(ep => IsTitleIsMatchingSearch(toSearch, ep) ||
+                        .Where(ep => IsTitleMatchingSearch(toSearch, ep) ||
                                      IsDescriptionMatchingSearch(toSearch, ep)
                         ).ToList());
             }
@@ -187,7 +187,7 @@ public class SearchInPodcastViewModel : BaseViewModel
         return ep.Data?.Description?.IndexOf(toSearch, StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
-    private static bool IsTitleIsMatchingSearch(string toSearch, PodcastEpisodeViewModel ep)
+    private static bool IsTitleMatchingSearch(string toSearch, PodcastEpisodeViewModel ep)
     {
         return ep.Data?.Title?.IndexOf(toSearch, StringComparison.OrdinalIgnoreCase) >= 0;
     }
