@@ -13,15 +13,15 @@ public partial class GenrePage : ContentPage
         InitializeComponent();
     }
 
-    public GenrePage(KeyValuePair<int, string> result) : this()
+    public GenrePage(KeyValuePair<int, string> genre) : this()
     {
-        TaskUtilities.FireAndForgetSafeAsync(InitAfterADelayAsync(result), null);
+        TaskUtilities.FireAndForgetSafeAsync(InitAfterADelayAsync(genre), null);
     }
 
-    private async Task InitAfterADelayAsync(KeyValuePair<int, string> result)
+    private async Task InitAfterADelayAsync(KeyValuePair<int, string> genre)
     {
         await Task.Delay(300);
-        TaskUtilities.FireAndForgetSafeAsync(ViewModel!.InitAsync(result), null);
+        TaskUtilities.FireAndForgetSafeAsync(ViewModel!.InitAsync(genre), null);
     }
 
     protected override void OnAppearing()
