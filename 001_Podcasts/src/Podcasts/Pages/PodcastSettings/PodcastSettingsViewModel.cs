@@ -30,7 +30,7 @@ public partial class PodcastSettingsPage
 
     void OnAutoSkipSecondsAtStartEntryTextChanged(object sender, TextChangedEventArgs e)
     {
-        AutoSkipSecondsAtStartEntry.TextColor = int.TryParse(e.NewTextValue, out int _) == true ? ThemeHelper.ForegroundColor : Colors.Red;
+        AutoSkipSecondsAtStartEntry.TextColor = int.TryParse(e.NewTextValue, out int _) ? ThemeHelper.ForegroundColor : Colors.Red;
     }
 
     protected override bool OnBackButtonPressed()
@@ -90,17 +90,17 @@ public class PodcastSettingsViewModel : BaseViewModel
 
     public bool IsSynchronizationPaused { get => PodcastSettings.IsSynchronizationPaused; set { if (!_IsSynchronizationPausedSetOnce) { _IsSynchronizationPausedSetOnce = true; return; } PodcastSettings.IsSynchronizationPaused = value; RaisePropertyChanged(); AnalyticService.TrackAction($"{nameof(PodcastSettings)} {nameof(IsSynchronizationPaused)}", value.ToString()); } }
 
-    public bool IsAutoDownloadOfNewEpisodesEnabledNotOverriden => PodcastSettings.IsAutoDownloadOfNewEpisodesEnabled == null;
+    public bool IsAutoDownloadOfNewEpisodesEnabledNotOverridden => PodcastSettings.IsAutoDownloadOfNewEpisodesEnabled == null;
 
-    public bool IsAutoDownloadOfNewEpisodesEnabled { get => PodcastSettings.IsAutoDownloadOfNewEpisodesEnabled ?? SettingsService.IsAutoDownloadOfNewEpisodesEnabled; set { if (!_IsAutoDownloadOfNewEpisodesEnabledSetOnce) { _IsAutoDownloadOfNewEpisodesEnabledSetOnce = true; return; } PodcastSettings.IsAutoDownloadOfNewEpisodesEnabled = value; RaisePropertyChanged(); RaisePropertyChanged(nameof(IsAutoDownloadOfNewEpisodesEnabledNotOverriden)); AnalyticService.TrackAction($"Ps {nameof(IsAutoDownloadOfNewEpisodesEnabled)}", value.ToString()); } }
+    public bool IsAutoDownloadOfNewEpisodesEnabled { get => PodcastSettings.IsAutoDownloadOfNewEpisodesEnabled ?? SettingsService.IsAutoDownloadOfNewEpisodesEnabled; set { if (!_IsAutoDownloadOfNewEpisodesEnabledSetOnce) { _IsAutoDownloadOfNewEpisodesEnabledSetOnce = true; return; } PodcastSettings.IsAutoDownloadOfNewEpisodesEnabled = value; RaisePropertyChanged(); RaisePropertyChanged(nameof(IsAutoDownloadOfNewEpisodesEnabledNotOverridden)); AnalyticService.TrackAction($"Ps {nameof(IsAutoDownloadOfNewEpisodesEnabled)}", value.ToString()); } }
 
-    public bool IsNotificationsForNewEpisodesFoundEnabledNotOverriden => PodcastSettings.IsNotificationsForNewEpisodesFoundEnabled == null;
+    public bool IsNotificationsForNewEpisodesFoundEnabledNotOverridden => PodcastSettings.IsNotificationsForNewEpisodesFoundEnabled == null;
 
-    public bool IsNotificationsForNewEpisodesFoundEnabled { get => PodcastSettings.IsNotificationsForNewEpisodesFoundEnabled ?? SettingsService.NotificationsForNewEpisodesFound; set { if (!_IsNotificationsForNewEpisodesFoundEnabledSetOnce) { _IsNotificationsForNewEpisodesFoundEnabledSetOnce = true; return; } PodcastSettings.IsNotificationsForNewEpisodesFoundEnabled = value; RaisePropertyChanged(); RaisePropertyChanged(nameof(IsNotificationsForNewEpisodesFoundEnabledNotOverriden)); AnalyticService.TrackAction($"Ps {nameof(IsNotificationsForNewEpisodesFoundEnabled)}", value.ToString()); } }
+    public bool IsNotificationsForNewEpisodesFoundEnabled { get => PodcastSettings.IsNotificationsForNewEpisodesFoundEnabled ?? SettingsService.NotificationsForNewEpisodesFound; set { if (!_IsNotificationsForNewEpisodesFoundEnabledSetOnce) { _IsNotificationsForNewEpisodesFoundEnabledSetOnce = true; return; } PodcastSettings.IsNotificationsForNewEpisodesFoundEnabled = value; RaisePropertyChanged(); RaisePropertyChanged(nameof(IsNotificationsForNewEpisodesFoundEnabledNotOverridden)); AnalyticService.TrackAction($"Ps {nameof(IsNotificationsForNewEpisodesFoundEnabled)}", value.ToString()); } }
 
-    public bool IsAutoAddToPlayqueueOfNewEpisodesEnabledNotOverriden => PodcastSettings.IsAutoAddToPlayqueueOfNewEpisodesEnabled == null;
+    public bool IsAutoAddToPlayqueueOfNewEpisodesEnabledNotOverridden => PodcastSettings.IsAutoAddToPlayqueueOfNewEpisodesEnabled == null;
 
-    public bool IsAutoAddToPlayqueueOfNewEpisodesEnabled { get => PodcastSettings.IsAutoAddToPlayqueueOfNewEpisodesEnabled ?? SettingsService.IsAutoAddToPlayqueueOfNewEpisodesEnabled; set { if (!_IsAutoAddToPlayqueueOfNewEpisodesEnabledSetOnce) { _IsAutoAddToPlayqueueOfNewEpisodesEnabledSetOnce = true; return; } PodcastSettings.IsAutoAddToPlayqueueOfNewEpisodesEnabled = value; RaisePropertyChanged(); RaisePropertyChanged(nameof(IsAutoAddToPlayqueueOfNewEpisodesEnabledNotOverriden)); AnalyticService.TrackAction($"Ps {nameof(IsAutoAddToPlayqueueOfNewEpisodesEnabled)}", value.ToString()); } }
+    public bool IsAutoAddToPlayqueueOfNewEpisodesEnabled { get => PodcastSettings.IsAutoAddToPlayqueueOfNewEpisodesEnabled ?? SettingsService.IsAutoAddToPlayqueueOfNewEpisodesEnabled; set { if (!_IsAutoAddToPlayqueueOfNewEpisodesEnabledSetOnce) { _IsAutoAddToPlayqueueOfNewEpisodesEnabledSetOnce = true; return; } PodcastSettings.IsAutoAddToPlayqueueOfNewEpisodesEnabled = value; RaisePropertyChanged(); RaisePropertyChanged(nameof(IsAutoAddToPlayqueueOfNewEpisodesEnabledNotOverridden)); AnalyticService.TrackAction($"Ps {nameof(IsAutoAddToPlayqueueOfNewEpisodesEnabled)}", value.ToString()); } }
 
     public string AutoSetAsListenedIfTitleContains { get => PodcastSettings.AutoSetAsListenedIfTitleContains; set { PodcastSettings.AutoSetAsListenedIfTitleContains = value; RaisePropertyChanged(); AnalyticService.TrackAction($"Ps {nameof(AutoSetAsListenedIfTitleContains)}", value); } }
 
@@ -121,15 +121,15 @@ public class PodcastSettingsViewModel : BaseViewModel
 
             PodcastSettings.IsAutoDownloadOfNewEpisodesEnabled = null;
             RaisePropertyChanged(nameof(IsAutoDownloadOfNewEpisodesEnabled));
-            RaisePropertyChanged(nameof(IsAutoDownloadOfNewEpisodesEnabledNotOverriden));
+            RaisePropertyChanged(nameof(IsAutoDownloadOfNewEpisodesEnabledNotOverridden));
 
             PodcastSettings.IsAutoAddToPlayqueueOfNewEpisodesEnabled = null;
             RaisePropertyChanged(nameof(IsAutoAddToPlayqueueOfNewEpisodesEnabled));
-            RaisePropertyChanged(nameof(IsAutoAddToPlayqueueOfNewEpisodesEnabledNotOverriden));
+            RaisePropertyChanged(nameof(IsAutoAddToPlayqueueOfNewEpisodesEnabledNotOverridden));
 
             PodcastSettings.IsNotificationsForNewEpisodesFoundEnabled = null;
             RaisePropertyChanged(nameof(IsNotificationsForNewEpisodesFoundEnabled));
-            RaisePropertyChanged(nameof(IsNotificationsForNewEpisodesFoundEnabledNotOverriden));
+            RaisePropertyChanged(nameof(IsNotificationsForNewEpisodesFoundEnabledNotOverridden));
 
             await new SavePodcastSettingsLocalQuery(PodcastSettings).ExecuteAsync().ConfigureAwait(false);
         }
