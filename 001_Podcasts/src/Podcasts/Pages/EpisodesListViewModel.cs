@@ -280,15 +280,15 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
         int indexOfGroup = this.FlattenedItems.IndexOf(item);
         for (int i = this.FlattenedItems.Count - 1; i >= indexOfGroup && i >= 0; i--)
         {
-            EpisodeListFlattenedItem? itemI = this.FlattenedItems[i];
+            EpisodeListFlattenedItem? current = this.FlattenedItems[i];
 
             if (HideListenedEpisodes)
             {
-                this.FlattenedItems.Remove(itemI);
+                this.FlattenedItems.Remove(current);
             }
-            if (itemI.IsEpisode)
+            if (current.IsEpisode)
             {
-                await itemI.Episode!.SetAsListenedAsync(ListenedOrigin.UnkownYet, partOfABatch: false);
+                await current.Episode!.SetAsListenedAsync(ListenedOrigin.UnkownYet, partOfABatch: false);
             }
         }
 
@@ -318,20 +318,20 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
 
         if (HideListenedEpisodes)
         {
-            bool has = false;
+            bool groupFound = false;
             for (int i = this.FlattenedItems.Count - 1; i >= 0; i--)
             {
-                EpisodeListFlattenedItem? item2 = this.FlattenedItems[i];
-                if (item2.Group != item.Group)
+                EpisodeListFlattenedItem? current = this.FlattenedItems[i];
+                if (current.Group != item.Group)
                 {
-                    if(has)
+                    if(groupFound)
                     {
                         break;
                     }
                     continue;
                 }
-                has = true;
-                this.FlattenedItems.Remove(item2);
+                groupFound = true;
+                this.FlattenedItems.Remove(current);
             }
         }
 
