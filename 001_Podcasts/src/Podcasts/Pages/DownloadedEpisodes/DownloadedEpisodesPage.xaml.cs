@@ -74,7 +74,7 @@ public partial class DownloadedEpisodesPage : ContentPage, IPodcastPage
         try
         {
             //Appeler le menu d’actions
-            var returnedValue = new List<string>
+            var options = new List<string>
             {
                 Translations.Episode_Play,
                 episode.IsInThePlayqueue ? Translations.Episode_RemoveFromQueue : Translations.Episode_AddToQueue,
@@ -84,10 +84,10 @@ public partial class DownloadedEpisodesPage : ContentPage, IPodcastPage
 
             if (ServiceLocatorPodcast.AudioService.CurrentlyPlaying != null)
             {
-                returnedValue.Insert(1, Translations.Episode_PlayAfterCurrent);
+                options.Insert(1, Translations.Episode_PlayAfterCurrent);
             }
 
-            var result = await DisplayActionSheet(episode.Data.Title, Translations.Global_DoNothing, null, [.. returnedValue]);
+            var result = await DisplayActionSheet(episode.Data.Title, Translations.Global_DoNothing, null, [.. options]);
 
             if (result == Translations.Episode_Play)
             {

@@ -46,16 +46,16 @@ public partial class PlayHistoryPage : ContentPage
             if (episode is null)
                 return;
 
-            var strings = new List<string>{
+            var options = new List<string>{
                 Translations.Episode_Play,
                 episode.IsInThePlayqueue ? Translations.Episode_RemoveFromQueue : Translations.Episode_AddToQueue,
                 episode.IsDownloaded ? Translations.Episode_DeleteDownload : Translations.Episode_Download,
                 Translations.Episode_Menu_SeeFullDescription,
             };
             if (ServiceLocatorPodcast.AudioService.CurrentlyPlaying is not null)
-                strings.Insert(1, Translations.Episode_PlayAfterCurrent);
+                options.Insert(1, Translations.Episode_PlayAfterCurrent);
 
-            var choice = await DisplayActionSheet(episode.Data.Title, Translations.Global_DoNothing, null, [.. strings]);
+            var choice = await DisplayActionSheet(episode.Data.Title, Translations.Global_DoNothing, null, [.. options]);
 
             if (choice == Translations.Episode_Play)
                 await episode.PlayAsync(true);
