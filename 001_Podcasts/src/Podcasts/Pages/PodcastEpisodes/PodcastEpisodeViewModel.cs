@@ -405,10 +405,10 @@ namespace Podcasts.Pages
                         finalDate += _Separator;
                     }
 
-                    var res = GetDurationAsString(Data.DisplayableDuration);
-                    if (!string.IsNullOrEmpty(res))
+                    var duration = GetDurationAsString(Data.DisplayableDuration);
+                    if (!string.IsNullOrEmpty(duration))
                     {
-                        return finalDate + res;
+                        return finalDate + duration;
                     }
 
                     return finalDate + Data.DisplayableDuration;
