@@ -271,7 +271,7 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
                 this.FlattenedItems.Remove(itemGroup!);
             }
         }
-        await item.Episode!.SetAsListenedAsync(ListenedOrigin.UnkownYet);
+        await item.Episode!.SetAsListenedAsync(ListenedOrigin.Unknown);
     }
     internal async Task SetAsListenedWithPreviousAsync(EpisodeListFlattenedItem item)
     {
@@ -288,7 +288,7 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
             }
             if (current.IsEpisode)
             {
-                await current.Episode!.SetAsListenedAsync(ListenedOrigin.UnkownYet, partOfABatch: false);
+                await current.Episode!.SetAsListenedAsync(ListenedOrigin.Unknown, partOfABatch: false);
             }
         }
 
@@ -313,7 +313,7 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
         var group = item.Group;
         foreach (var ep in group!.ToList())
         {
-            await ep.SetAsListenedAsync(ListenedOrigin.UnkownYet, partOfABatch: false);
+            await ep.SetAsListenedAsync(ListenedOrigin.Unknown, partOfABatch: false);
         }
 
         if (HideListenedEpisodes)

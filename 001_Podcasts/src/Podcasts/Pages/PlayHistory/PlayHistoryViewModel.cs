@@ -77,7 +77,7 @@ namespace Podcasts.Pages.PlayHistory
                 new AvailableValue<ListenedOrigin?>(null, Translations.ListenedOrigin_All.Capitalize()),
                 new AvailableValue<ListenedOrigin?>(ListenedOrigin.Player, Translations.ListenedOrigin_Player.Capitalize()),
                 new AvailableValue<ListenedOrigin?>(ListenedOrigin.User, Translations.ListenedOrigin_User.Capitalize()),
-                new AvailableValue<ListenedOrigin?>(ListenedOrigin.Unknow, Translations.ListenedOrigin_Unknow.Capitalize()),                
+                new AvailableValue<ListenedOrigin?>(ListenedOrigin.Unknown, Translations.ListenedOrigin_Unknow.Capitalize()),                
              ];
 
             _selectedListenedOrigin = AvailableListenedOrigins.First(av => av.Value == SelectedListenedOriginCache)
