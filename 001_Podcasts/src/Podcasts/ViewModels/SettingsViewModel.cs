@@ -482,7 +482,7 @@ public class SettingsViewModel : BaseViewModel
                 {
                     SettingsService.DisplayDownloadedPageAsATab = false;
                     RaisePropertyChanged("DisplayDownloadedPageAsATab");
-                    ServiceLocatorPodcast.MessageService.DisplayToastAsync(Translations.Settings_TooMuchTab, "", false, false, default(CancellationToken));
+                    ServiceLocatorPodcast.MessageService.DisplayToastAsync(Translations.Settings_TooMuchTab);
                 }
             }
 
@@ -503,7 +503,7 @@ public class SettingsViewModel : BaseViewModel
                 {
                     SettingsService.DisplayStatsPageAsATab = false;
                     RaisePropertyChanged("DisplayStatsPage");
-                    ServiceLocatorPodcast.MessageService.DisplayToastAsync(Translations.Settings_TooMuchTab, "", false, false, default(CancellationToken));
+                    ServiceLocatorPodcast.MessageService.DisplayToastAsync(Translations.Settings_TooMuchTab);
                 }
             }
 
@@ -539,7 +539,7 @@ public class SettingsViewModel : BaseViewModel
         {
             if (_selectedPlayingEngine != value)
             {
-                ServiceLocatorPodcast.MessageService.DisplayToastAsync(Translations.PlayingEngineChangedAndAppliedOnNextPlay, Translations.Global_Warning.ToUpperInvariant(), true, false, default(CancellationToken)).FireAndForgetSafeAsync();
+                ServiceLocatorPodcast.MessageService.DisplayToastAsync(Translations.PlayingEngineChangedAndAppliedOnNextPlay, Translations.Global_Warning.ToUpperInvariant(), true).FireAndForgetSafeAsync();
             }
 
             _selectedPlayingEngine = value;
@@ -606,7 +606,7 @@ public class SettingsViewModel : BaseViewModel
         else
         {
             ServiceLocatorPodcast.MessageService.DisplayToastAsync(Translations.Settings_CannotChooseThisDownloadLocationContent,
-                Translations.Settings_CannotChooseThisDownloadLocationTitle, true, false, default(CancellationToken));
+                Translations.Settings_CannotChooseThisDownloadLocationTitle, true);
             RaisePropertyChanged("SelectedDownloadLocation");
         }
     }
