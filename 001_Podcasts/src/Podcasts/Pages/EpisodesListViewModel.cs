@@ -230,7 +230,7 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
         }
 
         var episodes = await new GetAllEpisodesListLocalQuery(HideListenedEpisodes).ExecuteAsync();
-        var dicGuidWithListened =
+        var notListenedGuids =
             (HideListenedEpisodes ?
                 episodes.ToDictionary(ep => ep.Guid, ep => ep.Guid)
                 : episodes.Where(ep => !ep.IsListened).ToDictionary(ep => ep.Guid, ep => ep.Guid));
@@ -240,7 +240,7 @@ public class EpisodesListViewModel : BaseViewModel, ISelectedEpisodeHolder
             EpisodeListFlattenedItem? item = this.FlattenedItems[i];
             if (item.IsEpisode)
             {
-                var isListened = !dicGuidWithListened.ContainsKey(item.Episode!.Data.Guid);
+                var isListened = !notListenedGuids.ContainsKey(item.Episode!.Data.Guid);
                 if (HideListenedEpisodes && isListened)
                 {
                     this.FlattenedItems.RemoveAt(i);
