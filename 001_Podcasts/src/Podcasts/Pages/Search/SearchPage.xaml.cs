@@ -105,9 +105,9 @@ public partial class SearchPage : ContentPage, IPodcastPage
 
     private async Task AddFromRssAsync()
     {
-        var url = new TaskCompletionSource<string>();
-        await Navigation.PushModalAsync(new AskRssUrlPage(url));
-        var feedUrl = await url.Task;
+        var urlCompletionSource = new TaskCompletionSource<string>();
+        await Navigation.PushModalAsync(new AskRssUrlPage(urlCompletionSource));
+        var feedUrl = await urlCompletionSource.Task;
         await Navigation.PushAsync(new PodcastDetailsPage(new Podcast { FeedUrl = feedUrl }));
     }
 }
