@@ -169,15 +169,11 @@ namespace Podcasts.Droid
             {
                 var splashScreen = SplashScreen.InstallSplashScreen(this);
 
-                RemoteQueryBase.QueryHandlerBuilder = () =>
-                {
-                    var handler = new AndroidClientHandler();
-                    return handler;
-                };
+                RemoteQueryBase.QueryHandlerBuilder = () => new AndroidClientHandler();
                 Platform.Init(this, savedInstanceState);
                 Setup.Init(false, false);
 
-                System.Threading.ThreadPool.GetMinThreads(out var _, out var maxCompletionPortThreads);
+                System.Threading.ThreadPool.GetMinThreads(out var _, out var minCompletionPortThreads);
                 System.Threading.ThreadPool.GetMaxThreads(out var workerThreads, out var completionPortThreads);
                 System.Threading.ThreadPool.SetMinThreads(160, completionPortThreads);
 
@@ -185,19 +181,19 @@ namespace Podcasts.Droid
 
             base.OnCreate(savedInstanceState);
 
-            using (var _ = new PerfMonitor("Android initialization"))
+            using (var perfMonitor = new PerfMonitor("Android initialization"))
             {
-                _.TraceSinceLast("Crashlytics");
+                perfMonitor.TraceSinceLast("Crashlytics");
 
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
                 TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
                 Android.Runtime.AndroidEnvironment.UnhandledExceptionRaiser += AndroidEnvironment_UnhandledExceptionRaiser;
-                _.TraceSinceLast("Curr activity");
+                perfMonitor.TraceSinceLast("Curr activity");
 
-                _.TraceSinceLast("Register toast notif");
+                perfMonitor.TraceSinceLast("Register toast notif");
 
                 var file = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
-                _.TraceSinceLast("GetFolderPath");
+                perfMonitor.TraceSinceLast("GetFolderPath");
 
                 ServiceLocatorPodcast.RegisterSingleton<Podcasts.Services.IThemeService>(new DroidThemeService());
 
@@ -215,7 +211,7 @@ namespace Podcasts.Droid
                 {
                     telephonyManager.RegisterTelephonyCallback(MainExecutor, new PodcastTelephonyCallback());
                 }
-                _.TraceSinceLast("TelephonyService");
+                perfMonitor.TraceSinceLast("TelephonyService");
 #pragma warning restore CS0618 // Type or member is obsolete
 #pragma warning restore XA0001 // Find issues with Android API usage
 
@@ -228,7 +224,7 @@ namespace Podcasts.Droid
                 {
                     SetTheme(ThemeHelper.SelectedTheme == AvailableTheme.Dark ? Resource.Style.AppTheme_Dark : Resource.Style.AppTheme_Light);
                 };
-                _.TraceSinceLast("SetTheme");
+                perfMonitor.TraceSinceLast("SetTheme");
 
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 {
@@ -561,7 +557,7 @@ namespace Podcasts.Droid
                     }
 
                     var availableLanguages = Constants.AvailableLanguages;
-                    AvailableLanguage languge;
+                    AvailableLanguage language;
                     try
                     {
                         App.SetupLanguage();
@@ -570,16 +566,16 @@ namespace Podcasts.Droid
                         {
                             likelyLanguage = "US";
                         }
-                        languge = availableLanguages.FirstOrDefault(it => it.Code == likelyLanguage);
+                        language = availableLanguages.FirstOrDefault(it => it.Code == likelyLanguage);
                     }
                     catch (Exception)
                     {
-                        languge = availableLanguages.FirstOrDefault(it => it.Code == "US");
+                        language = availableLanguages.FirstOrDefault(it => it.Code == "US");
                     }
 
-                    languge = languge ?? availableLanguages.FirstOrDefault(it => it.Code == "US");
+                    language = language ?? availableLanguages.FirstOrDefault(it => it.Code == "US");
 
-                    var topPodcasts = await new GetTopPodcastInGenreQuery(string.Empty, languge.Code, 2).ExecuteAsync();
+                    var topPodcasts = await new GetTopPodcastInGenreQuery(string.Empty, language.Code, 2).ExecuteAsync();
 
                     var topPodcast = topPodcasts.FirstOrDefault();
                     var itunesId = PodcastDetailsViewModel.ExtractItunesId(topPodcast.Id);
@@ -756,12 +752,12 @@ namespace Podcasts.Droid
         {
             base.OnActivityResult(requestCode, resultCode, data);
 
-            if (requestCode == 444)
+            if (requestCode == DroidBackupAndRestoreService.FILE_CHOOSER_OPML_REQUEST_CODE)
             {
                 var file = (data?.Data)?.ToString();
                 await App.ImportFullOpmlAsync(file);
             }
-            else if (requestCode == 445)
+            else if (requestCode == DroidBackupAndRestoreService.FILE_CHOOSER_FULL_REQUEST_CODE)
             {
                 var file = (data?.Data)?.ToString();
                 await App.ImportFullBackupAsync(file);
