@@ -12,10 +12,10 @@ namespace Podcasts.Droid.Infra
             // Get notification manager from context
             var notificationManager = (NotificationManager?)context.GetSystemService(Context.NotificationService);
 
-            var alarmNotificationIntent = (Notification?)intent.GetParcelableExtra("Notification");
+            var alarmNotification = (Notification?)intent.GetParcelableExtra("Notification");
 
             var alarmNotificationId = intent.GetIntExtra("NotificationId", 0);
-            notificationManager!.Notify(alarmNotificationId, alarmNotificationIntent);
+            notificationManager!.Notify(alarmNotificationId, alarmNotification);
         }
     }
 }

@@ -106,8 +106,8 @@ namespace Podcasts.Droid.Infra
                 {
                     case DownloadStatus.Failed:
                         {
-                            var columIndex = queryResult.GetColumnIndex(DownloadManager.ColumnReason);
-                            var reason = queryResult.GetInt(columIndex);
+                            var columnIndex = queryResult.GetColumnIndex(DownloadManager.ColumnReason);
+                            var reason = queryResult.GetInt(columnIndex);
                             DownloadErrorReason enumReason;
                             switch (reason)
                             {

@@ -35,8 +35,8 @@ namespace Podcasts.Droid.Services
 			var cid = CrossSettings.Current.GetValueOrDefault("EasyTracker_CustomerId", Guid.NewGuid().ToString());
 			CrossSettings.Current.AddOrUpdateValue("EasyTracker_CustomerId", cid);
 			tracker.SetClientId(cid);
-			var countryCode = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-			tracker.SetLanguage(countryCode);
+			var languageCode = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+			tracker.SetLanguage(languageCode);
 
 			tracker.SetViewportSize(Resources.System!.DisplayMetrics!.WidthPixels + "x" + Resources.System.DisplayMetrics.HeightPixels);
 		}

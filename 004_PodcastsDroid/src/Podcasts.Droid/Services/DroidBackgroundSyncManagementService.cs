@@ -71,7 +71,7 @@ namespace Podcasts.Droid.Services
                                                  .SetRequiredNetworkType(NetworkType.Any)
                                                  .Build())
                             {
-                                var scheduleResulta = jobScheduler.Schedule(jobRequest) == JobScheduler.ResultSuccess;
+                                var isScheduled = jobScheduler.Schedule(jobRequest) == JobScheduler.ResultSuccess;
                             }
                         }
                     }

@@ -14,7 +14,7 @@ namespace Podcasts.Droid.Services
         public const int FILE_CHOOSER_OPML_REQUEST_CODE = 444;
         public const int FILE_CHOOSER_FULL_REQUEST_CODE = 445;
 
-        private Uri GenerateContentProvideUri(string url)
+        private Uri GenerateContentProviderUri(string url)
         {
             if (string.IsNullOrEmpty(url))
             {
@@ -36,7 +36,7 @@ namespace Podcasts.Droid.Services
 
         protected override void ShareFile(string title, string completeFileName, string mimeType = "*/*")
         {
-            Uri uri = GenerateContentProvideUri(completeFileName);
+            Uri uri = GenerateContentProviderUri(completeFileName);
             var sharingIntent = new Intent();
             sharingIntent.SetFlags(ActivityFlags.ClearTop);
             sharingIntent.SetFlags(ActivityFlags.NewTask);

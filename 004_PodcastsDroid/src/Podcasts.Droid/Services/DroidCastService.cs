@@ -56,7 +56,7 @@ namespace Podcasts.Droid.Services
             try
             {
                 IsSupported = true;
-                var test = GetSharedInstanceAsync();
+                _ = GetSharedInstanceAsync();
                 RaisePropertyChanged(nameof(IsSupported));
             }
             catch (Exception ex)
@@ -90,15 +90,15 @@ namespace Podcasts.Droid.Services
         {
             using (var releaser = await _LoadConnectedDeviceNameAsyncLock.LockAsync())
             {
-                var if_possible =
+                var castContext =
                     await GetSharedInstanceAsync();
-                var if_possible1 =
-                    if_possible?.SessionManager?.CurrentCastSession?.CastDevice?.FriendlyName;
-                string device_name =
-                    string.IsNullOrEmpty(if_possible1)
+                var friendlyName =
+                    castContext?.SessionManager?.CurrentCastSession?.CastDevice?.FriendlyName;
+                string deviceName =
+                    string.IsNullOrEmpty(friendlyName)
                         ? DEFAULT_DEVICE_NAME
-                        : if_possible1;
-                SetProperty(ref _ConnectedDeviceName, device_name, nameof(ConnectedDeviceName));
+                        : friendlyName;
+                SetProperty(ref _ConnectedDeviceName, deviceName, nameof(ConnectedDeviceName));
             }
         }
 
@@ -165,12 +165,12 @@ namespace Podcasts.Droid.Services
         {
             try
             {
-                var currentlyPlaying = ServiceLocatorPodcast.AudioService;
+                var audioService = ServiceLocatorPodcast.AudioService;
 
-                if (string.IsNullOrEmpty(currentlyPlaying?.CurrentlyPlaying.Data.MediaUrl))
+                if (string.IsNullOrEmpty(audioService?.CurrentlyPlaying.Data.MediaUrl))
                     return;
 
-                var episodeMetadata = currentlyPlaying.CurrentlyPlaying;
+                var episodeMetadata = audioService.CurrentlyPlaying;
                 var mediaMetadata = new Android.Gms.Cast.MediaMetadata(MediaMetadata.MediaTypeMusicTrack);
                 mediaMetadata.PutString(MediaMetadata.KeyTitle, episodeMetadata.Data.Title);
                 mediaMetadata.PutString(MediaMetadata.KeyAlbumTitle, episodeMetadata.Data.PodcastTitle);

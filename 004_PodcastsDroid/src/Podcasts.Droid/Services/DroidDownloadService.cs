@@ -19,7 +19,7 @@ namespace Podcasts.Droid.Services
 {
     public class DroidDownloadService : IDownloadService
     {
-        private const string AppFolderInExternalStoragDirectory = "/PodcastTracker/";
+        private const string AppFolderInExternalStorageDirectory = "/PodcastTracker/";
 
         internal const string DroidDownloadServiceMappingsSettingsName = "DroidDownloadServiceMappings";
 
@@ -235,7 +235,7 @@ namespace Podcasts.Droid.Services
                     dldRequest.SetVisibleInDownloadsUi(isVisible: false); //not available on android 10
                 }
 
-                dldRequest.SetDestinationInExternalFilesDir(global::Android.App.Application.Context, null, AppFolderInExternalStoragDirectory + to);
+                dldRequest.SetDestinationInExternalFilesDir(global::Android.App.Application.Context, null, AppFolderInExternalStorageDirectory + to);
 
                 long androidDldId = downloadManager.Enqueue(dldRequest);
 

@@ -31,9 +31,9 @@ namespace Podcasts.Droid.Services
                         }
                     }
                 }
-                catch (System.Exception ignored)
+                catch (System.Exception ex)
                 {
-                    ErrorManagementService.RecordExceptionForAnalytic(ignored, nameof(DroidThemeService), nameof(CurrentOsTheme));
+                    ErrorManagementService.RecordExceptionForAnalytic(ex, nameof(DroidThemeService), nameof(CurrentOsTheme));
                 }
 
                 return OSAppTheme.Unspecified;

@@ -37,7 +37,7 @@ namespace Podcasts.Droid.Services
 
         private static readonly AsyncLock _DisplayNotificationsAsyncLock = new AsyncLock();
         private string _lastMessageDisplayed = string.Empty;
-        private DateTime _lastMessageDisplayes = DateTime.MinValue;
+        private DateTime _lastMessageDisplayDate = DateTime.MinValue;
 		private int previouslyUsedId;
 
 
@@ -71,14 +71,14 @@ namespace Podcasts.Droid.Services
 		{
 			if (_lastMessageDisplayed.Equals(content + title, StringComparison.InvariantCultureIgnoreCase))
 			{
-				if ((DateTime.UtcNow - _lastMessageDisplayes).TotalSeconds <= 2)
+				if ((DateTime.UtcNow - _lastMessageDisplayDate).TotalSeconds <= 2)
 				{
 					return Task.CompletedTask;
 				}
 			}
 
 			_lastMessageDisplayed = content + title;
-			_lastMessageDisplayes = DateTime.UtcNow;
+			_lastMessageDisplayDate = DateTime.UtcNow;
 
 			if (noBeginInvokeOnMainThread)
 			{

@@ -11,7 +11,7 @@ namespace Podcasts.Droid.Services.Audio
     class LegacyMediaPlayer : IMediaPlayer
     {
         private readonly MediaPlayer _mediaPlayer;
-        private bool _isIdisposed;
+        private bool _isDisposed;
         private LegacyMediaPlayerListener _listener;
 
         public LegacyMediaPlayer(MediaPlayer mediaPlayer)
@@ -97,7 +97,7 @@ namespace Podcasts.Droid.Services.Audio
         {
             return Task.Run(() =>
             {
-                if (_isIdisposed)
+                if (_isDisposed)
                 {
                     return;
                 }
@@ -129,7 +129,7 @@ namespace Podcasts.Droid.Services.Audio
 
         public void Dispose()
         {
-            _isIdisposed = true;
+            _isDisposed = true;
             _listener?.Dispose();
             _mediaPlayer?.Dispose();
         }
