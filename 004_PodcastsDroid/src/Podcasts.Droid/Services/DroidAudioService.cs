@@ -470,7 +470,7 @@ namespace Podcasts.Droid.Services
                 return; //speed control not available for cast 
             }
 
-            if ((int)Build.VERSION.SdkInt < 23) //23 = Marshmallow
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
                 return;
             }
@@ -499,7 +499,7 @@ namespace Podcasts.Droid.Services
         {
             get
             {
-                return ((int)Build.VERSION.SdkInt >= 23 && !IsCasting); //23 = Marshmallow
+                return (Build.VERSION.SdkInt >= BuildVersionCodes.M && !IsCasting);
             }
         }
 

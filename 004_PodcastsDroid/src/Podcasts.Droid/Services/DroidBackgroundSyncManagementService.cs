@@ -29,7 +29,7 @@ namespace Podcasts.Droid.Services
 
         public Task StartOrDisableAsync()
         {
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 return StartOrDisableUsingJobServiceAsync();
             }
@@ -58,7 +58,7 @@ namespace Podcasts.Droid.Services
 
                         using (var builder = new JobInfo.Builder(BackgroundJobId, componentName))
                         {
-                            if ((int)Build.VERSION.SdkInt >= 26)
+                            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                             {
                                 builder.SetRequiresBatteryNotLow(false);
                             }

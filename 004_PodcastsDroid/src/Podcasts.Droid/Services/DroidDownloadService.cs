@@ -230,7 +230,7 @@ namespace Podcasts.Droid.Services
                 dldRequest.SetTitle(title);
                 dldRequest.SetNotificationVisibility(DownloadVisibility.Visible);
 
-                if ((int)Build.VERSION.SdkInt < 29) //android 10
+                if (Build.VERSION.SdkInt < BuildVersionCodes.Q) //android 10
                 {
                     dldRequest.SetVisibleInDownloadsUi(isVisible: false); //not available on android 10
                 }

@@ -266,7 +266,7 @@ namespace Podcasts.Droid.Services
 		internal static void EnsureChannelExists(string channelName, string channelId)
 		{
 			//Logic for Android Oreo (8.0)
-			if ((int)Android.OS.Build.VERSION.SdkInt < 26)
+			if (Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.O)
 			{
 				return;
 			}

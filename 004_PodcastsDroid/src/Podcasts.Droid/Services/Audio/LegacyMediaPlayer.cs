@@ -17,7 +17,7 @@ namespace Podcasts.Droid.Services.Audio
         public LegacyMediaPlayer(MediaPlayer mediaPlayer)
         {
             _mediaPlayer = mediaPlayer;
-            if ((int)Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 using (var builder = new AudioAttributes.Builder())
                 {
