@@ -78,7 +78,7 @@ namespace Podcasts.Droid.Services
 
         public abstract void SetPlaybackSpeed();
 
-        public virtual bool IsPlayRateSppedChangeAllowed => true;
+        public virtual bool IsPlayRateSpeedChangeAllowed => true;
 
         protected abstract Task PauseInternalAsync();
 
@@ -281,8 +281,6 @@ namespace Podcasts.Droid.Services
             get => _bufferingReasonLevel;
             private set => SetProperty(ref _bufferingReasonLevel, value);
         }
-
-        public bool IsPlayRateSpeedChangeAllowed => IsPlayRateSppedChangeAllowed;
 
         #endregion
 

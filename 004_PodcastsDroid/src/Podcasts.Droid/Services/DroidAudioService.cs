@@ -304,14 +304,14 @@ namespace Podcasts.Droid.Services
                 PlaybackStateCode.None;
 
             // Available actions indicate which media buttons or transport controls are currently enabled
-            var state = 
+            var availableActions = 
                   PlaybackState.ActionPlay|PlaybackState.ActionPause|//base controls
                   PlaybackState.ActionSeekTo|PlaybackState.ActionFastForward|PlaybackState.ActionRewind
                 ;
 
             if (PlayQueue.Any())
             {
-                state |= PlaybackState.ActionSkipToNext;
+                availableActions |= PlaybackState.ActionSkipToNext;
             }
 
 
@@ -319,7 +319,7 @@ namespace Podcasts.Droid.Services
             {
                 var tmpStateBuilder = stateBuilder
                     .SetState(stateName, actualPosition * 1000, 1)
-                    ?.SetActions(state); //Supported action list
+                    ?.SetActions(availableActions); //Supported action list
 
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
                 {
@@ -495,7 +495,7 @@ namespace Podcasts.Droid.Services
         }
 
 
-        public override bool IsPlayRateSppedChangeAllowed
+        public override bool IsPlayRateSpeedChangeAllowed
         {
             get
             {
@@ -564,9 +564,9 @@ namespace Podcasts.Droid.Services
                 var powerManager = Android.App.Application.Context.GetSystemService(global::Android.Content.Context.PowerService) as Android.OS.PowerManager;
                 var packageName = Android.App.Application.Context.PackageName;
 
-                var isBeingManagedByBatteryOptimization = powerManager.IsIgnoringBatteryOptimizations(packageName);
+                var isIgnoringBatteryOptimizations = powerManager.IsIgnoringBatteryOptimizations(packageName);
 
-                if (isBeingManagedByBatteryOptimization)
+                if (isIgnoringBatteryOptimizations)
                 {
                     return;
                 }
@@ -1142,36 +1142,34 @@ namespace Podcasts.Droid.Services
 
             var am = (AudioManager)Android.App.Application.Context.GetSystemService(Context.AudioService);
 
-            AudioFocusRequest focusGranted;
+            AudioFocusRequest focusRequestResult;
 
             if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
-                var ab = new AudioAttributes.Builder()
+                var audioAttributes = new AudioAttributes.Builder()
                     ?.SetLegacyStreamType(Stream.Music)
                     ?.SetUsage(AudioUsageKind.Media)
                     ?.SetContentType(AudioContentType.Speech)
                     ?.Build();
 
-                if (ab != null)
+                if (audioAttributes != null)
                 {
                     _audioFocusRequest = new AudioFocusRequestClass.
                         Builder(AudioFocus.Gain)
-                        .SetAudioAttributes(ab)
+                        .SetAudioAttributes(audioAttributes)
                         .SetWillPauseWhenDucked(SettingsService.SelectedNotificationReaction == NotificationReaction.SilentUntilGainAgain)
                         .SetOnAudioFocusChangeListener(this)
                         .Build();
                 }
 
-                focusGranted = am.RequestAudioFocus(_audioFocusRequest);
+                focusRequestResult = am.RequestAudioFocus(_audioFocusRequest);
             }
             else
             {
-                focusGranted = am.RequestAudioFocus(_audioListener, Stream.Music, AudioFocus.Gain);
+                focusRequestResult = am.RequestAudioFocus(_audioListener, Stream.Music, AudioFocus.Gain);
             }
 
-            var result = focusGranted != AudioFocusRequest.Granted;
-
-            return result;
+            return focusRequestResult != AudioFocusRequest.Granted;
         }
 
         public DroidAudioService()
@@ -1230,19 +1228,19 @@ namespace Podcasts.Droid.Services
             _backwardCustomMediaAction = new PlaybackState.CustomAction.Builder(ACTION_PARAM_BACKWARD, "Fast rewind", Resource.Drawable.podcastsbackward).Build();
             var backwardIntent = new Intent(Android.App.Application.Context, typeof(NotificationBroadcastReceiver));
             backwardIntent.PutExtra(ACTION_PARAM_NAME, ACTION_PARAM_BACKWARD);
-            var pendingIntentBackwardPlay = PendingIntent.GetBroadcast(Android.App.Application.Context, 6, backwardIntent, PENDING_INTENT_FLAGS);
-            _backwardNotificationAction = new Notification.Action(Resource.Drawable.podcastsbackward, Translations.Global_Stop, pendingIntentBackwardPlay);
+            var pendingIntentBackward = PendingIntent.GetBroadcast(Android.App.Application.Context, 6, backwardIntent, PENDING_INTENT_FLAGS);
+            _backwardNotificationAction = new Notification.Action(Resource.Drawable.podcastsbackward, Translations.Global_Stop, pendingIntentBackward);
 
             _forwardCustomMediaAction = new PlaybackState.CustomAction.Builder(ACTION_PARAM_FORWARD, "Fast forward", Resource.Drawable.podcastsforward).Build();
             var forwardIntent = new Intent(Android.App.Application.Context, typeof(NotificationBroadcastReceiver));
             forwardIntent.PutExtra(ACTION_PARAM_NAME, ACTION_PARAM_FORWARD);
-            var pendingIntentForwardForward = PendingIntent.GetBroadcast(Android.App.Application.Context, 3, forwardIntent, PENDING_INTENT_FLAGS);
-            _forwardNotificationAction = new Notification.Action(Resource.Drawable.podcastsforward, Translations.Global_Stop, pendingIntentForwardForward);
+            var pendingIntentForward = PendingIntent.GetBroadcast(Android.App.Application.Context, 3, forwardIntent, PENDING_INTENT_FLAGS);
+            _forwardNotificationAction = new Notification.Action(Resource.Drawable.podcastsforward, Translations.Global_Stop, pendingIntentForward);
 
             var nextIntent = new Intent(Android.App.Application.Context, typeof(NotificationBroadcastReceiver));
             nextIntent.PutExtra(ACTION_PARAM_NAME, ACTION_PARAM_NEXT);
-            var pendingIntentNextPlay = PendingIntent.GetBroadcast(Android.App.Application.Context, 2, nextIntent, PENDING_INTENT_FLAGS);
-            _nextNotificationAction = new Notification.Action(Resource.Drawable.next, Translations.Global_Stop, pendingIntentNextPlay);
+            var pendingIntentNext = PendingIntent.GetBroadcast(Android.App.Application.Context, 2, nextIntent, PENDING_INTENT_FLAGS);
+            _nextNotificationAction = new Notification.Action(Resource.Drawable.next, Translations.Global_Stop, pendingIntentNext);
 
             SessionToken = _mediaSession.SessionToken;
 
@@ -1310,31 +1308,31 @@ namespace Podcasts.Droid.Services
 
                     if (realRecordDone)
                     {
-                        var s = TargetService ?? ServiceLocatorPodcast.AudioService;
-                        if (s == null)
+                        var audioService = TargetService ?? ServiceLocatorPodcast.AudioService;
+                        if (audioService == null)
                         {
                             return;
                         }
 
-                        if (!s.IsCasting && (s.PlayingStatus == PlayingState.Playing ||
-                                             s.PlayingStatus == PlayingState.WaitingForPlayerLoad))
+                        if (!audioService.IsCasting && (audioService.PlayingStatus == PlayingState.Playing ||
+                                                        audioService.PlayingStatus == PlayingState.WaitingForPlayerLoad))
                         {
                             IsPausedBecauseOfRecording = true;
-                            s.Pause();
+                            audioService.Pause();
                         }
                     }
                     else
                     {
                         if (IsPausedBecauseOfRecording)
                         {
-                            var s = TargetService ?? ServiceLocatorPodcast.AudioService;
-                            if (s == null)
+                            var audioService = TargetService ?? ServiceLocatorPodcast.AudioService;
+                            if (audioService == null)
                             {
                                 return;
                             }
 
                             IsPausedBecauseOfRecording = false;
-                            s.Play();
+                            audioService.Play();
                         }
                     }
 
@@ -1363,13 +1361,13 @@ namespace Podcasts.Droid.Services
 
             public void OnCompletion()
             {
-                var s = _targetService;
-                if (s == null)
+                var targetService = _targetService;
+                if (targetService == null)
                 {
                     return;
                 }
 
-                s.FinishedPlayingAsync(true).FireAndForgetSafeAsync();
+                targetService.FinishedPlayingAsync(true).FireAndForgetSafeAsync();
             }
 
             public async Task SeekAsync(IMediaPlayer mediaPlayer, int posInSec)
@@ -1602,8 +1600,8 @@ namespace Podcasts.Droid.Services
                 {
                     var itunesId = PodcastDetailsViewModel.ExtractItunesId(p.Id);
 
-                    var apodcast = await new GetPodcastFeedUrlFromIdQuery(itunesId).ExecuteAsync();
-                    var podcast = apodcast.First();
+                    var podcastsFound = await new GetPodcastFeedUrlFromIdQuery(itunesId).ExecuteAsync();
+                    var podcast = podcastsFound.First();
 
                     var topEpisodes = await new GetEpisodesListQuery(podcast, Domain.Enums.EpisodesSortChoice.NewestFirst, 0, 20).ExecuteAsync();
 
@@ -1912,8 +1910,8 @@ namespace Podcasts.Droid.Services
                     {
                         try
                         {
-                            var iconUri = Android.Net.Uri.Parse(item.MediaUrl);
-                            builder.SetMediaUri(iconUri);
+                            var mediaUri = Android.Net.Uri.Parse(item.MediaUrl);
+                            builder.SetMediaUri(mediaUri);
                         }
                         catch
                         {
