@@ -22,10 +22,10 @@ namespace Podcasts.Droid.Services
 		public DroidFilesService()
 		{
 			var storagePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
-			var direInfo = Directory.CreateDirectory(Path.Combine(storagePath, SUB_FOLDER_NAME));
+			Directory.CreateDirectory(Path.Combine(storagePath, SUB_FOLDER_NAME));
 
 			var storagePathCache = Application.Context.CacheDir.AbsolutePath;
-			var direInfoCachePath = Directory.CreateDirectory(Path.Combine(storagePathCache, CACHE_FOLDER_NAME));
+			Directory.CreateDirectory(Path.Combine(storagePathCache, CACHE_FOLDER_NAME));
 
 			EnsureExternalDirectoryExists();
 		}
@@ -35,7 +35,7 @@ namespace Podcasts.Droid.Services
 			try
 			{
 				string storagePath = GetExternalDirPath();
-				var direInfo = Directory.CreateDirectory(Path.Combine(storagePath, SUB_FOLDER_NAME));
+				Directory.CreateDirectory(Path.Combine(storagePath, SUB_FOLDER_NAME));
 			}
 			catch (Exception ex)
 			{
@@ -145,14 +145,12 @@ namespace Podcasts.Droid.Services
 				standardEmulatedPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
 			}
 
-			var combine = Path.Combine(standardEmulatedPath, SUB_FOLDER_NAME, fileName);
-			return combine;
+			return Path.Combine(standardEmulatedPath, SUB_FOLDER_NAME, fileName);
 		}
 
 		static string GetExternalDirPath()
 		{
-			Java.IO.File[] externalFileDirectories;
-			externalFileDirectories = Application.Context.GetExternalFilesDirs(Android.OS.Environment.DirectoryPodcasts);
+			Java.IO.File[] externalFileDirectories = Application.Context.GetExternalFilesDirs(Android.OS.Environment.DirectoryPodcasts);
 
 			var pathsInternal = externalFileDirectories.Where(s => s != null).Select(s => s.AbsolutePath).ToArray();
 			var chosenPath = pathsInternal.OrderBy(s => s.IndexOf("emulated", StringComparison.OrdinalIgnoreCase))
@@ -243,14 +241,13 @@ namespace Podcasts.Droid.Services
 			EnsureExternalDirectoryExists();
 
 			var openPath = GetPotentialLocalPathForFileName(fileName);
-			var fileStream = File.Open(openPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
-			return fileStream;
+			return File.Open(openPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
 		}
 
 		public Task<FileStream> OpenTempFileAsync(string fileName)
 		{
 			var storagePathCache = Application.Context.CacheDir.AbsolutePath;
-			var direInfoCachePath = Directory.CreateDirectory(Path.Combine(storagePathCache, CACHE_FOLDER_NAME));
+			Directory.CreateDirectory(Path.Combine(storagePathCache, CACHE_FOLDER_NAME));
 
 			var openPath = Path.Combine(storagePathCache, CACHE_FOLDER_NAME, fileName);
 			var fileStream = File.Open(openPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
@@ -261,10 +258,9 @@ namespace Podcasts.Droid.Services
 		public string GetLocalPathForTempFileName(string fileName)
 		{
 			var storagePathCache = Application.Context.CacheDir.AbsolutePath;
-			var direInfoCachePath = Directory.CreateDirectory(Path.Combine(storagePathCache, CACHE_FOLDER_NAME));
+			Directory.CreateDirectory(Path.Combine(storagePathCache, CACHE_FOLDER_NAME));
 
-			var openPath = Path.Combine(storagePathCache, CACHE_FOLDER_NAME, fileName);
-			return openPath;
+			return Path.Combine(storagePathCache, CACHE_FOLDER_NAME, fileName);
 		}
 
 		#endregion
