@@ -19,9 +19,9 @@ namespace Podcasts.Droid.Renderers
             base.OnElementChanged(e);
             SetColorToThumb();
         }
-        static readonly Android.Graphics.Color ligthGreyColor = new Android.Graphics.Color(235, 235, 235);
+        static readonly Android.Graphics.Color lightGreyColor = new Android.Graphics.Color(235, 235, 235);
         static readonly Android.Graphics.Color greyColor = new Android.Graphics.Color(215, 218, 220);
-        static readonly Android.Graphics.Color darkGeyColor = new Android.Graphics.Color(150, 150, 150);
+        static readonly Android.Graphics.Color darkGreyColor = new Android.Graphics.Color(150, 150, 150);
         static readonly Android.Graphics.Color onColor = ThemeHelper.MainColor.ToAndroid();
 
         private void SetColorToThumb()
@@ -31,8 +31,8 @@ namespace Podcasts.Droid.Renderers
                 return;
             }
 
-            var thumbColor = Control.Checked ? onColor : ThemeHelper.SelectedTheme == Podcasts.Services.AvailableTheme.Dark ? greyColor : darkGeyColor;
-            var trackColor = Control.Checked ? onColor : ThemeHelper.SelectedTheme == Podcasts.Services.AvailableTheme.Dark ? ligthGreyColor : darkGeyColor;
+            var thumbColor = Control.Checked ? onColor : ThemeHelper.SelectedTheme == Podcasts.Services.AvailableTheme.Dark ? greyColor : darkGreyColor;
+            var trackColor = Control.Checked ? onColor : ThemeHelper.SelectedTheme == Podcasts.Services.AvailableTheme.Dark ? lightGreyColor : darkGreyColor;
 
             if ((int)Build.VERSION.SdkInt >= 29)
             {

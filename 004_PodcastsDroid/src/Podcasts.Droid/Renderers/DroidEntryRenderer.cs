@@ -11,7 +11,7 @@ namespace Podcasts.Droid.Renderers
 {
 public class DroidEntryRenderer : EntryRenderer
 {
-  private static readonly Color DarkGeyColor = new Color(150, 150, 150);
+  private static readonly Color DarkGreyColor = new Color(150, 150, 150);
 
   public DroidEntryRenderer(Context context) : base(context)
   {
@@ -30,7 +30,7 @@ public class DroidEntryRenderer : EntryRenderer
 	  return;
 	}
 
-	EditText.Background?.Mutate().SetColorFilter(new PorterDuffColorFilter(DarkGeyColor, PorterDuff.Mode.SrcAtop));
+	EditText.Background?.Mutate().SetColorFilter(new PorterDuffColorFilter(DarkGreyColor, PorterDuff.Mode.SrcAtop));
   }
 
   protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

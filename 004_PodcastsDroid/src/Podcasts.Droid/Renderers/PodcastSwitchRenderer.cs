@@ -17,9 +17,9 @@ namespace Podcasts.Droid.Renderers
 {
 public class PodcastSwitchRenderer : SwitchRenderer
 {
-  private static readonly Color ligthGreyColor = new Color(235, 235, 235);
+  private static readonly Color lightGreyColor = new Color(235, 235, 235);
   private static readonly Color greyColor = new Color(215, 218, 220);
-  private static readonly Color darkGeyColor = new Color(150, 150, 150);
+  private static readonly Color darkGreyColor = new Color(150, 150, 150);
   private static readonly Color onColor = ThemeHelper.MainColor.ToAndroid();
 
   public PodcastSwitchRenderer(Context context) : base(context)
@@ -40,8 +40,8 @@ public class PodcastSwitchRenderer : SwitchRenderer
 		  return;
 	  }
 
-    Color color = Control.Checked ? onColor : ThemeHelper.SelectedTheme == AvailableTheme.Light ? greyColor : darkGeyColor;
-    Color trackColor = Control.Checked ? onColor : ThemeHelper.SelectedTheme == AvailableTheme.Light ? ligthGreyColor : darkGeyColor;
+    Color color = Control.Checked ? onColor : ThemeHelper.SelectedTheme == AvailableTheme.Light ? greyColor : darkGreyColor;
+    Color trackColor = Control.Checked ? onColor : ThemeHelper.SelectedTheme == AvailableTheme.Light ? lightGreyColor : darkGreyColor;
 		if ((int) Build.VERSION.SdkInt >= 29)
 		{
 			Control.ThumbDrawable?.SetColorFilter(new BlendModeColorFilter(color, BlendMode.SrcAtop));

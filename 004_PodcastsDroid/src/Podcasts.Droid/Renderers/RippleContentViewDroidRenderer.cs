@@ -70,7 +70,7 @@ namespace Podcasts.Droid.Renderers
             if (((Frame)Element).DisableTouch || IsSwiping)
                 return;
 
-            ((Frame)Element)?.RaisLongClicked();
+            ((Frame)Element)?.RaiseLongClicked();
         }
 
         private void RippleContentViewDroidRenderer_Click(object sender, System.EventArgs e)

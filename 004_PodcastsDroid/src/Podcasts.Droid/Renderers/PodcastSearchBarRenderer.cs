@@ -4,9 +4,9 @@ using Podcasts.Infra;
 
 namespace Podcasts.Droid.Renderers
 {
-    public class PodcadtSearchBarRenderer : SearchBarRenderer
+    public class PodcastSearchBarRenderer : SearchBarRenderer
     {
-        public PodcadtSearchBarRenderer(Android.Content.Context context) : base(context)
+        public PodcastSearchBarRenderer(Android.Content.Context context) : base(context)
         {
         }
 
