@@ -157,7 +157,7 @@ namespace Podcasts.Droid
     public class MainActivity : MauiAppCompatActivity
     {
         private static MainActivity Instance { get; set; }
-        private readonly TaskCompletionSource<SessionManager> _mediaSessionManageTcs = new TaskCompletionSource<SessionManager>();
+        private readonly TaskCompletionSource<SessionManager> _mediaSessionManagerTcs = new TaskCompletionSource<SessionManager>();
         private static readonly PodcastSessionManagerListener _MediaSessionManagerListener = new PodcastSessionManagerListener();
         private bool _isCastSupported;
 
@@ -339,7 +339,7 @@ namespace Podcasts.Droid
                 _isCastSupported = true;
 
                 _MediaSessionManagerListener.TargetService = ServiceLocatorPodcast.AudioService;
-                _mediaSessionManageTcs.SetResult(castContext?.SessionManager);
+                _mediaSessionManagerTcs.SetResult(castContext?.SessionManager);
                 await ResumeCastSystemAsync();
             }
             catch (Exception)
@@ -419,7 +419,7 @@ namespace Podcasts.Droid
                 return;
             }
 
-            var sessionManager = await _mediaSessionManageTcs.Task;
+            var sessionManager = await _mediaSessionManagerTcs.Task;
             var currentSession = sessionManager.CurrentCastSession;
 
             sessionManager.AddSessionManagerListener(_MediaSessionManagerListener);
@@ -440,7 +440,7 @@ namespace Podcasts.Droid
                 return;
             }
 
-            var sessionManager = await _mediaSessionManageTcs.Task;
+            var sessionManager = await _mediaSessionManagerTcs.Task;
             sessionManager.RemoveSessionManagerListener(_MediaSessionManagerListener);
         }
 
