@@ -19,7 +19,7 @@ namespace Podcasts.Droid.Services
 {
     public class DroidDownloadService : IDownloadService
     {
-        private const string AppFolderInExternalStoragDirectory = "/PodcastTracker/";
+        private const string AppFolderInExternalStorageDirectory = "/PodcastTracker/";
 
         internal const string DroidDownloadServiceMappingsSettingsName = "DroidDownloadServiceMappings";
 
@@ -230,12 +230,12 @@ namespace Podcasts.Droid.Services
                 dldRequest.SetTitle(title);
                 dldRequest.SetNotificationVisibility(DownloadVisibility.Visible);
 
-                if ((int)Build.VERSION.SdkInt < 29) //android 10
+                if (Build.VERSION.SdkInt < BuildVersionCodes.Q) //android 10
                 {
                     dldRequest.SetVisibleInDownloadsUi(isVisible: false); //not available on android 10
                 }
 
-                dldRequest.SetDestinationInExternalFilesDir(global::Android.App.Application.Context, null, AppFolderInExternalStoragDirectory + to);
+                dldRequest.SetDestinationInExternalFilesDir(global::Android.App.Application.Context, null, AppFolderInExternalStorageDirectory + to);
 
                 long androidDldId = downloadManager.Enqueue(dldRequest);
 

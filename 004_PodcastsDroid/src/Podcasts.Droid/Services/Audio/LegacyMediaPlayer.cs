@@ -11,13 +11,13 @@ namespace Podcasts.Droid.Services.Audio
     class LegacyMediaPlayer : IMediaPlayer
     {
         private readonly MediaPlayer _mediaPlayer;
-        private bool _isIdisposed;
+        private bool _isDisposed;
         private LegacyMediaPlayerListener _listener;
 
         public LegacyMediaPlayer(MediaPlayer mediaPlayer)
         {
             _mediaPlayer = mediaPlayer;
-            if ((int)Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 using (var builder = new AudioAttributes.Builder())
                 {
@@ -97,7 +97,7 @@ namespace Podcasts.Droid.Services.Audio
         {
             return Task.Run(() =>
             {
-                if (_isIdisposed)
+                if (_isDisposed)
                 {
                     return;
                 }
@@ -129,7 +129,7 @@ namespace Podcasts.Droid.Services.Audio
 
         public void Dispose()
         {
-            _isIdisposed = true;
+            _isDisposed = true;
             _listener?.Dispose();
             _mediaPlayer?.Dispose();
         }
