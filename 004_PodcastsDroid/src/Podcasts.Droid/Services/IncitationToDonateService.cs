@@ -46,8 +46,8 @@ namespace Podcasts.Services
         {
             get
             {
-                var storedValue = Preferences.Get(LastDisplayDateSettingsKey, null);
-                if (DateTime.TryParse(storedValue, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed))
+                var r = Preferences.Get(LastDisplayDateSettingsKey, null);
+                if (DateTime.TryParse(r, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed))
                 {
                     return parsed;
                 }
@@ -64,8 +64,8 @@ namespace Podcasts.Services
         {
             get
             {
-                var storedValue = Preferences.Get(StartDateSettingsKey, null);
-                if (DateTime.TryParse(storedValue, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed))
+                var r = Preferences.Get(StartDateSettingsKey, null);
+                if (DateTime.TryParse(r, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed))
                 {
                     return parsed;
                 }
@@ -107,8 +107,8 @@ namespace Podcasts.Services
                         IncitationModeStartDate = startDate;
                     }
 
-                    var daysInIncitationMode = (DateTime.UtcNow - IncitationModeStartDate.Value).TotalDays;
-                    _isInIncitationMode = daysInIncitationMode <= 15;
+                    var t = (DateTime.UtcNow - IncitationModeStartDate.Value).TotalDays;
+                    _isInIncitationMode = t <= 15;
                     return _isInIncitationMode.Value;
                 }
                 catch (Exception ex)
